@@ -8,7 +8,7 @@ namespace VDAAssistant.PS
     /// <summary>
     /// Set the log path, log will post in this path.
     /// </summary>
-    [Cmdlet(VerbsCommon.Invoke, PUBLIC_NAME)]
+    [Cmdlet(VerbsLifecycle.Invoke, PUBLIC_NAME)]
     [OutputType(typeof(string[]))]
     public class SetLogPathCommand : PSCmdlet
     {

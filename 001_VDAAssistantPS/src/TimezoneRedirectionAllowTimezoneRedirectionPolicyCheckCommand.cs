@@ -8,7 +8,7 @@ namespace VDAAssistant.PS
     /// <summary>
     /// The command of TimezoneRedirectionAllowTimezoneRedirectionPolicyCheck step.
     /// </summary>
-    [Cmdlet(VerbsCommon.Invoke, CHECK_PUBLIC_NAME)]
+    [Cmdlet(VerbsLifecycle.Invoke, CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
     public class TimezoneRedirectionAllowTimezoneRedirectionPolicyCheckCommand :
         VDACheckCommandTemplate<TimezoneRedirectionAllowTimezoneRedirectionPolicyCheck>

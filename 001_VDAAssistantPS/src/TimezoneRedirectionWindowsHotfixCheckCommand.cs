@@ -8,7 +8,7 @@ namespace VDAAssistant.PS
     /// <summary>
     /// The command of TimezoneRedirectionWindowsHotfixCheck step.
     /// </summary>
-    [Cmdlet(VerbsCommon.Invoke, CHECK_PUBLIC_NAME)]
+    [Cmdlet(VerbsLifecycle.Invoke, CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
     public class TimezoneRedirectionWindowsHotfixCheckCommand :
         VDACheckCommandTemplate<TimezoneRedirectionWindowsHotfixCheck>

@@ -11,7 +11,7 @@ namespace VDAAssistant.PS
     /// <summary>
     /// The command of UpmConfigStatusCheck step.
     /// </summary>
-    [Cmdlet(VerbsCommon.Invoke, CHECK_PUBLIC_NAME)]
+    [Cmdlet(VerbsLifecycle.Invoke, CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
     public class UpmConfigStatusCheckCommand : VDACheckCommandTemplate<UpmConfigCheck>
     {
@@ -49,7 +49,7 @@ namespace VDAAssistant.PS
 
             if (step.IsFinished)
             {
-                result.Result = ConvertCheckStatusToString(step.Result);
+                result.Result = VDAAssistantCommandProxy.ConvertCheckStatusToString(step.Result);
                 // The comparison ignores case, and errors are attached only for non-passing steps
                 // that have a message.
                 if (string.Compare(result.Result, "Passed", true) != 0 &&

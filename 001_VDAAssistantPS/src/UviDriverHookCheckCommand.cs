@@ -11,7 +11,7 @@ namespace VDAAssistant.PS
     /// <summary>
     /// The command of UviDriverHookCheck step.
     /// </summary>
-    [Cmdlet(VerbsCommon.Invoke, CHECK_PUBLIC_NAME)]
+    [Cmdlet(VerbsLifecycle.Invoke, CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
     public class UviDriverHookCheckCommand : VDACheckCommandTemplate<UviDriverHookCheck>
     {
@@ -68,8 +68,8 @@ namespace VDAAssistant.PS
                 // if finish with error, the step status mapping to error object.
                 if (step.Result == CommonInterface.CheckStatus.Warning)
                 {
-                    errorResult.Result = CHECK_RESULT_PASSED;
-                    warningResult.Result = CHECK_RESULT_FAILED;
+                    errorResult.Result = VDAAssistantCommandProxy.CHECK_RESULT_PASSED;
+                    warningResult.Result = VDAAssistantCommandProxy.CHECK_RESULT_FAILED;
                     warningResult.Errors = new List<string> { step.Message };
                     // This cast throws InvalidCastException when step.Data holds any other type,
                     // and yields null when Data is null.
@@ -77,9 +77,9 @@ namespace VDAAssistant.PS
                 }
                 else
                 {
-                    warningResult.Result = CHECK_RESULT_PASSED;
+                    warningResult.Result = VDAAssistantCommandProxy.CHECK_RESULT_PASSED;
 
-                    errorResult.Result = ConvertCheckStatusToString(step.Result);
+                    errorResult.Result = VDAAssistantCommandProxy.ConvertCheckStatusToString(step.Result);
                     if (string.Compare(errorResult.Result, "Passed", true) != 0 &&
                         !string.IsNullOrEmpty(step.Message))
                     {

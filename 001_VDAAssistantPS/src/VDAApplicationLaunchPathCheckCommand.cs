@@ -8,7 +8,7 @@ namespace VDAAssistant.PS
     /// <summary>
     /// This class is used as a command to execute a check step.
     /// </summary>
-    [Cmdlet(VerbsCommon.Invoke, CHECK_PUBLIC_NAME)]
+    [Cmdlet(VerbsLifecycle.Invoke, CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
     public class VDAApplicationLaunchPathCheckCommand : VDACheckCommandTemplate<VDAApplicationLaunchPathCheck>
     {

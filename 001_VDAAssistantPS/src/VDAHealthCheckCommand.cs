@@ -15,7 +15,7 @@ namespace VDAAssistant.PS
     /// <summary>
     /// This class is used as a command to execute all check steps and return result.
     /// </summary>
-    [Cmdlet(VerbsCommon.Invoke, CHECK_PUBLIC_NAME)]
+    [Cmdlet(VerbsLifecycle.Invoke, CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
     public class VDAHealthCheckCommand : PSCmdlet, IDynamicParameters
     {
@@ -54,7 +54,7 @@ namespace VDAAssistant.PS
                 VDAAssistantCommandProxy.Bind(context);
 
                 //Get all checksteps then output, so that powershell can call this command once and get output table completely.
-                CheckType checkType = CheckType.All;
+                CheckType checkType = CheckType.Complete;
 
                 RegistrationCheckProcess process = new RegistrationCheckProcess(checkType);
                 // Start check by PowerShell command
@@ -151,7 +151,7 @@ namespace VDAAssistant.PS
             {
                 // Only Error or Warning steps are fixed, and only when auto-fix is enabled;
                 // otherwise the result is null.
-                if (step.Result == CommonInterface.CheckStatus.Error || step.Result == CommonInterface.CheckStatus.Warning)
+                if (step.Result == CommonInterface.CheckStatus.Failed || step.Result == CommonInterface.CheckStatus.Warning)
                 {
                     return step.FixIt();
                 }
@@ -204,9 +204,9 @@ namespace VDAAssistant.PS
                 // this method must run first.
                 Variable.UPMFinalResult = CommonInterface.CheckStatus.Passed;
             }
-            else if (statusList.Contains(CommonInterface.CheckStatus.Error))
+            else if (statusList.Contains(CommonInterface.CheckStatus.Failed))
             {
-                Variable.UPMFinalResult = CommonInterface.CheckStatus.Error;
+                Variable.UPMFinalResult = CommonInterface.CheckStatus.Failed;
             }
             else if (statusList.Contains(CommonInterface.CheckStatus.Warning))
             {
@@ -338,7 +338,7 @@ namespace VDAAssistant.PS
             if (status.Result.Equals(VDAAssistantCommandProxy.CHECK_RESULT_FAILED))
             {
                 status.Errors = new List<string> { step.Message };
-                if (step.FlowType.Equals(CheckType.Registration))
+                if (step.FlowType.Equals(CheckType.VDARegistration))
                 {
                     // When an earlier registration step has failed, the status step is reported as
                     // Skipped, so this depends on step order.

@@ -11,7 +11,7 @@ namespace VDAAssistant.PS
     /// <summary>
     /// The command of VDARemoteDesktopServicesClientAccessLicensesCheck step.
     /// </summary>
-    [Cmdlet(VerbsCommon.Invoke, CHECK_PUBLIC_NAME)]
+    [Cmdlet(VerbsLifecycle.Invoke, CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
     public class VDARemoteDesktopServicesClientAccessLicensesCheckCommand : VDACheckCommandTemplate<VDARemoteDesktopServicesClientAccessLicensesCheck>
     {
@@ -70,17 +70,17 @@ namespace VDAAssistant.PS
                 // if finish with error, the step status mapping to error object.
                 if (step.Result == CommonInterface.CheckStatus.Warning)
                 {
-                    errorResult.Result = CHECK_RESULT_PASSED;
-                    warningResult.Result = CHECK_RESULT_FAILED;
+                    errorResult.Result = VDAAssistantCommandProxy.CHECK_RESULT_PASSED;
+                    warningResult.Result = VDAAssistantCommandProxy.CHECK_RESULT_FAILED;
                     warningResult.Errors = new List<string> { step.Message };
                 }
                 else
                 {
-                    warningResult.Result = CHECK_RESULT_PASSED;
+                    warningResult.Result = VDAAssistantCommandProxy.CHECK_RESULT_PASSED;
 
                     // Any status other than Warning lands on the error record, and its message is
                     // attached only when the status is not Passed and the message is not empty.
-                    errorResult.Result = ConvertCheckStatusToString(step.Result);
+                    errorResult.Result = VDAAssistantCommandProxy.ConvertCheckStatusToString(step.Result);
                     if (string.Compare(errorResult.Result, "Passed", true) != 0 &&
                         !string.IsNullOrEmpty(step.Message))
                     {

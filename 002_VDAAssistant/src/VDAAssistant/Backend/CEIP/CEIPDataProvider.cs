@@ -173,7 +173,7 @@ namespace VDAAssistant.Backend.CEIP
                 // PVSVDIAgentCheck steps are neither sent nor counted toward any group.
                 if (checkstep.FlowType != CheckType.PVSVDIAgentCheck)
                 {
-                    if (checkstep.Result == CheckStatus.Error)
+                    if (checkstep.Result == CheckStatus.Failed)
                     {
                         checkGroupResult[checkstep.FlowType.ToString()] = "Error";
                     }
@@ -237,7 +237,7 @@ namespace VDAAssistant.Backend.CEIP
             // Add the checksteps
             foreach (ICheckStep checkstep in UpmConfigCheckList)
             {
-                if (checkstep.Result == CheckStatus.Error)
+                if (checkstep.Result == CheckStatus.Failed)
                 {
                     checkGroupResult[CheckType.UpmConfig.ToString()] = "Error";
                 }

@@ -25,7 +25,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Communication with Controller";
             Description = "Check if VDA connections with the Controller are OK";
-            FlowType = CommonInterface.CheckType.Sequence;
+            FlowType = CommonInterface.CheckType.VDARegistration;
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace VDAAssistant.Backend.CheckStep
                 }
                 else
                 {
-                    Result = CommonInterface.CheckStatus.Success;
+                    Result = CommonInterface.CheckStatus.Passed;
                     Message = Utility.ResourceHelper.TranslateMessage("F_Success_Communicate_With_DDC");
                 }
             }
@@ -214,7 +214,7 @@ namespace VDAAssistant.Backend.CheckStep
                 {
                     AddCheckStepResultFailed(CHECK_STEP_DDC_REGISTRY_FILE, message);
                 }
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
                 Message = message;
                 Message += " For more information, see ";
 

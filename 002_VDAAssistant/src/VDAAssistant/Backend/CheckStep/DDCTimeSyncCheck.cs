@@ -15,7 +15,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Time Sync with Controller";
             Description = "Determine the time difference between VDA and Controller (needs to be within 5 mins)";
-            FlowType = CheckType.CHECK_SINGLE;
+            FlowType = CheckType.VDARegistration;
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace VDAAssistant.Backend.CheckStep
             {                
                 if(message.Length > 0)
                 {
-                    Result = CheckStatus.WARNING;
+                    Result = CheckStatus.Warning;
                     // An unreachable controller gets its own warning text, separate from a generic
                     // sync warning.
                     if(message.Equals(ResourceHelper.TranslateMessage("G_Fail_Obtain_DDC_Time")))
@@ -44,13 +44,13 @@ namespace VDAAssistant.Backend.CheckStep
                 }
                 else
                 {
-                    Result = CheckStatus.SUCCESS;
+                    Result = CheckStatus.Passed;
                     Message = ResourceHelper.TranslateMessage("G_Success_Time_Sync_With_DDC");
                 }
             }
             else
             {
-                Result = CheckStatus.FAIL;
+                Result = CheckStatus.Failed;
                 Message = message;
                 Message += " For more information, see ";
                 RefLink = ResourceHelper.TranslateMessage("RefLink_CTX227517");
@@ -82,12 +82,12 @@ namespace VDAAssistant.Backend.CheckStep
                 // resync output is reported.
                 ShellHelper.CreateProcess("w32tm", "/resync /force", ref psOutput, true);
 
-                result.Status = FixStatus.SUCCESS;
+                result.Status = FixStatus.Success;
                 result.ResultMessage = psOutput;
             }
             catch (Exception ex)
             {
-                result.Status = FixStatus.FAIL;
+                result.Status = FixStatus.Failed;
                 result.ResultMessage = ex.Message;
                 FileLog.Instance.Error(ex.Message);
             }

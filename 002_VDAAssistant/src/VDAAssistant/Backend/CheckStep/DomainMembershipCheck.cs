@@ -27,7 +27,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "VDA Machine Domain Membership";
             Description = "Verify VDA machine is correctly registered in domain";
-            FlowType = CheckType.CHECK_SINGLE;
+            FlowType = CheckType.VDARegistration;
         }
 
         public override void StartStep()
@@ -59,12 +59,12 @@ namespace VDAAssistant.Backend.CheckStep
             // failure the membership text still appears alongside the failed status.
             if (localhostDnsOk && checkDomainResult)
             {
-                Result = CheckStatus.SUCCESS;
+                Result = CheckStatus.Passed;
                 Message = lastMsg;
             }
             else
             {
-                Result = CheckStatus.FAIL;
+                Result = CheckStatus.Failed;
 
                 Message = lastMsg;
 
@@ -228,12 +228,12 @@ namespace VDAAssistant.Backend.CheckStep
                 // The process output is written over the PowerShell output held in psOutput.
                 ShellHelper.CreateProcess("ipconfig", "/flushdns", ref psOutput, true);
 
-                result.Status = FixStatus.SUCCESS;
+                result.Status = FixStatus.Success;
                 result.ResultMessage = psOutput;
             }
 catch(Exception ex)
 {
-                result.Status = FixStatus.FAIL;
+                result.Status = FixStatus.Failed;
                 result.ResultMessage = ex.Message;
                 FileLog.Instance.Error(ex.Message);
 }

@@ -138,12 +138,12 @@ namespace VDAAssistant.Backend.CheckStep
 
             if (isSuccess)
             {
-                Result = CheckStatus.SUCCESS;
+                Result = CheckStatus.Passed;
                 Message = result.Substring(1);
             }
             else
             {
-                Result = CheckStatus.FAIL;
+                Result = CheckStatus.Failed;
                 Message = reason;
             }
 

@@ -35,25 +35,25 @@ namespace VDAAssistant.Backend.CheckStep
 
             if (CheckUserICASession(false))
             {
-                Result = CheckStatus.SUCCESS;
+                Result = CheckStatus.Passed;
                 message = ResourceHelper.TranslateMessage("CQL_Existed");
                 FileLog.Instance.Info(message);
             }
             else if (!CQLOperation.LaunchICASession(ref message))
             {
-                Result = CheckStatus.FAIL;
+                Result = CheckStatus.Failed;
                 FileLog.Instance.Info(message);
             }
             else if (WaitForCheckSessionStatus())
             {
                 if (CheckUserICASession(true))
                 {
-                    Result = CheckStatus.SUCCESS;
+                    Result = CheckStatus.Passed;
                     message = ResourceHelper.TranslateMessage("CQL_Success");
                 }
                 else
                 {
-                    Result = CheckStatus.FAIL;
+                    Result = CheckStatus.Failed;
                     message = ResourceHelper.TranslateMessage("CQL_Failure");
                 }
             }

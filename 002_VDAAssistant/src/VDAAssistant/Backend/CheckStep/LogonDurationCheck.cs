@@ -49,13 +49,13 @@ namespace VDAAssistant.Backend.CheckStep
         {
             FileLog.Instance.InfoFormat(">>>>Step {0}: ({1})  Begin. <<<<", StepNumber, Name);
             Message = ResourceHelper.TranslateMessage("LogonDuration_Upm_Success");
-            Result = CommonInterface.CheckStatus.Pass;
+            Result = CommonInterface.CheckStatus.Passed;
 
             // check whether UPM is installed
             if (!IsUpmInstalled())
             {
                 Message = ResourceHelper.TranslateMessage("LogonDuration_Upm_Warning");
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_UPM_INSTALLED, Message);
             }
             else
@@ -67,7 +67,7 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 Message = ResourceHelper.TranslateMessage("LogonDuration_UpmWMI_Warning");
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_WMI_PLUGIN_INSTALLED, Message);
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
             }
             else
             {
@@ -78,7 +78,7 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 Message = ResourceHelper.TranslateMessage("LogonDuration_LegacyRunList_Warning");
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_LEGACY_RUN_POLICY, Message);
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
             }
             else
             {
@@ -90,19 +90,19 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 Message = string.Format("{0} [{1}]", ResourceHelper.TranslateMessage("CHECK_STEP_SERVICE_NOT_RUNNING"), "Obrotro Desktop Service");
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_SERVICES_RUNNING, Message);
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
             }
             else if (!IsServiceRunning("ctxProfile"))
             {
                 Message = string.Format("{0} [{1}]", ResourceHelper.TranslateMessage("CHECK_STEP_SERVICE_NOT_RUNNING"), "Obrotro Profile Management");
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_SERVICES_RUNNING, Message);
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
             }
             else if (!IsServiceRunning("Obrotro EUEM"))
             {
                 Message = string.Format("{0} [{1}]", ResourceHelper.TranslateMessage("CHECK_STEP_SERVICE_NOT_RUNNING"), "Obrotro End User Experience Monitoring Service");
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_SERVICES_RUNNING, Message);
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
             }
             else
             {
@@ -116,13 +116,13 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 Message = string.Format(ResourceHelper.TranslateMessage("LogonDuration_ClassMissing_Warning"), "root\\obrotro\\profiles\\metrics", "LogonTimings");
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_WMI_SANITY, Message);
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
             }
             else if (!WmiClassExists("root\\obrotro\\EUEM", "Obrotro_Euem_ClientStartup"))
             {
                 Message = string.Format(ResourceHelper.TranslateMessage("LogonDuration_ClassMissing_Warning"), "root\\obrotro\\EUEM", "Obrotro_Euem_ClientStartup");
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_WMI_SANITY, Message);
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
             }
             else
             {
@@ -137,7 +137,7 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 Message = ResourceHelper.TranslateMessage("LogonDuration_Evt_ACL_Warning");
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_EVT_LOG_ACL, Message);
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
             }
 
             IsFinished = true;
@@ -303,7 +303,7 @@ namespace VDAAssistant.Backend.CheckStep
         /// </summary>
         public virtual bool EvtLogDefaultPermissions(string evtLogPath)
         {
-            AuthorizationRuleCollection AccessControlList = File.GetAccessControl(evtLogPath).GetAccessRules(true, true, typeof(System.Security.Principal.NTAccount));
+            AuthorizationRuleCollection AccessControlList = new FileSecurity(evtLogPath, AccessControlSections.Access).GetAccessRules(true, true, typeof(System.Security.Principal.NTAccount));
             AuthorizationRuleCollection AccessControlListDefault = new AuthorizationRuleCollection();
             FileSystemAccessRule ARuleEventLog = new FileSystemAccessRule("NT SERVICE\\EventLog", FileSystemRights.FullControl, AccessControlType.Allow);
             FileSystemAccessRule ARuleSystem = new FileSystemAccessRule("NT AUTHORITY\\SYSTEM", FileSystemRights.FullControl, AccessControlType.Allow);

@@ -32,7 +32,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Obrotro Provisioning Licensing Status";
             Description = "Determine if there is an issue with the Obrotro Provisioning licensing server or licenses";
-            FlowType = CheckType.SpecialSymptom;
+            FlowType = CheckType.PVSLicenseStatus;
             this.CreateQueryWMIPVSData = factory;
         }
 
@@ -52,7 +52,7 @@ namespace VDAAssistant.Backend.CheckStep
                     // by the factory.
                     if (!QueryWMIPVSData.CheckIsPVSType())
                     {
-                        Result = CheckStatus.Pass;
+                        Result = CheckStatus.Passed;
                         Message = ResourceHelper.TranslateMessage("PVS_Skipped");
                     }
                     else
@@ -61,7 +61,7 @@ namespace VDAAssistant.Backend.CheckStep
                         string info = "";
                         if (wmi.CheckEventLog(ref info))
                         {
-                            Result = CheckStatus.Pass;
+                            Result = CheckStatus.Passed;
                             Message = ResourceHelper.TranslateMessage("PVS_EventLog_No_Error");
                         }
                         else

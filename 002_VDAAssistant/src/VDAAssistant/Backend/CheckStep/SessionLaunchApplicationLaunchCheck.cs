@@ -26,7 +26,7 @@ namespace VDAAssistant.Backend.CheckStep
                 // this check is only for server OS
                 if (!Variable.BIsServerOs)
                 {
-                    Result = CheckStatus.Pass;
+                    Result = CheckStatus.Passed;
                     Message = ResourceHelper.TranslateMessage("Skip_Application_Launch_Registry");
                     RefLink = "";
                     RefLinkText = "";
@@ -34,7 +34,7 @@ namespace VDAAssistant.Backend.CheckStep
                 // if registry goodness
                 else if (RegistryAccessHelper.CheckSessionLaunchApplicationLaunchRegistry(ref IncorrectRegistriesStr, ref RequiredRegistriesStr))
                 {
-                    Result = CheckStatus.Pass;
+                    Result = CheckStatus.Passed;
                     Message = ResourceHelper.TranslateMessage("Success_Application_Launch_Registry");
                     RefLink = "";
                     RefLinkText = "";

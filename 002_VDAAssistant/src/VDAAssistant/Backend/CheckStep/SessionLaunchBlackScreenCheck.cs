@@ -29,7 +29,7 @@ namespace VDAAssistant.Backend.CheckStep
                 // returns false.
                 if (RegistryAccessHelper.CheckSessionLaunchBlackScreenRegistry(ref IncorrectRegistriesStr, ref RequiredRegistriesStr))
                 {
-                    Result = CheckStatus.Pass;
+                    Result = CheckStatus.Passed;
                     Message = ResourceHelper.TranslateMessage("Success_Session_Launch_Registry");
                     RefLink = "";
                     RefLinkText = "";

@@ -43,7 +43,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Session Launch Services Status";
             Description = "Check session launch services status";
-            FlowType = CheckType.CheckType_VDA;
+            FlowType = CheckType.SessionLaunch;
         }
 
         public override void StartStep()

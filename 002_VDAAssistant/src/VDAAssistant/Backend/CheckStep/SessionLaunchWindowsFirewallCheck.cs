@@ -53,14 +53,14 @@ namespace VDAAssistant.Backend.CheckStep
                     }
                     if (FirewallHelper.CheckWindowsFirewall(ref blockReason, ref RequiredConfigStr, ref TCPcheckPortRules, ref UDPcheckPortRules, IPSecPolicyPermit))
                     {
-                        Result = CheckStatus.Pass;
+                        Result = CheckStatus.Passed;
                         Message = ResourceHelper.TranslateMessage("E_Success_Windows_Firewall");
                         RefLink = "";
                         RefLinkText = "";
                     }
                     else
                     {
-                        Result = CheckStatus.Fail;
+                        Result = CheckStatus.Failed;
                         Message = RequiredConfigStr;
                         RefLink = "";
                         RefLinkText = "";

@@ -18,7 +18,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Microsoft Group Policy Settings";
             Description = "Check the Microsoft Group Policy allow time zone redirection Policy settings";
-            FlowType = CheckType.CheckType_Machine;
+            FlowType = CheckType.TimezoneRedirection;
         }
 
         public override void StartStep()

@@ -31,7 +31,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Obrotro Group Policy Settings";
             Description = "Check Obrotro Group Policy Use Local Time of Client Settings";
-            FlowType = CheckType.CheckType_Machine;
+            FlowType = CheckType.TimezoneRedirection;
         }
 
         public override void StartStep()

@@ -16,7 +16,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Obrotro Hotfix Installation";
             Description = "Check Evnevo VDA version and HotFix version";
-            FlowType = CheckType.Handling;
+            FlowType = CheckType.TimezoneRedirection;
         }
 
         public override void StartStep()
@@ -30,7 +30,7 @@ namespace VDAAssistant.Backend.CheckStep
 
             if (IsVDAVersionAndHotFixVersionCheckPass(ref message))
             {
-                Result = CheckStatus.Success;
+                Result = CheckStatus.Passed;
                 RefLink = "";
                 RefLinkText = "";
             }

@@ -18,7 +18,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Windows Hotfix Installation";
             Description = "Check the Windows Hotfixes installation status";
-            FlowType = CheckType.CheckType_Machine;
+            FlowType = CheckType.TimezoneRedirection;
             TooltipText = "Microsoft Hotfix KB2870165 (Checked on Windows 7, Windows Server 2008, Windows Server 2008R2.)  \n" +
                 "Microsoft Hotfix KB2998527 (Checked on Windows 8, Windows 8.1, Windows Server 2008, Windows Server 2008R2, Windows Server 2012R2.)";
         }

@@ -17,7 +17,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "VDA Application Launch Path";
             Description = "Check to make sure all applications for this VDA can be found";
-            FlowType = CommonInterface.CheckType.E_SERVER;
+            FlowType = CommonInterface.CheckType.SessionLaunch;
             NeedsAdminPrivilege = true;
 
         }
@@ -36,7 +36,7 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 if (CheckApplicationLaunchPath(ref applicationErrorMessage))
                 {
-                    Result = CommonInterface.CheckStatus.E_PASSED;
+                    Result = CommonInterface.CheckStatus.Passed;
                     Message = ResourceHelper.TranslateMessage("AppPath_Success");
                 }
                 else
@@ -49,12 +49,12 @@ namespace VDAAssistant.Backend.CheckStep
                         Message = ResourceHelper.TranslateMessage("AppPath_Failure", applicationErrorMessage);
                     }
                     
-                    Result = CommonInterface.CheckStatus.E_FAILED;
+                    Result = CommonInterface.CheckStatus.Failed;
                 }
             }
             else
             {
-                Result = CommonInterface.CheckStatus.E_SKIPPED;
+                Result = CommonInterface.CheckStatus.Skipped;
                 Message = ResourceHelper.TranslateMessage("Step_Skipped");
             }
             FileLog.Instance.DebugFormat("[UI Message] {0}", Message);

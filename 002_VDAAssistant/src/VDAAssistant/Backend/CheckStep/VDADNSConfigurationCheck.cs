@@ -11,7 +11,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "VDA DNS Configuration";
             Description = "Check VDA machine DNS and reverse DNS configuration.";
-            FlowType = CommonInterface.CheckType.E_BOTH;
+            FlowType = CommonInterface.CheckType.VDARegistration;
         }
 
         public override void StartStep()
@@ -47,12 +47,12 @@ namespace VDAAssistant.Backend.CheckStep
 
             if (checkHaveFailure)
             {
-                Result = CheckStatus.E_PASSED;
+                Result = CheckStatus.Passed;
                 Message = SuccessfulMessage.Substring(1);
             }
             else
             {
-                Result = CheckStatus.E_FAILED;
+                Result = CheckStatus.Failed;
                 Message = failedMessage;
             }
 

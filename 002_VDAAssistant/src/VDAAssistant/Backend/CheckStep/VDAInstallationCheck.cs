@@ -17,7 +17,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "VDA Software Installation";
             Description = "Check the software installation path and critical registry settings";
-            FlowType = CommonInterface.CheckType.Sequence;
+            FlowType = CommonInterface.CheckType.VDARegistration;
         }
         private bool CheckVDAInstallImagePath(ref string message)
         {
@@ -61,12 +61,12 @@ namespace VDAAssistant.Backend.CheckStep
             if (imagepathok && registryok)
             {
                 RegistryAccessHelper.GetVDAConfiguredRegistryKey();
-                Result = CommonInterface.CheckStatus.Success;
+                Result = CommonInterface.CheckStatus.Passed;
                 Message = Utility.ResourceHelper.TranslateMessage("A_Success_VDA_Software_Installation");
             }
             else
             {
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
                 Message = message;
 
                 // Only the install-path failure text gets the reference link; any other failure

@@ -14,7 +14,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "VDA Communication Port Availability";
             Description = "Check if VDA communication ports are occupied by other processes";
-            FlowType = CommonInterface.CheckType.E_BOTH;
+            FlowType = CommonInterface.CheckType.VDARegistration;
             NeedsAdminPrivilege = true;
         }
 
@@ -30,12 +30,12 @@ namespace VDAAssistant.Backend.CheckStep
             // these are flattened to comma-separated lists for the UI data.
             if (ShellHelper.CheckPortUsed(ref occupiedPortsDictionary, ref CurrentMessage))
             {
-                Result = CommonInterface.CheckStatus.E_PASSED;
+                Result = CommonInterface.CheckStatus.Passed;
                 Message = ResourceHelper.TranslateMessage("Correct_VDA_Occupy_Port_Check");
             }
             else
             {
-                Result = CommonInterface.CheckStatus.E_FAILED;
+                Result = CommonInterface.CheckStatus.Failed;
                 Message = CurrentMessage;
                 Message += " For more information, see ";
                 Data = new Dictionary<string, object>();

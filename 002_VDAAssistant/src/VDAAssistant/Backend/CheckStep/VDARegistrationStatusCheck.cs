@@ -33,7 +33,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "VDA Registration Status";
             Description = "Check if VDA is indeed registered";
-            FlowType = CommonInterface.CheckType.E_BOTH;
+            FlowType = CommonInterface.CheckType.VDARegistration;
         }
 
         /// <summary>
@@ -48,12 +48,12 @@ namespace VDAAssistant.Backend.CheckStep
             if (CheckVdaRegistrationStatus(ref CurrentMessage))
             { 
                 AddCheckStepResultPassed(CHECK_STEP_REG_REGSITRY);
-                Result = CheckStatus.E_PASSED;
+                Result = CheckStatus.Passed;
                 Message = ResourceHelper.TranslateMessage("H_Success_Registered");
             }
             else if (CheckVdaFunctionalLevelStatus(ref CurrentMessage) == false)
             { 
-                Result = CheckStatus.E_FAILED;
+                Result = CheckStatus.Failed;
 
                 // A non-empty message comes from an exception or a missing registry value; an
                 // empty one means the levels were read but did not match.
@@ -71,7 +71,7 @@ namespace VDAAssistant.Backend.CheckStep
             }
             else
             {
-                Result = CheckStatus.E_FAILED;
+                Result = CheckStatus.Failed;
                 Message = ResourceHelper.TranslateMessage("H_Failure_Registered");
                 RefLink = ResourceHelper.TranslateMessage("RefLink_CTX136668");
                 RefLinkText = ResourceHelper.TranslateMessage("RefLinkText_CTX136668");

@@ -17,7 +17,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "VDA Remote Desktop Services Client Access Licenses";
             Description = "Check to make sure the VDA has access to Microsoft Window Remote Desktop Services Client Access Licenses";
-            FlowType = CommonInterface.CheckType.E_SERVER;
+            FlowType = CommonInterface.CheckType.SessionLaunch;
             CreateQueryWMILicenseData = factory;
         }
         public VDARemoteDesktopServicesClientAccessLicensesCheck() : this(() => new QueryWMILicenseData())
@@ -39,7 +39,7 @@ namespace VDAAssistant.Backend.CheckStep
                     switch (licensingStatus)
                     {
                         case RDSLicenseStatus.Ok:
-                            Result = CheckStatus.E_PASSED;
+                            Result = CheckStatus.Passed;
                             Message = ResourceHelper.TranslateMessage("TS_License_Success");
                             RefLink = "";
                             RefLinkText = "";
@@ -52,14 +52,14 @@ namespace VDAAssistant.Backend.CheckStep
                             FileLog.Instance.DebugFormat("WindowsType: {0}", qd.WindowsType);
                             if (qd.WindowsType == WindowsProductType.Workstation)
                             {
-                                Result = CheckStatus.E_PASSED;
+                                Result = CheckStatus.Passed;
                                 Message = ResourceHelper.TranslateMessage("TS_License_Success");
                                 RefLink = "";
                                 RefLinkText = "";
                             }
                             else
                             {
-                                Result = CheckStatus.E_FAILED;
+                                Result = CheckStatus.Failed;
                                 Message = ResourceHelper.TranslateMessage("TS_License_Error");
                                 RefLink = ResourceHelper.TranslateMessage("RefLink_RDS_MicroSoft_Link");
                                 RefLinkText = ResourceHelper.TranslateMessage("RefLinkText_RDS_MicroSoft_Link");
@@ -70,7 +70,7 @@ namespace VDAAssistant.Backend.CheckStep
                         // A grace period gives a warning rather than a failure, while still
                         // pointing to the licensing link.
                         case RDSLicenseStatus.WarningInGracePeriod:
-                            Result = CheckStatus.E_WARNING;
+                            Result = CheckStatus.Warning;
                             Message = ResourceHelper.TranslateMessage("TS_License_In_Grace_Period");
                             RefLink = ResourceHelper.TranslateMessage("RefLink_RDS_MicroSoft_Link");
                             RefLinkText = ResourceHelper.TranslateMessage("RefLinkText_RDS_MicroSoft_Link");
@@ -79,7 +79,7 @@ namespace VDAAssistant.Backend.CheckStep
                         // Any other status, including ones added later, is reported as a licensing
                         // error.
                         default:
-                            Result = CheckStatus.E_FAILED;
+                            Result = CheckStatus.Failed;
                             Message = ResourceHelper.TranslateMessage("TS_License_Error");
                             RefLink = ResourceHelper.TranslateMessage("RefLink_RDS_MicroSoft_Link");
                             RefLinkText = ResourceHelper.TranslateMessage("RefLinkText_RDS_MicroSoft_Link");
@@ -89,7 +89,7 @@ namespace VDAAssistant.Backend.CheckStep
                 catch (System.Exception REx)
                 {
                     FileLog.Instance.ErrorFormat("Check failed: Exception: {0}", REx);
-                    Result = CheckStatus.E_FAILED;
+                    Result = CheckStatus.Failed;
                     Message = ResourceHelper.TranslateMessage("TS_License_Error");
                     RefLink = ResourceHelper.TranslateMessage("RefLink_RDS_MicroSoft_Link");
                     RefLinkText = ResourceHelper.TranslateMessage("RefLinkText_RDS_MicroSoft_Link");

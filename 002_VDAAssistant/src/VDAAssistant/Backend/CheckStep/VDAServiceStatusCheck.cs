@@ -21,7 +21,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "VDA Services Status";
             Description = "Check VDA services status and critical VDA registration related registry settings";
-            FlowType = CommonInterface.CheckType.Sequence;
+            FlowType = CommonInterface.CheckType.VDARegistration;
         }
 
         /// <summary>
@@ -284,7 +284,7 @@ namespace VDAAssistant.Backend.CheckStep
             bool eventlogok = serviceok && CheckVDAEventLog(ref message);
             if (serviceok && eventlogok)
             {
-                Result = CommonInterface.CheckStatus.Success;
+                Result = CommonInterface.CheckStatus.Passed;
                 Message = Utility.ResourceHelper.TranslateMessage("D_Success_VDA_Service_Status") + ". " + Utility.ResourceHelper.TranslateMessage("D_Success_VDA_Event_Log");
             }
             else
@@ -301,7 +301,7 @@ namespace VDAAssistant.Backend.CheckStep
                     RefLink = Utility.ResourceHelper.TranslateMessage("RefLink_CTX227526");
                     RefLinkText = Utility.ResourceHelper.TranslateMessage("RefLinkText_CTX227526");
                 }
-                Result = CommonInterface.CheckStatus.Fail;
+                Result = CommonInterface.CheckStatus.Failed;
             }
 
             LogFile.FileLog.Instance.InfoFormat("[UI Message] {0}", Message + RefLinkText + ".");

@@ -14,7 +14,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Windows Firewall Configuration";
             Description = "Determine if Windows firewall settings block VDA communication ports";
-            FlowType = CommonInterface.CheckType.E_BOTH;
+            FlowType = CommonInterface.CheckType.VDARegistration;
         }
 
         public override void StartStep()
@@ -39,12 +39,12 @@ namespace VDAAssistant.Backend.CheckStep
             List<string> groupName = new List<string>() { "Obrotro Desktop Service" };
             if (FirewallHelper.CheckWindowsFirewall(ref blockPorts, ref CurrentMessage, ref portArray, ref processes, groupName))
             {
-                Result = CheckStatus.E_PASSED;
+                Result = CheckStatus.Passed;
                 Message = ResourceHelper.TranslateMessage("E_Success_Windows_Firewall");
             }
             else
             {
-                Result = CheckStatus.E_FAILED;
+                Result = CheckStatus.Failed;
                 Message = CurrentMessage;
                 Message += " For more information, see ";
                 Data = new Dictionary<string, object>();

@@ -64,7 +64,7 @@ namespace VDAAssistant.Backend.CommandLine
             ParseOption(args);            
             if (LogDirectoryCheck)
             {
-                XMLHelper.UpdateLogPath(getArgValue("-logdirectory") + "\\ObrotroHealthAssistant.log");
+                XMLHelper.UpdateLogPath(Path.Combine(getArgValue("-logdirectory"), "ObrotroHealthAssistant.log"));
             }
             // DisplayHeader writes through FileLog.Instance, so the log has to exist before the
             // header is written.
@@ -92,7 +92,7 @@ namespace VDAAssistant.Backend.CommandLine
                 FileLog.Instance.Info("start check");
                 Variable.PVSCheckEnabled = this.PVSLicenseCheckEnabled;
                 Variable.UPMCheckEnabled = this.UPMLicenseCheckEnabled;
-                this.mrc = new RegistrationCheckProcess(CheckType.RegistrationCheck);
+                this.mrc = new RegistrationCheckProcess(CheckType.Complete);
                 mrc.StartCheckByCommand();
                 // Usage data is sent only for local runs, even when upload is enabled.
                 if (Variable.UploadCISEnabled && Variable.LocalCheckEnabled)
@@ -375,23 +375,23 @@ namespace VDAAssistant.Backend.CommandLine
             string groupCheckArgValue = getArgValue("-groupcheck") ?? string.Empty;
             if (groupCheckArgValue.Equals("VDARegistration", StringComparison.OrdinalIgnoreCase))
             {
-                mrc = new RegistrationCheckProcess(CheckType.VDARegistrationCheck);
+                mrc = new RegistrationCheckProcess(CheckType.VDARegistration);
             }
             else if (groupCheckArgValue.Equals("SessionLaunch", StringComparison.OrdinalIgnoreCase))
             {
-                mrc = new RegistrationCheckProcess(CheckType.SessionLaunchCheck);
+                mrc = new RegistrationCheckProcess(CheckType.SessionLaunch);
             }
             else if (groupCheckArgValue.Equals("TimezoneRedirection", StringComparison.OrdinalIgnoreCase))
             {
-                mrc = new RegistrationCheckProcess(CheckType.TimeZoneRedirectionCheck);
+                mrc = new RegistrationCheckProcess(CheckType.TimezoneRedirection);
             }
             else if (groupCheckArgValue.Equals("PVSLicenseStatus", StringComparison.OrdinalIgnoreCase))
             {
-                mrc = new RegistrationCheckProcess(CheckType.PVSLicenseCheck);
+                mrc = new RegistrationCheckProcess(CheckType.PVSLicenseStatus);
             }
             else if (groupCheckArgValue.Equals("UpmConfig", StringComparison.OrdinalIgnoreCase))
             {
-                mrc = new RegistrationCheckProcess(CheckType.UpmConfigCheck);
+                mrc = new RegistrationCheckProcess(CheckType.UpmConfig);
             }
             else
             {
@@ -447,7 +447,7 @@ namespace VDAAssistant.Backend.CommandLine
 
             if (stepNum >= 0)
             {
-                this.mrc = new RegistrationCheckProcess(CheckType.RegistrationCheck);
+                this.mrc = new RegistrationCheckProcess(CheckType.Complete);
                 // Valid step numbers run from 0 to TotalCheckSteps - 1.
                 if (stepNum < this.mrc.TotalCheckSteps)       
                 {

@@ -153,7 +153,7 @@ namespace VDAAssistant.Backend.Global
         /// <summary>
         /// The result status of UPM configuration check results
         /// </summary>
-        public static CommonInterface.CheckStatus UPMFinalResult { get; set; } = CommonInterface.CheckStatus.unknown;
+        public static CommonInterface.CheckStatus UPMFinalResult { get; set; } = CommonInterface.CheckStatus.Unknown;
 
         public static string SComputerDomain { get; set; } = ""; //get computer domain
 
@@ -265,7 +265,7 @@ namespace VDAAssistant.Backend.Global
         /// </summary>
         public static string localLogFolderPath { get; set; } = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
-        public static string log4NetPath { get; set; } = localLogFolderPath + "\\log4net.config";
+        public static string log4NetPath { get; set; } = Path.Combine(localLogFolderPath, "log4net.config");
 
         public static string logFolderName { get; set; } = "";
 

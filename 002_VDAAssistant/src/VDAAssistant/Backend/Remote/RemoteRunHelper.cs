@@ -194,9 +194,9 @@ namespace VDAAssistant.Backend.Remote
                 // The scan script is written from an embedded resource to a local temp file.
                 // RemoveFiles deletes that file, and scriptpath is reused for it.
                 scriptpath = FileUtil.CreateTemporaryPowerShellScriptFile(Resource.RemoteScanScript);
-                var executerunspace = RunspaceFactory.CreateRunspace(RunspaceConfiguration.Create());
+                var executerunspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
                 executerunspace.Open();
-                var scriptinvoker = new RunspaceInvoke(executerunspace);
+                var scriptinvoker = PowerShell.Create(executerunspace);
                 var pipeline = executerunspace.CreatePipeline();
                 var myCommand = new Command(scriptpath);
                 var parameterCollection = new Collection<CommandParameter>();
@@ -525,7 +525,7 @@ namespace VDAAssistant.Backend.Remote
         /// </summary>
         private void parseResult(MatchCollection mc, MatchCollection nc)
         {
-            if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.UpmConfigCheck))
+            if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.UpmConfig))
             {
                 mrc.CurrentCheckStep.Name = nc[0].Groups["message"].Value;//update UPM_Config_Check step's name
                 // One trailing punctuation mark, or mark plus space, is removed here.
@@ -543,7 +543,7 @@ namespace VDAAssistant.Backend.Remote
             // SuccessCheckStepsCount.
             if (mc[0].Groups["message"].Value.Equals("Success"))
             {
-                mrc.CurrentCheckStep.Result = CheckStatus.Success;
+                mrc.CurrentCheckStep.Result = CheckStatus.Passed;
                 mrc.SuccessCheckStepsCount++;
             }
             else if (mc[0].Groups["message"].Value.Equals("Warning"))
@@ -569,11 +569,11 @@ namespace VDAAssistant.Backend.Remote
             {
                 mrc.SessionLaunchCheckSteps.Add(mrc.CurrentCheckStep);
             }
-            else if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.PvsCheck))
+            else if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.PVSLicenseStatus))
             {
                 mrc.PVSCheckSteps.Add(mrc.CurrentCheckStep);
             }
-            else if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.UpmConfigCheck))
+            else if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.UpmConfig))
             {
                 mrc.UpmConfigCheckSteps.Add(mrc.CurrentCheckStep);
             }
@@ -678,7 +678,7 @@ namespace VDAAssistant.Backend.Remote
                 }
                 else
                 {
-                    mrc.CurrentCheckStep.Result = CheckStatus.Success;
+                    mrc.CurrentCheckStep.Result = CheckStatus.Passed;
                     mrc.CurrentCheckStep.Message = ResourceHelper.TranslateMessage("G_Success_Time_Sync_With_DDC");
                     mrc.SuccessCheckStepsCount++;
                 }
@@ -748,7 +748,7 @@ namespace VDAAssistant.Backend.Remote
                     }
                     else
                     {
-                        mrc.Result = CheckStatus.Success;
+                        mrc.Result = CheckStatus.Passed;
                         mrc.Message = "Your VDA is able to register itself to Controller.";
                         FileLog.Instance.Info("All tests passed. The VDA can communicate and register with the Controller.");
                     }
@@ -780,11 +780,11 @@ namespace VDAAssistant.Backend.Remote
                     {
                         mrc.SessionLaunchCheckSteps.Add(mrc.CurrentCheckStep);
                     }
-                    else if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.PvsCheck))
+                    else if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.PVSLicenseStatus))
                     {
                         mrc.PVSCheckSteps.Add(mrc.CurrentCheckStep);
                     }
-                    else if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.UpmConfigCheck))
+                    else if (mrc.CurrentCheckStep.FlowType.Equals(CheckType.UpmConfig))
                     {
                         mrc.UpmConfigCheckSteps.Add(mrc.CurrentCheckStep);
                     }
@@ -814,7 +814,7 @@ namespace VDAAssistant.Backend.Remote
                     }
                     else
                     {
-                        mrc.Result = CheckStatus.Success;
+                        mrc.Result = CheckStatus.Passed;
                         mrc.Message = "Your VDA is able to register itself to Controller.";
                         FileLog.Instance.Info("All tests passed. The VDA can communicate and register with the Controller.");
                     }
@@ -865,7 +865,7 @@ namespace VDAAssistant.Backend.Remote
                 }
                 else
                 {
-                    mrc.Result = CheckStatus.Success;
+                    mrc.Result = CheckStatus.Passed;
                     mrc.Message = "Your VDA is able to register itself to Controller.";
                     FileLog.Instance.Info("All tests passed. The VDA can communicate and register with the Controller.");
                 }

@@ -103,7 +103,7 @@ namespace VDAAssistant.Backend.WorkFlow
                         CurrentCheckStep.StartStep();
                     }
 
-                    if (CurrentCheckStep.FlowType.Equals(CheckType.UpmConfiguration))
+                    if (CurrentCheckStep.FlowType.Equals(CheckType.UpmConfig))
                     {
                         handleUpmConfigCheckStep();
                         // The UPM step waits until the whole UPM group is done and
@@ -126,7 +126,7 @@ namespace VDAAssistant.Backend.WorkFlow
                         }
                         FailureCheckStepsCount++;
                     }
-                    else if (CurrentCheckStep.Result == CheckStatus.Successful)
+                    else if (CurrentCheckStep.Result == CheckStatus.Passed)
                     {
                         SuccessCheckStepsCount++;
                     }
@@ -163,7 +163,7 @@ namespace VDAAssistant.Backend.WorkFlow
             if (CancelFlag)
             {
                 IsFinished = true;
-                Result = CheckStatus.Canceled;
+                Result = CheckStatus.Cancelled;
                 Message = "Current VDA health check was cancelled.";
                 FileLog.Instance.Info(Message);
                 Variable.ReturnCode = (int)Result;
@@ -178,10 +178,10 @@ namespace VDAAssistant.Backend.WorkFlow
             // Only these four flow types are grouped here. UPM steps are added to their own list
             // after the group finishes, and other types such as Complete are never grouped.
             Dictionary<CheckType, IList<ICheckStep>> stepGroups = new Dictionary<CheckType, IList<ICheckStep>>();
-            stepGroups.Add(CheckType.RegistrationWithController, VDARegistrationCheckSteps);
+            stepGroups.Add(CheckType.VDARegistration, VDARegistrationCheckSteps);
             stepGroups.Add(CheckType.SessionLaunch, SessionLaunchCheckSteps);
-            stepGroups.Add(CheckType.PVSDetection, PVSCheckSteps);
-            stepGroups.Add(CheckType.TimeZoneRedirection, TimezoneRedirectionCheckSteps);
+            stepGroups.Add(CheckType.PVSLicenseStatus, PVSCheckSteps);
+            stepGroups.Add(CheckType.TimezoneRedirection, TimezoneRedirectionCheckSteps);
 
             if (stepGroups.ContainsKey(CurrentCheckStep.FlowType))
             {
@@ -279,7 +279,7 @@ namespace VDAAssistant.Backend.WorkFlow
             }
             else
             {
-                Result = CheckStatus.Successful;
+                Result = CheckStatus.Passed;
                 Message = "Your VDA is able to register itself to Controller.";
 
                 FileLog.Instance.Info("All tests passed. The VDA can communicate and register with the Controller.");
@@ -292,7 +292,7 @@ namespace VDAAssistant.Backend.WorkFlow
         {
             // Only session-launch and time-zone runs need the VDA settings loaded up front,
             // because their step lists do not begin with the installation check.
-            if (checkType.Equals(CheckType.SessionLaunch) || checkType.Equals(CheckType.TimeZoneRedirection))  
+            if (checkType.Equals(CheckType.SessionLaunch) || checkType.Equals(CheckType.TimezoneRedirection))  
             {
                 FileLog.Instance.Info("Pre handling before check steps.");
                 if (AllCheckSteps.Count > 0)
@@ -351,7 +351,7 @@ namespace VDAAssistant.Backend.WorkFlow
                 addOptionalChecks(AllCheckSteps, ref stepnumber);
 
             }
-            else if (checkType.Equals(CheckType.RegistrationWithController))
+            else if (checkType.Equals(CheckType.VDARegistration))
             {
                 AllCheckSteps.Add(new VDAInstallationCheck() { StepNumber = ++stepnumber });
                 AllCheckSteps.Add(new DomainMembershipCheck() { StepNumber = ++stepnumber });
@@ -374,17 +374,17 @@ namespace VDAAssistant.Backend.WorkFlow
                 AllCheckSteps.Add(new VDAApplicationLaunchPathCheck() { StepNumber = ++stepnumber });
                 AllCheckSteps.Add(new UviDriverHookCheck() { StepNumber = ++stepnumber });
             }
-            else if (checkType.Equals(CheckType.TimeZoneRedirection))
+            else if (checkType.Equals(CheckType.TimezoneRedirection))
             {
                 AllCheckSteps.Add(new TimezoneRedirectionAllowTimezoneRedirectionPolicyCheck() { StepNumber = ++stepnumber });
                 AllCheckSteps.Add(new TimezoneRedirectionUseLocalTimeOfClientPolicyCheck() { StepNumber = ++stepnumber });
             }
 
-            else if (checkType.Equals(CheckType.PVSDetection))
+            else if (checkType.Equals(CheckType.PVSLicenseStatus))
             {
                 AllCheckSteps.Add(new PVSLicenseStatusCheck() { StepNumber = ++stepnumber });
             }
-            else if (checkType.Equals(CheckType.UpmConfiguration))
+            else if (checkType.Equals(CheckType.UpmConfig))
             {
                 // The UPM check is added as 35 entries so it fills 35 progress slots;
                 // handleUpmConfigCheckStep uses the same 35.

@@ -1,0 +1,9 @@
+using System;
+
+namespace VDAAssistant.Backend.Utility
+{
+    public static partial class NetworkHelper
+    {
+        public static bool CheckLocalHostDns(out string message) { throw new NotImplementedException(); }
+    }
+}

@@ -1,0 +1,107 @@
+/*
+ * Stand-in for Windows: the Win32 DLL entry points that the back end P/Invokes
+ * (kernel32 console calls, user32 PostMessageA, msi MsiEnumRelatedProducts).
+ * Built into one library; stubs/Windows/NativeResolver.cs maps the Windows DLL names to it.
+ */
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+static char machine_folder[4096];
+
+/* The machine folder whose machine.json lists the installed products. */
+void standin_set_machine(const char *folder)
+{
+    strncpy(machine_folder, folder, sizeof(machine_folder) - 1);
+}
+
+/* kernel32: this process always has the console it was started with. */
+int AllocConsole(void) { return 1; }
+int AttachConsole(int pid) { (void)pid; return 1; }
+int FreeConsole(void) { return 1; }
+
+/* user32: there are no windows here, so a message to one is not posted. */
+int PostMessageA(void *hwnd, unsigned int msg, intptr_t wparam, intptr_t lparam)
+{
+    (void)msg; (void)wparam; (void)lparam;
+    return hwnd != NULL;
+}
+
+static void narrow(const uint16_t *wide, char *out, size_t size)
+{
+    size_t i = 0;
+    for (; wide && wide[i] && i + 1 < size; i++)
+        out[i] = (char)wide[i];
+    out[i] = 0;
+}
+
+static char *read_machine_json(void)
+{
+    char path[4200];
+    snprintf(path, sizeof(path), "%s/machine.json", machine_folder);
+    FILE *f = fopen(path, "rb");
+    if (!f)
+        return NULL;
+    fseek(f, 0, SEEK_END);
+    long size = ftell(f);
+    fseek(f, 0, SEEK_SET);
+    char *text = malloc(size + 1);
+    size_t got = fread(text, 1, size, f);
+    text[got] = 0;
+    fclose(f);
+    return text;
+}
+
+/* Case-insensitive search. */
+static const char *find(const char *text, const char *word)
+{
+    size_t n = strlen(word);
+    for (; *text; text++)
+        if (strncasecmp(text, word, n) == 0)
+            return text;
+    return NULL;
+}
+
+/*
+ * msi: the iProductIndex-th installed product whose "upgradeCode" is the given one, from the
+ * "products" of machine.json ({"upgradeCode": "{...}", "productCode": "{...}", ...}).
+ * 0 (ERROR_SUCCESS) with the product code in the buffer, 259 (ERROR_NO_MORE_ITEMS) when none is left.
+ */
+unsigned int MsiEnumRelatedProducts(const uint16_t *upgradeCode, unsigned int reserved, unsigned int index, uint16_t *productBuf)
+{
+    (void)reserved;
+    char code[64], product[64];
+    narrow(upgradeCode, code, sizeof(code));
+    char *text = read_machine_json();
+    if (!text)
+        return 259;
+    const char *at = find(text, "\"products\"");
+    unsigned int seen = 0;
+    unsigned int rc = 259;
+    while (at && (at = find(at, "\"upgradeCode\"")) != NULL)
+    {
+        const char *end = strchr(at, '}');
+        const char *value = find(at + 13, code);
+        at += 13;
+        if (!value || (end && value > end))
+            continue;
+        if (seen++ < index)
+            continue;
+        const char *pc = find(at, "\"productCode\"");
+        if (!pc || (end && pc > end))
+            break;
+        pc = strchr(pc + 13, '{');
+        size_t i = 0;
+        for (; pc && pc[i] && pc[i] != '"' && i + 1 < sizeof(product); i++)
+            product[i] = pc[i];
+        product[i] = 0;
+        for (i = 0; product[i] && i < 38; i++)
+            productBuf[i] = (uint16_t)product[i];
+        productBuf[i] = 0;
+        rc = 0;
+        break;
+    }
+    free(text);
+    return rc;
+}
