@@ -38,7 +38,7 @@ namespace System.Security.Principal
             if (targetType == typeof(NTAccount)) return this;
             if (targetType != typeof(SecurityIdentifier)) throw new ArgumentException("targetType must be a subclass of IdentityReference.", nameof(targetType));
             JsonObject accounts = Machine.Json["accounts"] as JsonObject ?? new JsonObject();
-            string sid = accounts.FirstOrDefault(a => string.Equals(a.Key, name, StringComparison.OrdinalIgnoreCase)).Value?.ToString();
+            string sid = accounts.FirstOrDefault(a => string.Equals(a.Key.Replace("%COMPUTERNAME%", Environment.MachineName), name, StringComparison.OrdinalIgnoreCase)).Value?.ToString();
             if (sid == null) throw new IdentityNotMappedException("Some or all identity references could not be translated.");
             return new SecurityIdentifier(sid);
         }

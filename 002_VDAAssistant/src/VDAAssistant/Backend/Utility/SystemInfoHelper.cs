@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Principal;
+using System.Management.Automation;
+using System.Net;
 using System.ServiceProcess;
+using System.Text;
 using Microsoft.Win32;
 using VDAAssistant.Backend.Global;
 
@@ -58,10 +61,85 @@ namespace VDAAssistant.Backend.Utility
 
         public enum ServiceStatus { Running, Stopped, NotFound, Unknown }
 
-        public static ServiceStatus CheckService(Dictionary<string, ServiceController> services, string serviceName) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The state of a service among those found: NotFound when it is not there, Unknown when
+        /// its state can't be read.
+        /// </summary>
+        public static ServiceStatus CheckService(Dictionary<string, ServiceController> services, string serviceName)
+        {
+            if (!services.TryGetValue(serviceName, out ServiceController service))
+            {
+                LogFile.FileLog.Instance.Debug(ResourceHelper.TranslateMessage("Hint_VDA_Service_Status_Details_NotFound", serviceName));
+                return ServiceStatus.NotFound;
+            }
+            try
+            {
+                if (service.Status == ServiceControllerStatus.Running)
+                {
+                    return ServiceStatus.Running;
+                }
+                LogFile.FileLog.Instance.Debug(ResourceHelper.TranslateMessage("Hint_VDA_Service_Status_Details_Stopped", serviceName));
+                return ServiceStatus.Stopped;
+            }
+            catch (Exception ex)
+            {
+                LogFile.FileLog.Instance.Debug(ResourceHelper.TranslateMessage("Hint_VDA_Service_Status_Details_Unknown", serviceName) + " " + ex.Message);
+                return ServiceStatus.Unknown;
+            }
+        }
 
-        public static bool ShowEndpoints(string serviceName, ref string message) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The service's executable as its registry entry names it (ImagePath); false with the
+        /// reason when the entry or the executable path is missing.
+        /// </summary>
+        public static bool ShowEndpoints(string serviceName, ref string message)
+        {
+            string imagePath = Registry.GetValue(Constant.ServicePath + serviceName, "ImagePath", null) as string;
+            if (string.IsNullOrWhiteSpace(imagePath))
+            {
+                message = ResourceHelper.TranslateMessage("Error_VDAInstallation_Wrong_Path");
+                LogFile.FileLog.Instance.Info(message);
+                return false;
+            }
+            if (!imagePath.Trim('"', ' ').EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            {
+                message = ResourceHelper.TranslateMessage("Error_VDAInstallation_Image_Not_Found");
+                LogFile.FileLog.Instance.Info(message);
+                return false;
+            }
+            LogFile.FileLog.Instance.DebugFormat("{0} endpoint: {1}", serviceName, imagePath);
+            return true;
+        }
 
-        public static string InvokeRemotePowerShell(string machine, string script) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Runs a PowerShell script on the machine ("localhost": in this process) and returns its
+        /// output as text. An error of the script is thrown.
+        /// </summary>
+        public static string InvokeRemotePowerShell(string machine, string script)
+        {
+            using (PowerShell ps = PowerShell.Create())
+            {
+                if (string.Equals(machine, "localhost", StringComparison.OrdinalIgnoreCase))
+                {
+                    ps.AddScript(script);
+                }
+                else
+                {
+                    PSCredential credential = new PSCredential(Variable.RemoteUserName, new NetworkCredential("", Variable.RemotePassword).SecurePassword);
+                    ps.AddCommand("Invoke-Command").AddParameter("ComputerName", machine).AddParameter("Credential", credential)
+                        .AddParameter("ScriptBlock", ScriptBlock.Create(script));
+                }
+                StringBuilder output = new StringBuilder();
+                foreach (PSObject item in ps.Invoke())
+                {
+                    output.AppendLine(item?.ToString());
+                }
+                if (ps.Streams.Error.Count > 0)
+                {
+                    throw ps.Streams.Error[0].Exception;
+                }
+                return output.ToString();
+            }
+        }
     }
 }
