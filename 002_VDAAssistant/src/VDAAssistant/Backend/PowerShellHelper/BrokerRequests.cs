@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace VDAAssistant.Backend.PowerShellHelper
 {
-    public static class BrokerRequests
+    public static partial class BrokerRequests
     {
         public class DdcNotFoundException : Exception
         {
@@ -13,15 +13,6 @@ namespace VDAAssistant.Backend.PowerShellHelper
         public static Func<string, string, string> GetVDAFunctionalLevel = (ddc, machine) => throw new NotImplementedException();
 
         public static Func<string, string, string> GetVDACatalogMinimumFunctionalLevel = (ddc, machine) => throw new NotImplementedException();
-
-        public static IEnumerable<ApplicationDetails> GetApplications() { throw new NotImplementedException(); }
-    }
-
-    public class ApplicationDetails
-    {
-        public string Name { get; set; }
-        public string Executable { get; set; }
-        public string WorkingDirectory { get; set; }
     }
 }
 

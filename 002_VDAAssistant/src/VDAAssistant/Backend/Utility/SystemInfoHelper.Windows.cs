@@ -1,4 +1,6 @@
 using System;
+using Microsoft.Win32;
+using VDAAssistant.Backend.Global;
 
 namespace VDAAssistant.Backend.Utility
 {
@@ -8,6 +10,17 @@ namespace VDAAssistant.Backend.Utility
 
         public static WindowsVersion GetWindowsVersion() { throw new NotImplementedException(); }
 
-        public static string GetVDAProvisioningType() { throw new NotImplementedException(); }
+        /// <summary>
+        /// How the VDA was provisioned ("MCS", "ProvisioningServices" or "Manual"), as its state key
+        /// records it.
+        /// </summary>
+        public static string GetVDAProvisioningType()
+        {
+            if (string.IsNullOrEmpty(Variable.VDAStatePath))
+            {
+                RegistryAccessHelper.GetVDAConfiguredRegistryKey();
+            }
+            return Registry.GetValue(Variable.VDAStatePath, "ProvisioningType", null) as string ?? "Manual";
+        }
     }
 }
