@@ -81,9 +81,9 @@ unsigned int MsiEnumRelatedProducts(const uint16_t *upgradeCode, unsigned int re
     unsigned int rc = 259;
     while (at && (at = find(at, "\"upgradeCode\"")) != NULL)
     {
-        const char *end = strchr(at, '}');
-        const char *value = find(at + 13, code);
         at += 13;
+        const char *end = find(at, "\"upgradeCode\"");
+        const char *value = find(at, code);
         if (!value || (end && value > end))
             continue;
         if (seen++ < index)
