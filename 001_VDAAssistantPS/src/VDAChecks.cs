@@ -310,7 +310,7 @@ namespace VDAAssistant.PS
 
     [Cmdlet(VerbsLifecycle.Invoke, VDASessionLaunchApplicationLaunchRegistryCheckCommand.CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
-    public class VDASessionLaunchApplicationLaunchRegistryCheckCommand : VDACheckCommandTemplate<VDAAssistant.Backend.CheckStep.SessionLaunchBlackScreenCheck>
+    public class VDASessionLaunchApplicationLaunchRegistryCheckCommand : VDACheckCommandTemplate<VDAAssistant.Backend.CheckStep.SessionLaunchApplicationLaunchCheck>
     {
         internal const string CHECK_PUBLIC_NAME = "VDASessionLaunchApplicationLaunchRegistryCheck";
         internal static readonly Guid CHECK_UUID = new Guid("{594f1ec9-3d4f-4628-8e65-0d5c7737d100}");

@@ -1,0 +1,13 @@
+# Stand-in for the broker admin command Get-BrokerApplication of the Delivery Controller: the
+# applications published on this VDA, from "applications" of machine.json of the stand-in machine,
+# an array of { "name", "executable", "workingDirectory" }. Any controller address is answered.
+function Get-BrokerApplication {
+    param([string]$AdminAddress)
+    foreach ($application in [WindowsStandIn.Machine]::Array('applications')) {
+        [pscustomobject]@{
+            Name                  = [string]$application['name']
+            CommandLineExecutable = [string]$application['executable']
+            WorkingDirectory      = [string]$application['workingDirectory']
+        }
+    }
+}
