@@ -38,6 +38,11 @@ namespace VDAAssistant.PS
         /// <returns></returns>
         public override CheckStatus[] GetResults(ICheckStep step)
         {
+            // The step checks on a worker thread: wait until it has finished.
+            while (step is UpmConfigCheck upm && upm.IsBusy)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
             // A single record named after the step; Result stays empty until the step finishes.
             CheckStatus result = new CheckStatus
             {
