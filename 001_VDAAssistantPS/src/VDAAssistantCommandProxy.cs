@@ -349,7 +349,7 @@ namespace VDAAssistant.PS
             CHAStepnameCmdletCheckDict["Windows Hotfix Installation"] = typeof( TimezoneRedirectionWindowsHotfixCheckCommand );
             CHAStepnameCmdletCheckDict["Microsoft Group Policy Settings"] = typeof( TimezoneRedirectionAllowTimezoneRedirectionPolicyCheckCommand );
             CHAStepnameCmdletCheckDict["Obrotro Group Policy Settings"] = typeof( TimezoneRedirectionUseLocalTimeOfClientPolicyCheckCommand );
-            CHAStepnameCmdletCheckDict["Obrotro Provisioning licensing status"] = typeof( PVSLicenseStatusCheckCommand );
+            CHAStepnameCmdletCheckDict["Obrotro Provisioning Licensing Status"] = typeof( PVSLicenseStatusCheckCommand );
             CHAStepnameCmdletCheckDict["Obrotro Uvi Driver Hook Status"] = typeof( UviDriverHookCheckCommand );
             CHAStepnameCmdletCheckDict["Logon Duration"] = typeof( LogonDurationCheckCommand );
 

@@ -55,6 +55,8 @@ namespace VDAAssistant.PS
 
                 //Get all checksteps then output, so that powershell can call this command once and get output table completely.
                 CheckType checkType = CheckType.Complete;
+                // The complete run has the PVS step only when PVS checking is on; -Type PVSLicenseStatus asks for it.
+                Variable.PVSCheckEnabled = string.Compare(type, "PVSLicenseStatus", true) == 0;
 
                 RegistrationCheckProcess process = new RegistrationCheckProcess(checkType);
                 // Start check by PowerShell command

@@ -16,7 +16,7 @@ namespace VDAAssistant.Backend.Utility
         private const string ProductOptionsKey = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\ProductOptions";
 
         /// <summary>
-        /// Sets Variable.PlatformNum from the processor architecture: 64 or 32, 0 when unknown.
+        /// Sets Variable.PlatformNum from the processor architecture: 64 or 86 (x86), 0 when unknown.
         /// </summary>
         public static void GetPlatform()
         {
@@ -27,7 +27,7 @@ namespace VDAAssistant.Backend.Utility
             }
             else if (string.Equals(architecture, "x86", StringComparison.OrdinalIgnoreCase))
             {
-                Variable.PlatformNum = 32;
+                Variable.PlatformNum = 86;
             }
             else
             {
