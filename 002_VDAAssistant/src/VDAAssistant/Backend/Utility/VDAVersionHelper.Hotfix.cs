@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Microsoft.Win32;
 
 namespace VDAAssistant.Backend.Utility
@@ -28,7 +27,7 @@ namespace VDAAssistant.Backend.Utility
                         using (RegistryKey entry = uninstall.OpenSubKey(name))
                         {
                             string displayName = entry?.GetValue("DisplayName") as string ?? "";
-                            if (new[] { name, displayName }.Any(text => text.IndexOf(hotfix, StringComparison.OrdinalIgnoreCase) >= 0))
+                            if ((name + "\n" + displayName).IndexOf(hotfix, StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 return true;
                             }
