@@ -1,7 +1,8 @@
 // Stand-in for Windows: the machine that the Windows API stand-ins in this folder describe.
 // It is a folder: the environment variable VDA_MACHINE, else machine/ beside this assembly.
 // It holds registry.reg (the registry, .reg export text) and machine.json (services, WMI
-// instances, event log, domain, accounts, ACLs, firewall, products, ports, ...).
+// instances, event log, domain, accounts, ACLs, firewall, products, ports, ...). The folder is also
+// the machine's Windows folder: %SystemRoot% names it.
 using System;
 using System.IO;
 using System.Text.Json;
@@ -13,7 +14,7 @@ namespace WindowsStandIn
     {
         private static readonly object Sync = new object();
 
-        /// <summary>Called with the folder each time it is looked up (the native stand-in follows it).</summary>
+        /// <summary>Called with the folder each time it is looked up (the native and the controller stand-ins follow it).</summary>
         public static Action<string> FolderInForce;
 
         public static string Folder
@@ -26,6 +27,7 @@ namespace WindowsStandIn
                     folder = Path.Combine(Path.GetDirectoryName(typeof(Machine).Assembly.Location), "machine");
                 }
                 FolderInForce?.Invoke(folder);
+                Environment.SetEnvironmentVariable("SystemRoot", folder);
                 return folder;
             }
         }

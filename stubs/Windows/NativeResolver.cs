@@ -20,7 +20,7 @@ namespace WindowsStandIn
         {
             Assembly assembly = typeof(NativeResolver).Assembly;
             NativeLibrary.SetDllImportResolver(assembly, Resolve);
-            Machine.FolderInForce = SetMachine;
+            Machine.FolderInForce += SetMachine;
         }
 
         private static string machineSet;

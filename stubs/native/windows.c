@@ -1,16 +1,18 @@
 /*
  * Stand-in for Windows: the Win32 DLL entry points that the back end P/Invokes
- * (kernel32 console calls, user32 PostMessageA, msi MsiEnumRelatedProducts).
+ * (kernel32 console calls and GetPrivateProfileStringW, user32 PostMessageA, msi
+ * MsiEnumRelatedProducts).
  * Built into one library; stubs/Windows/NativeResolver.cs maps the Windows DLL names to it.
  */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 
 static char machine_folder[4096];
 
-/* The machine folder whose machine.json lists the installed products. */
+/* The machine folder: its machine.json, its .ini files. */
 void standin_set_machine(const char *folder)
 {
     strncpy(machine_folder, folder, sizeof(machine_folder) - 1);
@@ -104,4 +106,69 @@ unsigned int MsiEnumRelatedProducts(const uint16_t *upgradeCode, unsigned int re
     }
     free(text);
     return rc;
+}
+
+/* Without the blanks (and line end) around it. */
+static char *trim(char *text)
+{
+    while (*text == ' ' || *text == '\t')
+        text++;
+    size_t n = strlen(text);
+    while (n > 0 && strchr(" \t\r\n", text[n - 1]))
+        text[--n] = 0;
+    return text;
+}
+
+/*
+ * kernel32: a key's value in a section of an .ini file. A file's Windows path (c:\MCSPersonality.ini)
+ * is the file of the same name in the machine folder. The default when the file, section or key is
+ * missing. Returns the number of characters copied.
+ */
+unsigned int GetPrivateProfileStringW(const uint16_t *section, const uint16_t *key, const uint16_t *def,
+                                      uint16_t *out, unsigned int size, const uint16_t *fileName)
+{
+    char wanted[256], name[256], file[1024], path[5200], line[4096], value[4096];
+    narrow(section, wanted, sizeof(wanted));
+    narrow(key, name, sizeof(name));
+    narrow(fileName, file, sizeof(file));
+    const char *base = file;
+    for (const char *p = file; *p; p++)
+        if (*p == '\\' || *p == '/')
+            base = p + 1;
+    snprintf(path, sizeof(path), "%s/%s", machine_folder, base);
+
+    int found = 0, inSection = 0;
+    FILE *f = fopen(path, "r");
+    while (f && !found && fgets(line, sizeof(line), f))
+    {
+        char *text = trim(line);
+        char *equals = strchr(text, '=');
+        if (*text == '[')
+        {
+            char *end = strchr(text, ']');
+            if (end)
+                *end = 0;
+            inSection = strcasecmp(trim(text + 1), wanted) == 0;
+        }
+        else if (inSection && equals)
+        {
+            *equals = 0;
+            if (strcasecmp(trim(text), name) == 0)
+            {
+                snprintf(value, sizeof(value), "%s", trim(equals + 1));
+                found = 1;
+            }
+        }
+    }
+    if (f)
+        fclose(f);
+
+    unsigned int n = 0;
+    for (; found && value[n] && n + 1 < size; n++)
+        out[n] = (uint8_t)value[n];
+    for (; !found && def && def[n] && n + 1 < size; n++)
+        out[n] = def[n];
+    if (size > 0)
+        out[n] = 0;
+    return n;
 }
