@@ -81,7 +81,7 @@ namespace VDAAssistant.Tests
             Assert.Contains("Winlogon\\AppSetup must include Cmstart.exe", status.Errors.Single());
             Assert.EndsWith("AppSetup = \"UsrLogon.Cmd\"", Incorrect(status));
 
-            m.Edit("registry.reg", "CurrentVersion\\Winlogon]", "CurrentVersion\\Logon]");
+            m.Edit("registry.reg", "CurrentVersion\\Winlogon", "CurrentVersion\\Logon");
             status = Run(m, "Invoke-VDASessionLaunchApplicationLaunchRegistryCheck").Single();
             Assert.Equal("The application launch registry settings could not be read.", status.Errors.Single());
         }
