@@ -14,6 +14,7 @@ using VDAAssistant.Backend.Utility;
 namespace VDAAssistant.Backend.Firewall
 {
     using Interop = global::Interop.NetFwTypeLib;
+    using Type = global::Interop.NetFwTypeLib.ComClasses;
 
     public class FirewallInteraction
     {

@@ -76,7 +76,7 @@ namespace VDAAssistant.Backend.Utility
 
             string icawd = @"HKEY_LOCAL_MACHINE\" + Constant.VDASSLRootPath;
             Variable.SSLEnabled = Convert.ToInt32(Registry.GetValue(icawd, "SSLEnabled", 0)) == 1;
-            Variable.SSLPort = Convert.ToString(Registry.GetValue(icawd, "SSLPort", Variable.SSLPort));
+            Variable.SSLPort = Convert.ToString(Registry.GetValue(icawd, "SSLPort", null) ?? Variable.SSLPort);
             Variable.AudioRTPEnabled = Convert.ToInt32(Registry.GetValue(Constant.VDAAudioPolicyRootPath, "AllowRtpAudio", 0)) == 1;
             FileLog.Instance.DebugFormat("VDA {0} at {1}, controllers [{2}], registration port {3}", Variable.VDAVersion, Variable.VDARootPath, ddcs, Variable.WCFPort);
         }
