@@ -40,8 +40,8 @@ namespace VDAAssistant.Tests
         public void PortCheckFailsWhenAnotherProcessHoldsTheRegistrationPort()
         {
             using Machine m = new Machine();
-            PSObject record = PassesThenFailsOnAHeldPort(m, "Invoke-VDAPortCheck", "80", "httpd.exe");
-            Assert.Contains("Port 80 is occupied by another process.", Errors(record));
+            PSObject record = PassesThenFailsOnAHeldPort(m, "Invoke-VDAPortCheck", "18080", "httpd.exe");
+            Assert.Contains("Port 18080 is occupied by another process.", Errors(record));
             Assert.Empty(m.Cmdlet("Invoke-VDAPortCheck -SkipAdminCheck"));
         }
 
