@@ -37,6 +37,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             Name = "Logon Duration";
             Description = "Check configuration required for Logon Duration";
+            FlowType = CommonInterface.CheckType.SessionLaunch;
         }
 
         /// <summary>
