@@ -1,5 +1,5 @@
-// Stand-in for Windows: loads the Win32 DLLs that the back end P/Invokes (kernel32, user32, msi)
-// from the native stand-in library built from stubs/native/windows.c.
+// Stand-in for Windows: loads the Win32 DLLs that the back end P/Invokes (kernel32, user32, msi,
+// mpr) from the native stand-in library built from stubs/native/windows.c.
 using System;
 using System.IO;
 using System.Reflection;
@@ -42,7 +42,7 @@ namespace WindowsStandIn
         private static IntPtr Resolve(string name, Assembly assembly, DllImportSearchPath? searchPath)
         {
             string file = Path.GetFileName(name.Replace('\\', '/')).ToLowerInvariant();
-            if (file == "kernel32.dll" || file == "user32.dll" || file == "msi.dll" || name == Library)
+            if (file == "kernel32.dll" || file == "user32.dll" || file == "msi.dll" || file == "mpr.dll" || name == Library)
             {
                 return NativeLibrary.Load(Path.Combine(Path.GetDirectoryName(assembly.Location), Library));
             }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows: the Win32 DLL entry points that the back end P/Invokes
- * (kernel32 console calls, user32 PostMessageA, msi MsiEnumRelatedProducts).
+ * (kernel32 console calls, user32 PostMessageA, msi MsiEnumRelatedProducts, mpr share connections).
  * Built into one library; stubs/Windows/NativeResolver.cs maps the Windows DLL names to it.
  */
 #include <stdint.h>
@@ -104,4 +104,35 @@ unsigned int MsiEnumRelatedProducts(const uint16_t *upgradeCode, unsigned int re
     }
     free(text);
     return rc;
+}
+
+/*
+ * mpr: connecting a share of another machine. The remote VDA stand-in (stubs/RemoteVDA) answers
+ * it through the handler it registers: (remote name, user, password, 1) connects,
+ * (remote name, NULL, NULL, 0) disconnects; it returns the Windows error code.
+ */
+typedef unsigned int (*share_handler)(const uint16_t *name, const uint16_t *user, const uint16_t *password, int connect);
+static share_handler share_callback;
+
+void standin_set_share_handler(share_handler handler)
+{
+    share_callback = handler;
+}
+
+typedef struct
+{
+    unsigned int scope, type, displayType, usage;
+    uint16_t *localName, *remoteName, *comment, *provider;
+} NETRESOURCEW;
+
+unsigned int WNetAddConnection3W(void *hwnd, NETRESOURCEW *resource, const uint16_t *password, const uint16_t *user, unsigned int flags)
+{
+    (void)hwnd; (void)flags;
+    return share_callback ? share_callback(resource->remoteName, user, password, 1) : 67; /* ERROR_BAD_NET_NAME */
+}
+
+unsigned int WNetCancelConnection2W(const uint16_t *name, unsigned int flags, int force)
+{
+    (void)flags; (void)force;
+    return share_callback ? share_callback(name, NULL, NULL, 0) : 2250; /* ERROR_NOT_CONNECTED */
 }

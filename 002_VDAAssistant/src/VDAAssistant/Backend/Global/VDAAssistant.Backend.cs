@@ -253,7 +253,7 @@ namespace VDAAssistant.Backend.Global
         public static string CISDataPointUploadID { get; set; } = "";
 
         // Management Console related files
-        public static List<string> fileList { get; set; } = new List<string>() { "ObrotroHealthAssistant.exe", "ObrotroHealthAssistant.exe.config", "Interop.NetFwTypeLib.dll", "log4net.dll", "VDAAssistant.Backend.dll", "VDAAssistant.CommonInterface.dll", "VDAAssistant.UILibrary.dll", "log4net.config", "BrokerSnapin.dll", "FMAFilteringSdk.dll", "FMARegistry.dll", "Obrotro.Diagnostics.dll", "Obrotro.Diagnostics.Recorder.Cdf.dll", "FMAUtils.dll", "FMADalAttributes.dll", "Obrotro.SuppTools.Utility.dll" };
+        public static List<string> fileList { get; set; } = new List<string>() { "ObrotroHealthAssistant.dll", "ObrotroHealthAssistant.dll.config", "ObrotroHealthAssistant.runtimeconfig.json", "log4net.dll", "VDAAssistant.Backend.dll", "log4net.config", "libwindowsstandin.so" };
 
         public static readonly ResourceManager ResourceManager = new ResourceManager("VDAAssistant.Backend.Properties.Resource", System.Reflection.Assembly.GetExecutingAssembly());
 

@@ -160,7 +160,7 @@ namespace VDAAssistant.Backend.Remote
                 {
                     // Each tool is copied from the local log folder under the same name. CopyFiles
                     // records the remote path so it can be cleaned up later.
-                    CopyFiles(Variable.adminShare, Variable.localLogFolderPath + @"\" + file, file);
+                    CopyFiles(Variable.adminShare, Path.Combine(Variable.localLogFolderPath, file), file);
                 }
                 return true;
             }
@@ -300,8 +300,8 @@ namespace VDAAssistant.Backend.Remote
             try
             {
                 RemoveFiles();
-                FileUtil.SafeDelete(Variable.adminShare + @"\" + Variable.logFolderName + @"\ObrotroHealthAssistant.log");
-                Directory.Delete(Variable.adminShare + @"\" + Variable.logFolderName);
+                FileUtil.SafeDelete(Path.Combine(Variable.adminShare, Variable.logFolderName, "ObrotroHealthAssistant.log"));
+                Directory.Delete(Path.Combine(Variable.adminShare, Variable.logFolderName));
                 return true;
             }
             catch (Exception e)
@@ -341,11 +341,11 @@ namespace VDAAssistant.Backend.Remote
                 // The log is pulled into a fresh local temp file and removed from the remote
                 // machine in the same step, so the remote log folder does not outlive the run.
                 tempFile = Path.GetTempFileName();
-                FileInfo lsrc = new FileInfo(Variable.adminShare + @"\" + Variable.logFolderName + @"\ObrotroHealthAssistant.log");
+                FileInfo lsrc = new FileInfo(Path.Combine(Variable.adminShare, Variable.logFolderName, "ObrotroHealthAssistant.log"));
                 lsrc.CopyTo(tempFile, true);
                 lsrc.Delete();
                 FileLog.Instance.DebugFormat("Remove file {0} successfully.", lsrc.Name);
-                Directory.Delete(Variable.adminShare + @"\" + Variable.logFolderName);
+                Directory.Delete(Path.Combine(Variable.adminShare, Variable.logFolderName));
             }
             catch (Exception e)
             {
@@ -463,7 +463,7 @@ namespace VDAAssistant.Backend.Remote
         {
             string line;
             string currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string VDTDir = currentDir + @"\" + Variable.logFolderName + @"\Remote\" + Variable.RemoteVDAName;
+            string VDTDir = Path.Combine(currentDir, Variable.logFolderName, "Remote", Variable.RemoteVDAName);
             try
             {
                 if (!Directory.Exists(VDTDir))
@@ -474,7 +474,7 @@ namespace VDAAssistant.Backend.Remote
                 {
                     FileInfo di = new FileInfo(tempFile);
                     StreamReader sr = new StreamReader(tempFile);
-                    StreamWriter sw = File.AppendText(VDTDir + @"\ObrotroHealthAssistant.log");
+                    StreamWriter sw = File.AppendText(Path.Combine(VDTDir, "ObrotroHealthAssistant.log"));
                     int i = 0;
                     // When the live session check is enabled, the last entry in AllCheckSteps
                     // belongs to LaunchLiveSession and never appears in the remote log. So one
@@ -538,10 +538,10 @@ namespace VDAAssistant.Backend.Remote
             }
             PreprocessForAllChecks(mrc.CurrentCheckStep, mc[0].Groups["message"].Value);
 
-            // "Success" and "Warning" count as passing; only the fallthrough (for example "Error")
+            // "Passed" and "Warning" count as passing; only the fallthrough (for example "Failed")
             // increases FailureCheckStepsCount. Warnings are not counted in
             // SuccessCheckStepsCount.
-            if (mc[0].Groups["message"].Value.Equals("Success"))
+            if (mc[0].Groups["message"].Value.Equals("Passed"))
             {
                 mrc.CurrentCheckStep.Result = CheckStatus.Passed;
                 mrc.SuccessCheckStepsCount++;
@@ -938,8 +938,8 @@ namespace VDAAssistant.Backend.Remote
 
         /// <summary>
         /// Steps not on this name list keep their message and links unchanged. For listed steps,
-        /// the message is first trimmed down to the text before its link sentence. Success clears
-        /// the links. Warning or Error picks the first matching link rule.
+        /// the message is first trimmed down to the text before its link sentence. Passed clears
+        /// the links. Warning or Failed picks the first matching link rule.
         /// </summary>
         private void PreprocessForAllChecks(ICheckStep checkStep, string result)
         {
@@ -965,7 +965,7 @@ namespace VDAAssistant.Backend.Remote
             if (!ObrotroPolicyWithLinkList.Contains(checkStep.Name))
                 return;
             checkStep.Message = PreprocessAllChecksMessage(checkStep.Message);
-            if (result.Equals("Success"))
+            if (result.Equals("Passed"))
             {
                 checkStep.RefLinkText = "";
                 checkStep.RefLink = "";
@@ -994,7 +994,7 @@ namespace VDAAssistant.Backend.Remote
                 WarningList.Add(new KeyValuePair<bool, string>(checkStep.Name == "Obrotro Hotfix Installation", "RefLink_CTX214888"));
                 fillStepLink(WarningList, checkStep);
             }
-            else if (result.Equals("Error"))
+            else if (result.Equals("Failed"))
             {
                 List<KeyValuePair<bool, string>> ErrorList = new List<KeyValuePair<bool, string>>();
                 ErrorList.Add(new KeyValuePair<bool, string>(IsMatchFormat("C_Fail_Access_Permission") || IsMatchFormat("C_Fail_Port_Occupied"), "RefLink_CTX227521"));
