@@ -13,7 +13,7 @@ internal static class StartupHook
     public static void Initialize()
     {
         string[] folders = (Environment.GetEnvironmentVariable("VDA_INSTALLED_RUNTIME") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries);
-        string[] managed = folders.SelectMany(f => new[] { f, Path.Combine(f, "runtimes", "unix", "lib", "net10.0") }).ToArray();
+        string[] managed = folders.SelectMany(f => Directory.Exists(Path.Combine(f, "runtimes", "unix", "lib")) ? Directory.GetDirectories(Path.Combine(f, "runtimes", "unix", "lib")).Prepend(f) : new[] { f }).ToArray();
         string[] native = folders.SelectMany(f => new[] { f, Path.Combine(f, "runtimes", RuntimeInformation.RuntimeIdentifier, "native"), Path.Combine(f, "runtimes", "linux-x64", "native") }).ToArray();
         AssemblyLoadContext.Default.Resolving += (context, name) =>
         {
