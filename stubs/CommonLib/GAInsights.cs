@@ -1,7 +1,7 @@
 // Stand-in for the usage-data (analytics) client CommonLib.GAInsights. It never touches the
 // network: each hit it is given is appended, as one line of URL-encoded fields, to the file that
-// the setting VDA_USAGE_DATA_FILE (an environment variable) names, else UsageData/hits.log beside
-// this assembly.
+// the setting VDA_USAGE_DATA_FILE (an environment variable) names, else
+// ObrotroHealthAssistant/usage-data.log in the temp folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,7 +48,7 @@ namespace CommonLib
             string file = Environment.GetEnvironmentVariable("VDA_USAGE_DATA_FILE");
             if (string.IsNullOrEmpty(file))
             {
-                file = Path.Combine(Path.GetDirectoryName(typeof(GAInsights).Assembly.Location), "UsageData", "hits.log");
+                file = Path.Combine(Path.GetTempPath(), "ObrotroHealthAssistant", "usage-data.log");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
             File.AppendAllLines(file, hits.Select(hit => string.Join("&", hit.Select(f => f.Key + "=" + WebUtility.UrlEncode(f.Value ?? "")))));
