@@ -23,6 +23,7 @@ namespace VDAAssistant.Tests
             Directory.CreateDirectory(folder);
             File.Copy(m.RegistryPath, Path.Combine(folder, "registry.reg"));
             File.Copy(m.JsonPath, Path.Combine(folder, "machine.json"));
+            File.Copy(Path.Combine(m.Folder, "hosts"), Path.Combine(folder, "hosts"));
             m.Edit("machine.json", "\"vda02.corp.example\": \".\"", "\"vda02.corp.example\": \"vda02\"");
             return folder;
         }
@@ -36,7 +37,7 @@ namespace VDAAssistant.Tests
             string vda = RemoteVda(m);
             m.Edit("vda02/registry.reg", "\"ProductVersion\"=\"2203.0.0.100\"", "\"ProductVersion\"=\"2203.0.0.200\"");
 
-            m.Program(Account.Prepend("-start").ToArray());
+            Assert.Equal(0, m.Program(Account.Prepend("-start").ToArray()).Code);
 
             string log = LastRun(Machine.LogText());
             Assert.Contains("Start VDA health remote check...", log);

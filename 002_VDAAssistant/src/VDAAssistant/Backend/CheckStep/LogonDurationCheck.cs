@@ -141,6 +141,7 @@ namespace VDAAssistant.Backend.CheckStep
                 Result = CommonInterface.CheckStatus.Failed;
             }
 
+            FileLog.Instance.InfoFormat("[UI Message] {0}", Message);
             IsFinished = true;
             FileLog.Instance.InfoFormat("<<<< Step {0}: {1} End. Test {2}. >>>>", StepNumber, Name, Result);
         }
