@@ -9,8 +9,6 @@ namespace VDAAssistant.Backend.PowerShellHelper
 {
     public static partial class BrokerRequests
     {
-        private const string BrokerAdminModule = "Obrotro.Broker.Admin";
-
         /// <summary>
         /// The applications published on this VDA, as the first controller of the VDA lists them
         /// (Get-BrokerApplication of the broker admin commands). Throws DdcNotFoundException when
@@ -25,7 +23,7 @@ namespace VDAAssistant.Backend.PowerShellHelper
             }
             using (PowerShell ps = PowerShell.Create())
             {
-                ps.AddCommand("Import-Module").AddArgument(BrokerAdminModule).AddStatement()
+                ps.AddCommand("Import-Module").AddArgument(BrokerModule).AddStatement()
                     .AddCommand("Get-BrokerApplication").AddParameter("AdminAddress", ddc);
                 List<ApplicationDetails> applications = ps.Invoke().Select(app => new ApplicationDetails
                 {

@@ -239,7 +239,10 @@ namespace VDAAssistant.Backend.Utility
             return value.ToString().Trim();
         }
 
-        private static string[] SplitList(string list)
+        /// <summary>
+        /// The names of a controller list (separated by blanks, commas or semicolons).
+        /// </summary>
+        internal static string[] SplitList(string list)
         {
             return list.Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
         }

@@ -68,7 +68,7 @@ namespace VDAAssistant.Backend.Utility
             Variable.WCFPort = port == null ? Convert.ToInt32(Variable.AgentPort) : Convert.ToInt32(port);
 
             string ddcs = Registry.GetValue(Variable.VDAPolicyPath, Constant.ListOfDdcsMember, null) as string ?? Registry.GetValue(Variable.VDARootPath, Constant.ListOfDdcsMember, "") as string ?? "";
-            string[] names = ddcs.Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] names = NetworkHelper.SplitList(ddcs);
             for (int i = 0; i < Variable.DDCAddresses.Length; i++)
             {
                 Variable.DDCAddresses[i] = i < names.Length ? names[i] : null;
