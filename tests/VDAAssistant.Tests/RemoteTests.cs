@@ -36,8 +36,15 @@ namespace VDAAssistant.Tests
             using Machine m = new Machine();
             string vda = RemoteVda(m);
             m.Edit("vda02/registry.reg", "\"ProductVersion\"=\"2203.0.0.100\"", "\"ProductVersion\"=\"2203.0.0.200\"");
-
-            Assert.Equal(0, m.Program(Account.Prepend("-start").ToArray()).Code);
+            string config = File.ReadAllText(Variable.log4NetPath);
+            try
+            {
+                Assert.Equal(0, m.Program(Account.Prepend("-start").Concat(new[] { "-logdirectory", Path.Combine(m.Folder, "Logs") }).ToArray()).Code);
+            }
+            finally
+            {
+                File.WriteAllText(Variable.log4NetPath, config);
+            }
 
             string log = LastRun(Machine.LogText());
             Assert.Contains("Start VDA health remote check...", log);

@@ -23,13 +23,14 @@ namespace VDAAssistant.Tests
         {
             using Machine machine = new Machine();
             string config = File.ReadAllText(Variable.log4NetPath);
-            string folder = Path.Combine(machine.Folder, "logs");
+            string folder = Path.Combine(machine.Folder, "Logs");
             try
             {
                 machine.Program("-logdirectory", folder, "-help");
                 string log = Path.Combine(folder, "ObrotroHealthAssistant.log");
                 Assert.Equal(log, Variable.localLogPath);
                 Assert.Contains("Obrotro Health Assistant v", Machine.LogText(log));
+                Assert.Equal(0, machine.Program("-help", "-logdirectory").Code);
             }
             finally
             {

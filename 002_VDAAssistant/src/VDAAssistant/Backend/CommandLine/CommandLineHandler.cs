@@ -64,7 +64,7 @@ namespace VDAAssistant.Backend.CommandLine
             ParseOption(args);            
             if (LogDirectoryCheck)
             {
-                XMLHelper.UpdateLogPath(Path.Combine(getArgValue("-logdirectory"), "ObrotroHealthAssistant.log"));
+                XMLHelper.UpdateLogPath(Path.Combine(getArgValue("-logdirectory") ?? "", "ObrotroHealthAssistant.log"));
             }
             // DisplayHeader writes through FileLog.Instance, so the log has to exist before the
             // header is written.
@@ -533,9 +533,9 @@ namespace VDAAssistant.Backend.CommandLine
                             value = "";
                         else
                             value += "|";
-                        if (name.Equals("-password") || name.Equals("-loginpassword"))
+                        if (name.Equals("-password") || name.Equals("-loginpassword") || name.Equals("-logdirectory"))
                         {
-                            value += args[i + 1]; //case sensitive for password.
+                            value += args[i + 1]; //case sensitive for password and the log folder.
                         }
                         else
                         {

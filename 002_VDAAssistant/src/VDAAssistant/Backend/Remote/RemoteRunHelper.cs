@@ -162,6 +162,8 @@ namespace VDAAssistant.Backend.Remote
                     // records the remote path so it can be cleaned up later.
                     CopyFiles(Variable.adminShare, Path.Combine(Variable.localLogFolderPath, file), file);
                 }
+                // The copied program logs into the folder that CopyLog fetches its log from.
+                XMLHelper.UpdateLogPath(Path.Combine(Variable.logFolderName, "ObrotroHealthAssistant.log"), Path.Combine(Variable.adminShare, "log4net.config"));
                 return true;
             }
             catch (Exception e)

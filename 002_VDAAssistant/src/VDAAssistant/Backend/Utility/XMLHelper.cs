@@ -25,17 +25,18 @@ namespace VDAAssistant.Backend.Utility
         }
 
         /// <summary>
-        /// Points log4net.config's file appender at the given log file.
+        /// Points log4net.config's file appender (of the given log4net.config, else the program's) at the given log file.
         /// </summary>
-        public static void UpdateLogPath(string logPath)
+        public static void UpdateLogPath(string logPath, string configPath = null)
         {
+            configPath = configPath ?? Variable.log4NetPath;
             XmlDocument doc = new XmlDocument();
-            doc.Load(Variable.log4NetPath);
+            doc.LoadXml(File.ReadAllText(configPath));
             XmlElement file = doc.SelectSingleNode("//appender/file") as XmlElement;
             if (file != null)
             {
                 file.SetAttribute("value", logPath);
-                doc.Save(Variable.log4NetPath);
+                doc.Save(configPath);
             }
         }
 
