@@ -3,7 +3,9 @@
 // started on. "xmlService": {"applications": [{"name": "...", "friendlyName": "...", "desktop": true,
 // "machine": "vda02.corp.example"}]} is what the Controller publishes and on which VDA (its address
 // as the name resolves, port 1494); "logons" ({"DOMAIN\\user": {"password": "..."}}) are the accounts
-// it accepts, their passwords sent encoded as MainClass.Process encodes them.
+// it accepts, their passwords sent encoded as MainClass.Process encodes them. Each ticket it issues is
+// recorded in tickets.json of that folder ({"<ticket>": {"domain", "user", "machine", "address"}}),
+// where the session client stand-in (commands/ObrotroIca.exe) finds it.
 // XmlService.Start(port) serves in this process (port 0: a free one) until disposed; Run(port) serves
 // until the process ends.
 using System;
@@ -15,6 +17,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Xml;
+using VDAAssistant.Backend.Utility;
 using WindowsStandIn;
 
 namespace ControllerStandIn
@@ -82,7 +85,12 @@ namespace ControllerStandIn
             StringBuilder head = new StringBuilder();
             while (!head.ToString().EndsWith("\r\n\r\n"))
             {
-                head.Append((char)stream.ReadByte());
+                int next = stream.ReadByte();
+                if (next < 0)
+                {
+                    return;
+                }
+                head.Append((char)next);
             }
             string[] headers = head.ToString().Split("\r\n");
             string length = headers.FirstOrDefault(h => h.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase));
@@ -110,7 +118,7 @@ namespace ControllerStandIn
             XmlElement credentials = ask["Credentials"];
             string user = credentials["Domain"].InnerText + "\\" + credentials["UserName"].InnerText;
             JsonNode account = (machine["logons"] as JsonObject ?? new JsonObject()).FirstOrDefault(a => string.Equals(a.Key, user, StringComparison.OrdinalIgnoreCase)).Value;
-            if (account == null || account["password"]?.ToString() != Decode(credentials["Password"].InnerText))
+            if (account == null || MainClass.Process(account["password"]?.ToString()) != credentials["Password"].InnerText)
             {
                 return Element(response, "<ErrorId>bad-credentials</ErrorId>");
             }
@@ -127,19 +135,14 @@ namespace ControllerStandIn
             {
                 return Element(response, "<ErrorId>no-available-workstation</ErrorId>");
             }
+            string ticket = Guid.NewGuid().ToString("N").ToUpperInvariant();
+            string tickets = Path.Combine(folder, "tickets.json");
+            JsonObject issued = File.Exists(tickets) ? JsonNode.Parse(File.ReadAllText(tickets)) as JsonObject : new JsonObject();
+            issued[ticket] = new JsonObject { ["domain"] = credentials["Domain"].InnerText, ["user"] = credentials["UserName"].InnerText,
+                ["machine"] = application["machine"]?.ToString(), ["address"] = address + ":1494" };
+            File.WriteAllText(tickets, issued.ToJsonString());
             return Element(response, "<ServerAddress addresstype=\"dot-port\">" + address + ":1494</ServerAddress>" + Element("ServerType", "win32")
-                + Element("ConnectionType", "tcp") + Element("ClientType", "ica30") + Element("Ticket", Guid.NewGuid().ToString("N").ToUpperInvariant()));
-        }
-
-        /// <summary>The inverse of MainClass.Process.</summary>
-        private static string Decode(string encoded)
-        {
-            byte[] bytes = new byte[encoded.Length / 2];
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                bytes[i] = (byte)((Convert.ToByte(encoded.Substring(2 * i, 2), 16) - 0x3D - 7 * i) & 0xFF);
-            }
-            return Encoding.UTF8.GetString(bytes);
+                + Element("ConnectionType", "tcp") + Element("ClientType", "ica30") + Element("Ticket", ticket));
         }
 
         private static string Element(string name, string content)

@@ -121,17 +121,14 @@ namespace VDAAssistant.Tests
         }
 
         [Fact]
-        public void LiveSessionLaunchesThePublishedDesktopOfTheVda()
+        public void LiveSessionLaunchesASessionOfTheLoginUserOnTheVda()
         {
             using Machine m = new Machine();
-            var (_, log) = LiveSession(m);
+            var (_, log) = LiveSession(m, "-loginusername", @"corp\user1", "-loginpassword", "Passw0rd");
 
-            string launch = File.ReadAllText(Path.Combine(m.Folder, "launch.ica"));
-            Assert.Contains("Address=127.0.0.1:1494", launch);
-            Assert.Contains("InitialProgram=#ServerDesktop", launch);
-            Assert.Contains("ClearPassword=" + MainClass.Process("Passw0rd"), launch);
-            Assert.Matches("LogonTicket=[0-9A-F]{32}", launch);
-            Assert.Contains("A live session was launched, but it could not be found on the VDA.", log);
+            Assert.Contains("A live session was launched on the VDA.", log);
+            Assert.Contains("Launch Live Session with VDA End. Test Passed.", log);
+            Assert.Matches("\"Domain\":\"corp\",.*\"Protocol\":\"ICA\",\"SessionId\":1,\"UserName\":\"user1\"", File.ReadAllText(Path.Combine(m.Folder, "vda02", "machine.json")));
         }
 
         [Fact]

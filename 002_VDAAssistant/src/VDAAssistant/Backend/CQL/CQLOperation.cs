@@ -246,7 +246,7 @@ namespace VDAAssistant.Backend.CQL
                 requestFilePath = System.IO.Path.GetTempPath() + "\\test.xml";
                 responseFilePath = System.IO.Path.GetTempPath() + "\\response.xml";
                 VDAAddress = Dns.GetHostAddresses(Variable.RemoteVDAName).FirstOrDefault().ToString();
-                DDCAddress = SystemInfoHelper.InvokeCQLPowerShell(Variable.RemoteVDAName, false, Properties.Resource.GetDDCScript);
+                DDCAddress = SystemInfoHelper.InvokeRemotePowerShell(Variable.RemoteVDAName, Properties.Resource.GetDDCScript);
             }
             catch (Exception e)
             {

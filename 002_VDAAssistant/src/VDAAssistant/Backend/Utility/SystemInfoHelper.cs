@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Security.Principal;
 using System.Management.Automation;
-using System.Net;
 using System.ServiceProcess;
 using System.Text;
 using Microsoft.Win32;
@@ -112,23 +111,19 @@ namespace VDAAssistant.Backend.Utility
         }
 
         /// <summary>
-        /// Runs a PowerShell script on the machine ("localhost": in this process) and returns its
-        /// output as text. An error of the script is thrown.
+        /// Runs a PowerShell script in this process ("localhost") or, for another machine, a script
+        /// of this tool that reaches that machine (InvokeRemoteScript), and returns its output as
+        /// text. An error of the script is thrown.
         /// </summary>
         public static string InvokeRemotePowerShell(string machine, string script)
         {
+            if (!string.Equals(machine, "localhost", StringComparison.OrdinalIgnoreCase))
+            {
+                return InvokeRemoteScript(machine, script);
+            }
             using (PowerShell ps = PowerShell.Create())
             {
-                if (string.Equals(machine, "localhost", StringComparison.OrdinalIgnoreCase))
-                {
-                    ps.AddScript(script);
-                }
-                else
-                {
-                    PSCredential credential = new PSCredential(Variable.RemoteUserName, new NetworkCredential("", Variable.RemotePassword).SecurePassword);
-                    ps.AddCommand("Invoke-Command").AddParameter("ComputerName", machine).AddParameter("Credential", credential)
-                        .AddParameter("ScriptBlock", ScriptBlock.Create(script));
-                }
+                ps.AddScript(script);
                 StringBuilder output = new StringBuilder();
                 foreach (PSObject item in ps.Invoke())
                 {
