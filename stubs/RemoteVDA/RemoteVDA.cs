@@ -29,17 +29,11 @@ namespace WindowsStandIn
 {
     public sealed class RemoteVDA
     {
-        private RemoteVDA(string name, string user, string folder, bool isAdmin)
+        private RemoteVDA(string folder, bool isAdmin)
         {
-            ComputerName = name;
-            UserName = user;
             Folder = folder;
             IsAdmin = isAdmin;
         }
-
-        public string ComputerName { get; }
-
-        public string UserName { get; }
 
         public string Folder { get; }
 
@@ -55,7 +49,7 @@ namespace WindowsStandIn
             {
                 throw new UnauthorizedAccessException("The user name or password is incorrect.");
             }
-            return new RemoteVDA(name, user, folder, account["isAdmin"]?.GetValue<bool>() == true);
+            return new RemoteVDA(folder, account["isAdmin"]?.GetValue<bool>() == true);
         }
 
         /// <summary>Test-WSMan: the version of the VDA's WS-Management stack (its PowerShell); throws when it has none.</summary>

@@ -23,26 +23,23 @@ namespace System.Security.AccessControl
 {
     public abstract class AuthorizationRule
     {
-        protected AuthorizationRule(IdentityReference identity, bool isInherited)
+        protected AuthorizationRule(IdentityReference identity)
         {
             IdentityReference = identity;
-            IsInherited = isInherited;
         }
 
         public IdentityReference IdentityReference { get; }
-
-        public bool IsInherited { get; }
     }
 
     public sealed class FileSystemAccessRule : AuthorizationRule
     {
         public FileSystemAccessRule(string identity, FileSystemRights fileSystemRights, AccessControlType type)
-            : this(new NTAccount(identity), fileSystemRights, type, false)
+            : this(new NTAccount(identity), fileSystemRights, type)
         {
         }
 
-        internal FileSystemAccessRule(IdentityReference identity, FileSystemRights fileSystemRights, AccessControlType type, bool isInherited)
-            : base(identity, isInherited)
+        internal FileSystemAccessRule(IdentityReference identity, FileSystemRights fileSystemRights, AccessControlType type)
+            : base(identity)
         {
             FileSystemRights = fileSystemRights;
             AccessControlType = type;
@@ -89,8 +86,7 @@ namespace System.Security.AccessControl
                 IdentityReference identity = targetType == typeof(SecurityIdentifier) ? account.Translate(targetType) : account;
                 rules.AddRule(new FileSystemAccessRule(identity,
                     Enum.Parse<FileSystemRights>(entry["rights"]?.ToString() ?? "", true),
-                    Enum.Parse<AccessControlType>(entry["type"]?.ToString() ?? "Allow", true),
-                    inherited));
+                    Enum.Parse<AccessControlType>(entry["type"]?.ToString() ?? "Allow", true)));
             }
             return rules;
         }

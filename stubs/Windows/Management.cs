@@ -358,13 +358,6 @@ namespace System.Management
                 + (minutes < 0 ? "-" : "+") + Math.Abs(minutes).ToString("D3", CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The local time of a DMTF datetime.</summary>
-        public static DateTime ToDateTime(string dmtfDate)
-        {
-            if (!TryParse(dmtfDate, out DateTime utc)) throw new ArgumentOutOfRangeException(nameof(dmtfDate), dmtfDate, "Not a DMTF datetime.");
-            return utc.ToLocalTime();
-        }
-
         /// <summary>The UTC time of a DMTF datetime.</summary>
         internal static bool TryParse(string dmtf, out DateTime utc)
         {

@@ -1,7 +1,9 @@
 // Stand-in for Windows: loads the Win32 DLLs that the back end P/Invokes (kernel32, user32, msi,
-// mpr) from the native stand-in library built from stubs/native/windows.c.
+// mpr) from the native stand-in library built from stubs/native/windows.c: beside the back end, else
+// (a program copied to the remote VDA stand-in) in the folders of VDA_INSTALLED_RUNTIME.
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -44,7 +46,8 @@ namespace WindowsStandIn
             string file = Path.GetFileName(name.Replace('\\', '/')).ToLowerInvariant();
             if (file == "kernel32.dll" || file == "user32.dll" || file == "msi.dll" || file == "mpr.dll" || name == Library)
             {
-                return NativeLibrary.Load(Path.Combine(Path.GetDirectoryName(assembly.Location), Library));
+                string[] folders = (Environment.GetEnvironmentVariable("VDA_INSTALLED_RUNTIME") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries);
+                return NativeLibrary.Load(folders.Prepend(Path.GetDirectoryName(assembly.Location)).Select(f => Path.Combine(f, Library)).FirstOrDefault(File.Exists) ?? Library);
             }
             return IntPtr.Zero;
         }

@@ -112,19 +112,8 @@ namespace VDAAssistant.Tests
             CheckStatus time = records.Single(r => r.Name == "VDADDCTimeSyncCheck");
             Assert.Equal(("Failed", "Success"), (time.Result, time.AutoFixResult));
             Assert.Contains("The command completed successfully.", time.AutoFixMessage);
+            Assert.DoesNotContain("service was started", time.AutoFixMessage);
             Assert.Equal("Passed", Run(m, "Invoke-VDADDCTimeSyncCheck").Result);
-        }
-
-        [Theory]
-        [InlineData("5", "Step 6: Communication with Controller End. Test Passed.")]
-        [InlineData("6", "Step 7: Time Sync with Controller End. Test Passed.")]
-        [InlineData("7", "Step 8: VDA Registration Status End. Test Passed.")]
-        public void StepCheckRunsTheStepsUpToTheControllerStep(string step, string line)
-        {
-            using Machine m = new Machine();
-            Assert.Contains("Start check step " + step + " ...", m.Program("-stepcheck", step).Output);
-            string log = Machine.LogText();
-            Assert.Contains(line, log.Substring(log.LastIndexOf("Obrotro Health Assistant v")));
         }
     }
 }

@@ -128,23 +128,5 @@ namespace VDAAssistant.Tests
             m.Edit("machine.json", "\"profile\": \"Domain\"", "\"profile\": \"Standard\"");
             Assert.Equal("Passed", Result(Single(m, "Invoke-VDAWindowsFirewallCheck")));
         }
-
-        [Fact]
-        public void StepCheckRunsThePortStepAndTheFirewallStep()
-        {
-            using Machine m = new Machine();
-            m.Program("-stepcheck", "2");
-            string log = Machine.LogText();
-            log = log.Substring(log.LastIndexOf("Obrotro Health Assistant v"));
-            Assert.Contains("Step 3: VDA Communication Port Availability End. Test Passed.", log);
-            Assert.DoesNotContain("Step 4:", log);
-
-            AddRule(m, "{ \"name\": \"Block web\", \"direction\": \"In\", \"action\": \"Block\", \"protocol\": 6, \"localPorts\": \"80\" }");
-            m.Program("-stepcheck", "4");
-            log = Machine.LogText();
-            log = log.Substring(log.LastIndexOf("Obrotro Health Assistant v"));
-            Assert.Contains("Step 3: VDA Communication Port Availability End. Test Passed.", log);
-            Assert.Contains("Step 5: Windows Firewall Configuration End. Test Failed.", log);
-        }
     }
 }

@@ -38,7 +38,7 @@ namespace VDAAssistant.Tests
         }
 
         [Fact]
-        public void ServiceStatusFailsOnAStoppedOrMissingAgentAndOnRecentErrors()
+        public void ServiceStatusFailsOnAStoppedOrMissingAgent()
         {
             using Machine m = new Machine();
             Assert.Equal("Passed", Single(m, "Invoke-VDAServiceStatusCheck").Properties["Result"].Value);
@@ -88,7 +88,7 @@ namespace VDAAssistant.Tests
             using Machine m = new Machine();
             Assert.Equal("Passed", Single(m, "Invoke-VDARegistrationStatusCheck").Properties["Result"].Value);
             Assert.Equal("ddc1.corp.example", VDAAssistant.Backend.Global.Variable.RegisteredDdcFqdn);
-            Assert.Equal("12/14/2026 05:30:00", VDAAssistant.Backend.Global.Variable.RegisteredTime);
+            Assert.Equal(new DateTime(2026, 12, 14, 5, 30, 0), DateTime.Parse(VDAAssistant.Backend.Global.Variable.RegisteredTime));
         }
 
         [Fact]
@@ -100,6 +100,7 @@ namespace VDAAssistant.Tests
             string log = Machine.LogText();
             Assert.Contains("Step 1: VDA Software Installation End. Test Passed.", log);
             Assert.Contains("Step 2: VDA Machine Domain Membership End. Test Passed.", log);
+            Assert.DoesNotContain("Step 3:", log.Substring(log.LastIndexOf("Obrotro Health Assistant v")));
         }
     }
 }

@@ -119,6 +119,9 @@ namespace VDAAssistant.Tests
             using var m = new Machine();
             m.Edit("machine.json", "Report Viewer\\\\viewer.exe\"", "Report Viewer\\\\viewer.com\"");
             Assert.Equal("Passed", Run(m, "Invoke-VDAApplicationLaunchPathCheck").Single().Result);
+            m.Edit("registry.reg", "\"ListOfDDCs\"=\"ddc1.corp.example\"", "\"ListOfDDCs\"=\"ddc7.corp.invalid\"");
+            Assert.Equal("Failed", Run(m, "Invoke-VDAApplicationLaunchPathCheck").Single().Result);
+            m.Edit("registry.reg", "\"ListOfDDCs\"=\"ddc7.corp.invalid\"", "\"ListOfDDCs\"=\"ddc1.corp.example\"");
             m.Edit("machine.json", "\"executable\": \"C:\\\\Windows\\\\System32\\\\notepad.exe\"", "\"executable\": \"C:\\\\Windows\\\\notepad.exe\"");
             CheckStatus status = Run(m, "Invoke-VDAApplicationLaunchPathCheck").Single();
             Assert.Equal("Failed", status.Result);

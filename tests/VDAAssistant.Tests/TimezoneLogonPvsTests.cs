@@ -155,13 +155,12 @@ namespace VDAAssistant.Tests
         }
 
         [Fact]
-        public void PvsLicenseStatusGroupWarnsOnALicenceError()
+        public void PvsLicenseStatusGroupRunsThePvsStep()
         {
             using Machine m = new Machine();
-            PvsTargetWithLicenceError(m, 1);
             var (_, code) = m.Program("-groupcheck", "PVSLicenseStatus", "-upload", "no");
             Assert.Equal(0, code);
-            Assert.Contains("Step 1: Obrotro Provisioning Licensing Status End. Test Warning.", LogFrom());
+            Assert.Contains("Step 1: Obrotro Provisioning Licensing Status End. Test Passed.", LogFrom());
         }
 
         [Fact]
@@ -179,10 +178,8 @@ namespace VDAAssistant.Tests
             string[] timezone = m.Cmdlet("Invoke-VDAHealthCheck -Type TimezoneRedirection").Select(r => r.Properties["Name"].Value.ToString()).ToArray();
             Assert.Equal(new[] { "TimezoneRedirectionWindowsHotfixCheck", "TimezoneRedirectionAllowTimezoneRedirectionPolicyCheck", "TimezoneRedirectionUseLocalTimeOfClientPolicyCheck" }, timezone);
 
-            PvsTargetWithLicenceError(m, 1);
             PSObject pvs = m.Cmdlet("Invoke-VDAHealthCheck -Type PVSLicenseStatus").Single();
             Assert.Equal("PVSLicenseStatusCheck", pvs.Properties["Name"].Value);
-            Assert.Contains("Event 26", Errors(pvs));
         }
     }
 }

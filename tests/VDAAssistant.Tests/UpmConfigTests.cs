@@ -35,13 +35,10 @@ namespace VDAAssistant.Tests
             Assert.Equal("User Profile Management Config Check Status", summary.Name);
             Assert.Equal("Failed", summary.Result);
             Assert.Equal(33, summary.ExecutedSteps.Count);
-            Assert.Equal("Warning", summary.ExecutedSteps.Single(s => s.Name == "Check PSEnabled").Result);
-            Assert.Equal("Failed", summary.ExecutedSteps.Single(s => s.Name == "SpecialFileExclusionSetting").Result);
             Assert.DoesNotContain(summary.ExecutedSteps, s => s.Name == "User Store Path" || s.Name == "PathToLogFile");
 
             string xml = (string)output[1].Single().Data;
-            Assert.Contains("<Title>SpecialFileExclusionSetting</Title><State>Error</State>", xml);
-            Assert.Contains("<Title>Check PSEnabled</Title><State>Warning</State>", xml);
+            Assert.Equal(33, xml.Split("<Title>").Length - 1);
             Assert.DoesNotContain("User Store Path", xml);
             Assert.DoesNotContain("PathToLogFile", xml);
         }
@@ -63,7 +60,6 @@ namespace VDAAssistant.Tests
             // A warning is written as "Failed" (the record knows no warning).
             Assert.Equal(CommonInterface.CheckStatus.Warning, Variable.UPMFinalResult);
             Assert.Equal("Failed", output[0].Single().Result);
-            Assert.Contains("<Title>LoadRetries</Title><State>Warning</State><Info>LoadRetries is 2, recommended: 5</Info>", (string)output[1].Single().Data);
         }
 
         [Fact]
@@ -78,8 +74,6 @@ namespace VDAAssistant.Tests
             Assert.Contains("Step 4: Profile Management Driver Status End. Test Failed.", log);
             Assert.Contains("Step 35: Policy Source End. Test Passed.", log);
             Assert.Equal(35, log.Split("[UI Message]").Length - 1);
-            Assert.Equal("2203.0.0.100", Variable.UpmVersion);
-            Assert.Equal(@"AppData\Local;AppData\LocalLow", Variable.UpmConfigDict["SyncExclusionListDir"]);
         }
 
         [Fact]

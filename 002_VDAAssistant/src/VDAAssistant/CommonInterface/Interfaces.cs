@@ -14,7 +14,6 @@ namespace VDAAssistant.CommonInterface
         string RefLink { get; set; }
         string RefLinkText { get; set; }
         string TooltipText { get; set; }
-        string IsShowTooltip { get; }
         List<CheckStepResult> ExecutedSteps { get; set; }
         bool NeedsAdminPrivilege { get; set; }
         CheckType FlowType { get; set; }
@@ -32,8 +31,6 @@ namespace VDAAssistant.CommonInterface
         int FinishCheckStepsCount { get; set; }
         ICheckStep CurrentCheckStep { get; set; }
         IList<ICheckStep> FinishedCheckSteps { get; set; }
-        bool SkipFlag { get; set; }
-        IList<ICheckStep> CurrentCheckingSteps { get; set; }
         bool CancelFlag { get; set; }
         bool IsFinished { get; set; }
         bool IsUPMFinished { get; set; }
@@ -51,25 +48,14 @@ namespace VDAAssistant.CommonInterface
         bool RemoteErrorFlag { get; set; }
         bool RemoteCancelFlag { get; set; }
 
-        void StartCheck();
-        void StartRemoteCheck();
         void StartCheckByCommand();
     }
 
     public interface ICommandLine
     {
-        bool StartCheck { get; }
-        bool StepCheck { get; }
-        bool GroupCheck { get; }
-        bool HelpCheck { get; }
-        bool UploadToCIS { get; }
     }
 
     public interface IVersion
     {
-        string Message { get; set; }
-        bool Result { get; set; }
-        bool IsFinished { get; set; }
-        void Check();
     }
 }

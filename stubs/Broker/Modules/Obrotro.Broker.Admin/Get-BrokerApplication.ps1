@@ -1,8 +1,13 @@
 # Stand-in for the broker admin command Get-BrokerApplication of the Delivery Controller: the
 # applications published on this VDA, from "applications" of machine.json of the stand-in machine,
-# an array of { "name", "executable", "workingDirectory" }. Any controller address is answered.
+# an array of { "name", "executable", "workingDirectory" }. The controller ("controller" of
+# machine.json) answers only to its own name (-AdminAddress).
 function Get-BrokerApplication {
     param([string]$AdminAddress)
+    $controller = (Get-Content -Raw -Path (Join-Path ([WindowsStandIn.Machine]::Folder) 'machine.json') | ConvertFrom-Json).controller
+    if (-not $controller -or $controller.name -ne $AdminAddress) {
+        throw "The controller $AdminAddress could not be contacted."
+    }
     foreach ($application in [WindowsStandIn.Machine]::Array('applications')) {
         [pscustomobject]@{
             Name                  = [string]$application['name']

@@ -253,7 +253,7 @@ namespace VDAAssistant.Backend.Global
         public static string CISDataPointUploadID { get; set; } = "";
 
         // Management Console related files
-        public static List<string> fileList { get; set; } = new List<string>() { "ObrotroHealthAssistant.dll", "ObrotroHealthAssistant.dll.config", "ObrotroHealthAssistant.runtimeconfig.json", "log4net.dll", "VDAAssistant.Backend.dll", "log4net.config", "libwindowsstandin.so" };
+        public static List<string> fileList { get; set; } = new List<string>() { "ObrotroHealthAssistant.dll", "ObrotroHealthAssistant.dll.config", "ObrotroHealthAssistant.runtimeconfig.json", "log4net.dll", "VDAAssistant.Backend.dll", "log4net.config" };
 
         public static readonly ResourceManager ResourceManager = new ResourceManager("VDAAssistant.Backend.Properties.Resource", System.Reflection.Assembly.GetExecutingAssembly());
 

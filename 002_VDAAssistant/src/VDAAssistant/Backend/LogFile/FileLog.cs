@@ -74,8 +74,6 @@ namespace VDAAssistant.Backend.LogFile
 
         public void Warn(object message) { log.Warn(message); }
 
-        public void WarnFormat(string format, params object[] args) { log.WarnFormat(format, args); }
-
         public void Error(object message) { log.Error(message); }
 
         public void ErrorFormat(string format, params object[] args) { log.ErrorFormat(format, args); }

@@ -1,7 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Management.Automation;
 using VDAAssistant.Backend.Global;
 using VDAAssistant.Backend.Utility;
 
@@ -21,21 +21,19 @@ namespace VDAAssistant.Backend.PowerShellHelper
             {
                 throw new DdcNotFoundException(ResourceHelper.TranslateMessage("F_Fail_List_DDC_Empty"));
             }
-            using (PowerShell ps = PowerShell.Create())
+            try
             {
-                ps.AddCommand("Import-Module").AddArgument(BrokerModule).AddStatement()
-                    .AddCommand("Get-BrokerApplication").AddParameter("AdminAddress", ddc);
-                List<ApplicationDetails> applications = ps.Invoke().Select(app => new ApplicationDetails
+                return SystemInfoHelper.RunPowerShell("localhost", "param($AdminAddress) Import-Module " + BrokerModule + "; Get-BrokerApplication -AdminAddress $AdminAddress",
+                    new Hashtable { ["AdminAddress"] = ddc }).Select(app => new ApplicationDetails
                 {
                     Name = app.Properties["Name"]?.Value as string,
                     Executable = app.Properties["CommandLineExecutable"]?.Value as string,
                     WorkingDirectory = app.Properties["WorkingDirectory"]?.Value as string
                 }).ToList();
-                if (ps.Streams.Error.Count > 0)
-                {
-                    throw new Obrotro.Broker.Admin.SDK.SdkOperationException(ps.Streams.Error[0].ToString());
-                }
-                return applications;
+            }
+            catch (Exception ex)
+            {
+                throw new Obrotro.Broker.Admin.SDK.SdkOperationException(ex.Message);
             }
         }
     }

@@ -91,7 +91,7 @@ namespace VDAAssistant.Backend.Utility
         {
             try
             {
-                if (SystemInfoHelper.InvokeRemoteScript(Variable.RemoteVDAName, script).Equals(bool.TrueString, StringComparison.OrdinalIgnoreCase))
+                if (SystemInfoHelper.InvokeRemotePowerShell(Variable.RemoteVDAName, script).Equals(bool.TrueString, StringComparison.OrdinalIgnoreCase))
                 {
                     return string.Empty;
                 }

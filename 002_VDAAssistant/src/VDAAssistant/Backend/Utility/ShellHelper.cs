@@ -7,7 +7,7 @@ namespace VDAAssistant.Backend.Utility
     public static partial class ShellHelper
     {
         /// <summary>
-        /// Starts a program; when waiting, its output is added to output and its exit code tells
+        /// Starts a program; when waiting, its output is written to output and its exit code tells
         /// whether it succeeded. A program that can't be started gives false.
         /// </summary>
         public static bool CreateProcess(string fileName, string arguments, ref string output, bool wait)
@@ -27,7 +27,7 @@ namespace VDAAssistant.Backend.Utility
                     {
                         return true;
                     }
-                    output += process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                    output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
                     process.WaitForExit();
                     FileLog.Instance.DebugFormat("{0} {1} exited with {2}", fileName, arguments, process.ExitCode);
                     return process.ExitCode == 0;
@@ -36,7 +36,7 @@ namespace VDAAssistant.Backend.Utility
             catch (Exception ex)
             {
                 FileLog.Instance.Error(ResourceHelper.TranslateMessage("Hint_Exception", ex.Message));
-                output += ex.Message;
+                output = ex.Message;
                 return false;
             }
         }

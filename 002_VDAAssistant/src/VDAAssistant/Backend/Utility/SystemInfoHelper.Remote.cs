@@ -1,8 +1,5 @@
 using System;
 using System.Collections;
-using System.Linq;
-using System.Management.Automation;
-using System.Net;
 using Microsoft.Win32;
 using VDAAssistant.Backend.CQL;
 using VDAAssistant.Backend.Global;
@@ -27,7 +24,7 @@ Remove-CimSession $session";
         {
             try
             {
-                string productType = InvokeRemoteScript(Variable.RemoteVDAName, ProductTypeScript);
+                string productType = InvokeRemotePowerShell(Variable.RemoteVDAName, ProductTypeScript);
                 FileLog.Instance.DebugFormat("Product type of {0}: {1}", Variable.RemoteVDAName, productType);
                 return productType.Length > 0 && productType != "1";
             }
@@ -56,36 +53,12 @@ Remove-CimSession $session";
         {
             try
             {
-                return InvokeRemoteScript(machine, script, new Hashtable { ["SessionUser"] = CQLOperation.Username ?? string.Empty, ["LogOff"] = logOff });
+                return InvokeRemotePowerShell(machine, script, new Hashtable { ["SessionUser"] = CQLOperation.Username ?? string.Empty, ["LogOff"] = logOff });
             }
             catch (Exception e)
             {
                 FileLog.Instance.Debug(ResourceHelper.TranslateMessage("Hint_Exception", e.Message));
                 return string.Empty;
-            }
-        }
-
-        /// <summary>
-        /// Runs a script of this tool that reaches the remote machine itself: it is given
-        /// -ComputerName, -Credential (the remote account) and the further parameters. Its output as
-        /// trimmed text; an error of the script is thrown.
-        /// </summary>
-        internal static string InvokeRemoteScript(string machine, string script, IDictionary parameters = null)
-        {
-            using (PowerShell ps = PowerShell.Create())
-            {
-                PSCredential credential = new PSCredential(Variable.RemoteUserName, new NetworkCredential("", Variable.RemotePassword).SecurePassword);
-                ps.AddScript(script).AddParameter("ComputerName", machine).AddParameter("Credential", credential);
-                if (parameters != null)
-                {
-                    ps.AddParameters(parameters);
-                }
-                string output = string.Join(Environment.NewLine, ps.Invoke().Select(o => o?.ToString()));
-                if (ps.Streams.Error.Count > 0)
-                {
-                    throw ps.Streams.Error[0].Exception;
-                }
-                return output.Trim();
             }
         }
     }

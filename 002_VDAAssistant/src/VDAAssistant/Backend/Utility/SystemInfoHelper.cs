@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 using System.Security.Principal;
 using System.Management.Automation;
+using System.Net;
 using System.ServiceProcess;
-using System.Text;
 using Microsoft.Win32;
 using VDAAssistant.Backend.Global;
 
@@ -111,29 +114,38 @@ namespace VDAAssistant.Backend.Utility
         }
 
         /// <summary>
-        /// Runs a PowerShell script in this process ("localhost") or, for another machine, a script
-        /// of this tool that reaches that machine (InvokeRemoteScript), and returns its output as
-        /// text. An error of the script is thrown.
+        /// Runs a PowerShell script (RunPowerShell) and returns its output as trimmed text.
         /// </summary>
-        public static string InvokeRemotePowerShell(string machine, string script)
+        public static string InvokeRemotePowerShell(string machine, string script, IDictionary parameters = null)
         {
-            if (!string.Equals(machine, "localhost", StringComparison.OrdinalIgnoreCase))
-            {
-                return InvokeRemoteScript(machine, script);
-            }
+            return string.Join(Environment.NewLine, RunPowerShell(machine, script, parameters).Select(o => o?.ToString())).Trim();
+        }
+
+        /// <summary>
+        /// Runs a PowerShell script in this process with the further parameters. For a machine other
+        /// than "localhost" it is a script of this tool that reaches that machine itself: it is also
+        /// given -ComputerName and -Credential (the remote account). An error of the script is thrown.
+        /// </summary>
+        internal static Collection<PSObject> RunPowerShell(string machine, string script, IDictionary parameters = null)
+        {
             using (PowerShell ps = PowerShell.Create())
             {
                 ps.AddScript(script);
-                StringBuilder output = new StringBuilder();
-                foreach (PSObject item in ps.Invoke())
+                if (!string.Equals(machine, "localhost", StringComparison.OrdinalIgnoreCase))
                 {
-                    output.AppendLine(item?.ToString());
+                    ps.AddParameter("ComputerName", machine)
+                        .AddParameter("Credential", new PSCredential(Variable.RemoteUserName, new NetworkCredential("", Variable.RemotePassword).SecurePassword));
                 }
+                if (parameters != null)
+                {
+                    ps.AddParameters(parameters);
+                }
+                Collection<PSObject> output = ps.Invoke();
                 if (ps.Streams.Error.Count > 0)
                 {
                     throw ps.Streams.Error[0].Exception;
                 }
-                return output.ToString();
+                return output;
             }
         }
     }
