@@ -136,12 +136,13 @@ namespace ControllerStandIn
                 return Element(response, "<ErrorId>no-available-workstation</ErrorId>");
             }
             string ticket = Guid.NewGuid().ToString("N").ToUpperInvariant();
+            string server = address + ":1494";
             string tickets = Path.Combine(folder, "tickets.json");
             JsonObject issued = File.Exists(tickets) ? JsonNode.Parse(File.ReadAllText(tickets)) as JsonObject : new JsonObject();
             issued[ticket] = new JsonObject { ["domain"] = credentials["Domain"].InnerText, ["user"] = credentials["UserName"].InnerText,
-                ["machine"] = application["machine"]?.ToString(), ["address"] = address + ":1494" };
+                ["machine"] = application["machine"]?.ToString(), ["address"] = server };
             File.WriteAllText(tickets, issued.ToJsonString());
-            return Element(response, "<ServerAddress addresstype=\"dot-port\">" + address + ":1494</ServerAddress>" + Element("ServerType", "win32")
+            return Element(response, "<ServerAddress addresstype=\"dot-port\">" + server + "</ServerAddress>" + Element("ServerType", "win32")
                 + Element("ConnectionType", "tcp") + Element("ClientType", "ica30") + Element("Ticket", ticket));
         }
 

@@ -4,10 +4,7 @@
 # machine.json) answers only to its own name (-AdminAddress).
 function Get-BrokerApplication {
     param([string]$AdminAddress)
-    $controller = (Get-Content -Raw -Path (Join-Path ([WindowsStandIn.Machine]::Folder) 'machine.json') | ConvertFrom-Json).controller
-    if (-not $controller -or $controller.name -ne $AdminAddress) {
-        throw "The controller $AdminAddress could not be contacted."
-    }
+    $null = Connect-Controller $AdminAddress
     foreach ($application in [WindowsStandIn.Machine]::Array('applications')) {
         [pscustomobject]@{
             Name                  = [string]$application['name']

@@ -4,11 +4,8 @@
 # stand-in VDA, whose DNS name is computerName.domain of machine.json.
 function Get-BrokerMachine {
     param([string]$AdminAddress, [string]$DNSName)
-    $machine = Get-Content -Raw -Path (Join-Path ([WindowsStandIn.Machine]::Folder) 'machine.json') | ConvertFrom-Json
+    $machine = Connect-Controller $AdminAddress
     $controller = $machine.controller
-    if (-not $controller -or $controller.name -ne $AdminAddress) {
-        throw "The controller $AdminAddress could not be contacted."
-    }
     if ($DNSName -in @('localhost', [System.Net.Dns]::GetHostName())) {
         $DNSName = "$($machine.computerName).$($machine.domain)"
     }
