@@ -133,7 +133,7 @@ namespace WindowsStandIn
             foreach (string arg in command.Groups["args"].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries)) start.ArgumentList.Add(arg);
             start.Environment["VDA_MACHINE"] = Folder;
             start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(RemoteVDA).Assembly.GetName().Name;
-            start.Environment["VDA_INSTALLED_RUNTIME"] = AppContext.BaseDirectory + Path.PathSeparator + Path.GetDirectoryName(typeof(System.Management.Automation.PSObject).Assembly.Location);
+            start.Environment["VDA_INSTALLED_RUNTIME"] = Path.GetDirectoryName(typeof(RemoteVDA).Assembly.Location) + Path.PathSeparator + Path.GetDirectoryName(typeof(System.Management.Automation.PSObject).Assembly.Location);
             using (Process process = Process.Start(start))
             {
                 process.StandardError.ReadToEndAsync();

@@ -102,7 +102,7 @@ namespace VDAAssistant.Tests
             Assert.Contains("PowerShell 3.0 or later", Refusal(Account));
         }
 
-        /// <summary>Runs the live session step with the XML service stand-in serving the machine's Controller data.</summary>
+        /// <summary>Runs the README's remote run with the live session, with the XML service stand-in serving the machine's Controller data.</summary>
         private static (string Output, string Log) LiveSession(Machine m, params string[] login)
         {
             File.AppendAllText(Path.Combine(RemoteVda(m), "registry.reg"), "\n[HKEY_LOCAL_MACHINE\\SOFTWARE\\Obrotro\\VirtualDesktopAgent]\n\"ListOfDDCs\"=\"localhost\"\n");
@@ -110,7 +110,7 @@ namespace VDAAssistant.Tests
             Variable.LiveSessionCheckParameters.DDCXmlPort = xml.Port.ToString();
             try
             {
-                string output = m.Program(Account.Concat(new[] { "-sessioncheck", "yes", "-stepcheck", "launchlivesessioncheck" }).Concat(login).ToArray()).Output;
+                string output = m.Program(Account.Prepend("-start").Concat(new[] { "-sessioncheck", "yes" }).Concat(login).ToArray()).Output;
                 return (output, LastRun(Machine.LogText()));
             }
             finally
