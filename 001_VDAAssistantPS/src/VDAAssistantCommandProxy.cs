@@ -63,7 +63,7 @@ namespace VDAAssistant.PS
             }
             FileLog.Instance.Debug("Binding Powershell Cmdlet inputs to internal state variables");
 
-            bool isLocal = parameters.VDAMachineName.CompareTo(LOCAL_HOST_NAME) == 0;
+            bool isLocal = string.Compare(parameters.VDAMachineName, LOCAL_HOST_NAME, true) == 0;
 
             // Bin the vda machine name
             Variable.LocalCheckEnabled = isLocal;
@@ -97,17 +97,18 @@ namespace VDAAssistant.PS
                         // Resets the handle so that the catch block still has a value to free if
                         // Alloc throws.
                         gcHandle = new GCHandle();
-                        // Builds a placeholder string of the password's length to pin; for an
-                        // 8-char password that is 8 chars or 16 bytes.
+                        // Builds a string of the password's length to pin; for an 8-char password
+                        // that is 8 chars or 16 bytes.
                         Variable.RemotePassword = new string('\0', parameters.VDAPassword.Length);
 
-                        // Pins the placeholder string, not the plain password assigned below, so
-                        // the handle refers to the earlier object.
+                        // Pins that string and copies the password into it, so the pinned string
+                        // is the only plain copy and is zeroed when the handle is freed.
                         gcHandle = GCHandle.Alloc(Variable.RemotePassword, GCHandleType.Pinned);
 
-                        string plainPassword = "";
-                        parameters.VDAPassword.Unpack(out plainPassword);
-                        Variable.RemotePassword = plainPassword;
+                        char[] plainPassword;
+                        parameters.VDAPassword.Unpack(out plainPassword, parameters.VDAPassword.Length);
+                        Marshal.Copy(plainPassword, 0, gcHandle.AddrOfPinnedObject(), plainPassword.Length);
+                        Array.Clear(plainPassword, 0, plainPassword.Length);
                     }
                     catch
                     {

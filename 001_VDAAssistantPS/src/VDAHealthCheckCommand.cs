@@ -34,8 +34,8 @@ namespace VDAAssistant.PS
         private readonly VDAHealthChecksCommonParameters context = new VDAHealthChecksCommonParameters();
         private string type;
         /// <summary>
-        /// Static, so the flag outlives one invocation within the same process and is never reset
-        /// here, which can skip the status step in later runs.
+        /// Static, so the flag outlives one invocation within the same process; each run resets it
+        /// before writing its steps.
         /// </summary>
         private static bool errorFoundInRegristrationSteps = false;
 
@@ -84,6 +84,7 @@ namespace VDAAssistant.PS
                     checkSteps = process.UpmConfigCheckSteps;
                 else
                     checkSteps = process.FinishedCheckSteps;
+                errorFoundInRegristrationSteps = false;
                 writeStatus(checkSteps);
             }
             catch (NotSupportedException ex)

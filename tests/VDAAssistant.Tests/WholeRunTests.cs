@@ -85,6 +85,11 @@ namespace VDAAssistant.Tests
             Assert.Equal(8, registration.Length);
             Assert.Equal("Failed", registration.Single(r => (string)r.Properties["Name"].Value == "VDAServiceStatusCheck").Properties["Result"].Value);
             Assert.Equal("Skipped", registration.Single(r => (string)r.Properties["Name"].Value == "VDARegistrationStatusCheck").Properties["Result"].Value);
+
+            // A later run without the earlier failure reports the status step's own failure.
+            m.Edit("machine.json", "\"displayName\": \"Obrotro Desktop Service\", \"status\": \"Stopped\"", "\"displayName\": \"Obrotro Desktop Service\", \"status\": \"Running\"");
+            registration = m.Cmdlet("Invoke-VDAHealthCheck -Type Registration").ToArray();
+            Assert.Equal("Failed", registration.Single(r => (string)r.Properties["Name"].Value == "VDARegistrationStatusCheck").Properties["Result"].Value);
         }
 
         [Fact]
