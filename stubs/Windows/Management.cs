@@ -111,7 +111,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string scope;
         private readonly ObjectQuery query;
@@ -155,9 +155,14 @@ namespace System.Management
             }
             return new ManagementObjectCollection(found);
         }
+
+        /// <summary>Holds nothing to release here.</summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementBaseObject> items;
 
@@ -175,9 +180,14 @@ namespace System.Management
         {
             return items.GetEnumerator();
         }
+
+        /// <summary>Holds nothing to release here.</summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         internal string Namespace;
         internal string ClassName;
@@ -186,6 +196,11 @@ namespace System.Management
         internal ICollection<string> Declared = new List<string>();
 
         internal ManagementBaseObject()
+        {
+        }
+
+        /// <summary>Holds nothing to release here.</summary>
+        public void Dispose()
         {
         }
 

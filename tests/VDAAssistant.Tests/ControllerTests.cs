@@ -40,6 +40,8 @@ namespace VDAAssistant.Tests
             Assert.Equal("Failed", status.Result);
             Assert.StartsWith("The Controller ddc1.corp.example cannot be reached on its communication port.", status.Errors.Single());
             Assert.Equal(3, Rows(status, "Failed").Length);
+            // Each failed row tells its own reason.
+            Assert.Equal(3, status.ExecutedSteps.Where(s => s.Result == "Failed").Select(s => s.Message).Distinct().Count());
         }
 
         [Fact]

@@ -56,6 +56,18 @@ namespace VDAAssistant.Tests
         }
 
         [Fact]
+        public void RemoteStartFailsWhenTheVdasLogEndsBeforeItsLastStep()
+        {
+            using Machine m = new Machine();
+            // A policy value that is no number stops the VDA's last step, so its log ends early.
+            File.AppendAllText(Path.Combine(RemoteVda(m), "registry.reg"), "\n[HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer]\n\"DisableCurrentUserRun\"=\"yes\"\n");
+            Assert.Equal(1, m.Program(Account.Prepend("-start").ToArray()).Code);
+            string log = LastRun(Machine.LogText());
+            Assert.Contains("One or more tests failed.", log);
+            Assert.DoesNotContain("All tests passed.", log);
+        }
+
+        [Fact]
         public void RemoteHealthCheckCmdletWritesTheVdasResults()
         {
             using Machine m = new Machine();
@@ -83,6 +95,7 @@ namespace VDAAssistant.Tests
             string log = LastRun(Machine.LogText());
             Assert.Contains("is this machine: the check runs locally.", log);
             Assert.Contains("Start VDA health check...", log);
+            Assert.Contains("not available for 'Run locally'", m.Program("-start", "-remotemachine", Environment.MachineName + ".corp.example", "-username", "u", "-password", "p", "-sessioncheck", "yes").Output);
         }
 
         [Fact]

@@ -53,6 +53,12 @@ namespace VDAAssistant.Tests
             }
             using (var m = new Machine())
             {
+                // A 2203 VDA without the Flash service still has the optional services after it checked.
+                m.Edit("machine.json", "\"Obrotro Group Policy Engine\", \"status\": \"Running\"", "\"Obrotro Group Policy Engine\", \"status\": \"Stopped\"");
+                Assert.Contains("some optional services are not", Run(m, "Invoke-VDASessionLaunchServiceStatusCheck").Single().Errors.Single());
+            }
+            using (var m = new Machine())
+            {
                 AddEvent(m, "Application", "Obrotro ICA Service", "Warning");
                 Assert.Equal("Passed", Run(m, "Invoke-VDASessionLaunchServiceStatusCheck").Single().Result);
                 AddEvent(m, "Application", "Obrotro ICA Service", "Error");
@@ -94,6 +100,11 @@ namespace VDAAssistant.Tests
             CheckStatus[] records = Run(m, "Invoke-VDARemoteDesktopServicesClientAccessLicensesCheck");
             Assert.Equal(new[] { "Passed", "Failed" }, records.Select(r => r.Result));
             Assert.Contains("No remote desktop client access license", records[1].Errors.Single());
+
+            m.Edit("machine.json", ", \"SpecifiedLSList\": [\"lic1.corp.example\"]", "");
+            Run(m, "Invoke-VDARemoteDesktopServicesClientAccessLicensesCheck");
+            string log = Machine.LogText();
+            Assert.Contains("CheckRDSLicensingStatus returned ErrorPerDeviceNoLicenseServer", log.Substring(log.LastIndexOf("Client Access Licenses)  Begin.")));
         }
 
         [Fact]

@@ -56,7 +56,8 @@ namespace Obrotro.Cds.ADSupport
                 });
                 searcher.SearchScope = SearchScope.Subtree;
 
-                foreach (SearchResult r in searcher.FindAll())
+                using SearchResultCollection results = searcher.FindAll();
+                foreach (SearchResult r in results)
                 {
 
                     AdControllerInfo controllerInfo = new AdControllerInfo();
@@ -76,7 +77,7 @@ namespace Obrotro.Cds.ADSupport
                         // The SCP's "name" value is used as the GUID of the controller's computer
                         // object. That object is bound by GUID to read its name, DN and DNS host
                         // name.
-                        DirectoryEntry e0 = new DirectoryEntry(string.Format(CultureInfo.InvariantCulture, AdSupportConstants.LdapPrefix + "<GUID={0}>", r.Properties["name"][0]));
+                        using DirectoryEntry e0 = new DirectoryEntry(string.Format(CultureInfo.InvariantCulture, AdSupportConstants.LdapPrefix + "<GUID={0}>", r.Properties["name"][0]));
                         e0.RefreshCache();
                         // Example: "CN=DDC01" becomes "DDC01".
                         controllerInfo.ControllerName = e0.Name.Substring(3); // chop off "CN="
@@ -133,7 +134,14 @@ namespace Obrotro.Cds.ADSupport
             catch (COMException e)
             {
                 FileLog.Instance.Error(ResourceHelper.TranslateMessage("Hint_Exception", e.Message));
+                Dispose();
                 throw new AdSupportException(AdSupportError.InvalidBaseOu, bindingPath, e);
+            }
+            catch (AdSupportException)
+            {
+                // Closes the entries already bound before the failure is passed on.
+                Dispose();
+                throw;
             }
         }
 
@@ -183,7 +191,7 @@ namespace Obrotro.Cds.ADSupport
         ~AdFarm()
         {
             // The finalizer path releases nothing. Directory entries are closed only through
-            // Dispose().
+            // Dispose(), which the constructor also calls when verification fails.
             Dispose(false);
         }
 
@@ -205,15 +213,15 @@ namespace Obrotro.Cds.ADSupport
         /// </param>
         protected virtual void Dispose(bool disposing)
         {
-            // Closes the servers group, then the container, then the base OU. All three are set
-            // once construction succeeds.
+            // Closes the servers group, then the container, then the base OU, each only while it
+            // is still set, so a second call or a failed construction closes nothing twice.
             if (disposing)
             {
-                _mServersGroup.Close();
+                _mServersGroup?.Close();
                 _mServersGroup = null;
-                _mServersContainer.Close();
+                _mServersContainer?.Close();
                 _mServersContainer = null;
-                _mBaseOu.Close();
+                _mBaseOu?.Close();
                 _mBaseOu = null;
             }
         }
@@ -279,7 +287,8 @@ namespace Obrotro.Cds.ADSupport
                 }
 
                 // Verify the Keywords of the Farm SCP.
-                PropertyValueCollection keywords = _mBaseOu.Children.Find("CN=Farm SCP").Properties["keywords"];
+                using DirectoryEntry farmScp = _mBaseOu.Children.Find("CN=Farm SCP");
+                PropertyValueCollection keywords = farmScp.Properties["keywords"];
                 // A missing Farm SCP child makes Find throw DirectoryServicesCOMException, which
                 // is reported as InvalidBaseOuStructure.
                 if (!keywords.Contains(AdSupportConstants.XenDesktopGuidKeyword))

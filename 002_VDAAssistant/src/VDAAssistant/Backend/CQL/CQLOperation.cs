@@ -115,8 +115,9 @@ namespace VDAAssistant.Backend.CQL
             }
             try
             {
-                StreamReader sr = new StreamReader(request.GetResponse().GetResponseStream());
-                StreamWriter sw = File.CreateText(responseFilePath);
+                using WebResponse response = request.GetResponse();
+                using StreamReader sr = new StreamReader(response.GetResponseStream());
+                using StreamWriter sw = File.CreateText(responseFilePath);
                 string responseClientData = sr.ReadToEnd();
                 responseClientData = responseClientData.Replace("<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">", "");
                 sw.WriteLine(responseClientData);
@@ -204,7 +205,7 @@ namespace VDAAssistant.Backend.CQL
                     {
                         flag = true;
                         SaveICAFile(info, false);
-                        System.Diagnostics.Process.Start(Variable.LiveSessionCheckParameters.ICAClientPath, ICAFileLocation);
+                        System.Diagnostics.Process.Start(Variable.LiveSessionCheckParameters.ICAClientPath, new[] { ICAFileLocation });
                         break;
                     }
                 }
@@ -217,7 +218,7 @@ namespace VDAAssistant.Backend.CQL
                         {
                             flag = true;
                             SaveICAFile(info, true);
-                            System.Diagnostics.Process.Start(Variable.LiveSessionCheckParameters.ICAClientPath, ICAFileLocation);
+                            System.Diagnostics.Process.Start(Variable.LiveSessionCheckParameters.ICAClientPath, new[] { ICAFileLocation });
                             break;
                         }
                     }
@@ -238,6 +239,10 @@ namespace VDAAssistant.Backend.CQL
 
         private static void InitialParameter()
         {
+            // Cleared first, so a failed lookup below leaves them empty rather than those of an
+            // earlier call.
+            VDAAddress = null;
+            DDCAddress = null;
             try
             {
                 appList = new List<AppDataInfo>();
@@ -298,7 +303,7 @@ namespace VDAAssistant.Backend.CQL
             xmlwriter.WriteStartElement("SessionSettings");
             xmlwriter.WriteElementString("ColorDepth", "24bpp");
             xmlwriter.WriteElementString("EncryptionLevel", "basic");
-            xmlwriter.WriteString(Username.Substring(0, Username.IndexOf("\\")));
+            xmlwriter.WriteElementString("Domain", Username.Substring(0, Username.IndexOf("\\")));
             xmlwriter.WriteElementString("UserName", Username.Substring(Username.IndexOf("\\") + 1));
             xmlwriter.WriteStartElement("FarmName");
             xmlwriter.WriteEndElement();
@@ -338,8 +343,9 @@ namespace VDAAssistant.Backend.CQL
             }
             try
             {
-                StreamReader sr = new StreamReader(request.GetResponse().GetResponseStream());
-                StreamWriter sw = File.CreateText(System.IO.Path.GetTempPath() + "\\response.xml");
+                using WebResponse response = request.GetResponse();
+                using StreamReader sr = new StreamReader(response.GetResponseStream());
+                using StreamWriter sw = File.CreateText(System.IO.Path.GetTempPath() + "\\response.xml");
                 string responseClientData = sr.ReadToEnd();
                 responseClientData = responseClientData.Replace("<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">", "");
                 sw.WriteLine(responseClientData);
@@ -408,7 +414,7 @@ namespace VDAAssistant.Backend.CQL
             ICAFileLocation = System.IO.Path.GetTempPath() + "\\ObrotroQuickLaunch" + random.Next(1, 50) + ".ica";
             try
             {
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(ICAFileLocation, false);
+                using System.IO.StreamWriter sw = new System.IO.StreamWriter(ICAFileLocation, false);
                 sw.WriteLine("[Encoding]");
                 sw.WriteLine("InputEncoding = ISO8859_1");
                 sw.WriteLine("[WFClient]");
@@ -460,8 +466,12 @@ namespace VDAAssistant.Backend.CQL
                 sw.WriteLine("DriverNameWin32=PDCOMPN.DLL");
                 sw.Close();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // The client is not started without a whole launch file; launchICASession reports
+                // the error.
+                FileLog.Instance.Error(ResourceHelper.TranslateMessage("Hint_Exception", e.Message));
+                throw;
             }
         }
 

@@ -50,7 +50,7 @@ namespace VDAAssistant.Backend.CheckStep
         public static AutoFixResult OutputPortOccupationDetail()
         {
             AutoFixResult autoFixResult = new AutoFixResult();
-            string output = "  get-nettcpconnection -LocalPort 80,443,1494,2598,8008,16500,16501,16502,16503,16504,16505,16506,16057,16508,16509 -ErrorAction SilentlyContinue | select LocalPort,State,@{Name='Process';Expression={(Get-Process -Id $_.OwningProcess).ProcessName}} |sort LocalPort | Out-String ";
+            string output = "  get-nettcpconnection -LocalPort 80,443,1494,2598,8008,16500,16501,16502,16503,16504,16505,16506,16507,16508,16509 -ErrorAction SilentlyContinue | select LocalPort,State,@{Name='Process';Expression={(Get-Process -Id $_.OwningProcess).ProcessName}} |sort LocalPort | Out-String ";
             FileLog.Instance.InfoFormat("Ports are used by following processes: ");            
                       
             autoFixResult.CommandForOutput = output;

@@ -161,15 +161,16 @@ namespace VDAAssistant.Backend.CheckStep
             // entries.
             Utility.NetworkHelper.ReadHostsFile();
 
-            // All three sub-checks share one message variable, so after they run it holds only the
-            // text from the last check that wrote it, here the registry check.
-            bool flagAdConfig = CheckDdcConnectionByAd(ref message);
+            // Each sub-check keeps its own message; the step's message is the registry check's.
+            string adMessage = "";
+            string personalMessage = "";
+            bool flagAdConfig = CheckDdcConnectionByAd(ref adMessage);
             if (flagAdConfig)
             {
                 AddCheckStepResult(CHECK_STEP_DDC_AD_CONFIG, "Passed", "");
             }
 
-            bool flagPersonal = CheckDdcConnectionByPersonality(ref message);
+            bool flagPersonal = CheckDdcConnectionByPersonality(ref personalMessage);
             if (flagPersonal)
             {
                 AddCheckStepResult(CHECK_STEP_DDC_PERSONAL_FILE, "Passed", "");
@@ -198,16 +199,16 @@ namespace VDAAssistant.Backend.CheckStep
             }
             else
             {
-                // Only reached when every check failed, and each failed row gets the same shared
+                // Only reached when every check failed, and each failed row gets its own check's
                 // message.
                 if (!flagAdConfig)
                 {
-                    AddCheckStepResultFailed(CHECK_STEP_DDC_AD_CONFIG, message);
+                    AddCheckStepResultFailed(CHECK_STEP_DDC_AD_CONFIG, adMessage);
                 }
 
                 if (!flagPersonal)
                 {
-                    AddCheckStepResultFailed(CHECK_STEP_DDC_PERSONAL_FILE, message);
+                    AddCheckStepResultFailed(CHECK_STEP_DDC_PERSONAL_FILE, personalMessage);
                 }
 
                 if (!flagRegistry)

@@ -35,14 +35,14 @@ namespace VDAAssistant.Backend.CheckStep
             FileLog.Instance.InfoFormat(">>>>Step {0}: ({1})  Begin. <<<<", StepNumber, Name);
             string lastMsg;
 
-            bool localhostDnsOk = NetworkHelper.CheckLocalHostDns(out lastMsg);
+            bool localhostDnsOk = NetworkHelper.CheckLocalHostDns(out string dnsMsg);
             if (localhostDnsOk)
             {
                 AddCheckStepResultPassed(CHECK_STEP_DOMAIN_DNS);
             }
             else
             {
-                AddCheckStepResultFailed(CHECK_STEP_DOMAIN_DNS, lastMsg);
+                AddCheckStepResultFailed(CHECK_STEP_DOMAIN_DNS, dnsMsg);
             }
 
             bool checkDomainResult = CheckMachineAndDomainMembership(out lastMsg);
@@ -55,8 +55,8 @@ namespace VDAAssistant.Backend.CheckStep
                 AddCheckStepResultFailed(CHECK_STEP_DOMAIN_MEMBERSHIP, lastMsg);
             }
 
-            // The step message is whatever the membership check left last, so on a DNS-only
-            // failure the membership text still appears alongside the failed status.
+            // The step message is the membership check's, or the DNS check's when only that
+            // failed.
             if (localhostDnsOk && checkDomainResult)
             {
                 Result = CheckStatus.Passed;
@@ -66,7 +66,7 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 Result = CheckStatus.Failed;
 
-                Message = lastMsg;
+                Message = checkDomainResult ? dnsMsg : lastMsg;
 
                 // Only an unreachable domain controller gets its own help link; every other
                 // failure, including DNS, shares the general one.
@@ -105,10 +105,11 @@ namespace VDAAssistant.Backend.CheckStep
             FileLog.Instance.InfoFormat("OS Version = {0}", Variable.Os.VersionString);
             FileLog.Instance.InfoFormat("Platform = X{0} Platform", Variable.PlatformNum);
 
-            ManagementObjectSearcher moSearch = new ManagementObjectSearcher(new SelectQuery("Win32_ComputerSystem"));
+            using ManagementObjectSearcher moSearch = new ManagementObjectSearcher(new SelectQuery("Win32_ComputerSystem"));
+            using ManagementObjectCollection computers = moSearch.Get();
             // Assumes WMI returns one Win32_ComputerSystem row; if none comes back the indexer
             // below throws, and nothing here catches it.
-            ManagementObject moComputer = moSearch.Get().Cast<ManagementObject>().FirstOrDefault();
+            using ManagementObject moComputer = computers.Cast<ManagementObject>().FirstOrDefault();
 
             ushort domainRole = (ushort)moComputer["DomainRole"];
             string domain = (string)moComputer["Domain"];

@@ -47,7 +47,7 @@ namespace VDAAssistant.Backend.CheckStep
         /// </summary>
         private bool? checkDotNetFrameworkRegistryKey(ref string message)
         {
-            RegistryKey ndpKey = getNdpKey();
+            using RegistryKey ndpKey = getNdpKey();
 
             if (ndpKey == null)
             {
@@ -74,13 +74,13 @@ namespace VDAAssistant.Backend.CheckStep
         private RegistryKey getNdpKey()
         {
             //HKEY_LOCAL_MACHINE\Software\Microsoft\NET Framework Setup\NDP
-            RegistryKey ncKey = Registry.LocalMachine.OpenSubKey("Software");
+            using RegistryKey ncKey = Registry.LocalMachine.OpenSubKey("Software");
             if (ncKey != null)
             {
-                RegistryKey microsoftKey = ncKey.OpenSubKey("Microsoft");
+                using RegistryKey microsoftKey = ncKey.OpenSubKey("Microsoft");
                 if (microsoftKey != null)
                 {
-                    RegistryKey ndpKeyTop = microsoftKey.OpenSubKey("NET Framework Setup");
+                    using RegistryKey ndpKeyTop = microsoftKey.OpenSubKey("NET Framework Setup");
                     if (ndpKeyTop != null)
                     {
                         // Opened step by step so a missing level gives null instead of an
@@ -94,7 +94,7 @@ namespace VDAAssistant.Backend.CheckStep
 
         private bool checkNdpInstallation(RegistryKey ndpKey, string version)
         {
-            RegistryKey ndpInstallationKey = ndpKey.OpenSubKey(version);
+            using RegistryKey ndpInstallationKey = ndpKey.OpenSubKey(version);
             if (ndpInstallationKey == null)
             {
                 return false;
@@ -107,6 +107,12 @@ namespace VDAAssistant.Backend.CheckStep
                 if (int.Parse(version.Substring(1, 1)) >= 3)
                 {
                     object result = ndpInstallationKey.GetValue("Install");
+                    // Version 4 keeps its Install value under its Full or Client subkey.
+                    if (result == null)
+                    {
+                        using RegistryKey profileKey = ndpInstallationKey.OpenSubKey("Full") ?? ndpInstallationKey.OpenSubKey("Client");
+                        result = profileKey?.GetValue("Install");
+                    }
                     // The cast assumes Install is stored as a DWORD; any other type throws and is
                     // logged as a parse failure.
                     if (result != null && ((int)result > 0))

@@ -158,10 +158,8 @@ namespace VDAAssistant.Backend.CheckStep
             string value = null;
             if (RegistryAccessHelper.GetRegistryValue(Registry.LocalMachine, ServicesRegKeyName, ValueName, ref value))
             {
-                // Strips the first and last character, assuming the path is wrapped in quotes. An
-                // unquoted path loses real characters and fails File.Exists; a value shorter than
-                // two characters throws.
-                value = value.Substring(1, value.Length - 2);
+                // Strips the quotes that the path may be wrapped in.
+                value = value.Trim('"');
                 if (File.Exists(value))
                     return true;
             }
@@ -247,7 +245,7 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 // Constructing the class may not contact WMI yet; reading ClassPath below is what
                 // is expected to surface a missing namespace or class.
-                ManagementClass mnClass = new ManagementClass(wmiPath, wmiClass, null);
+                using ManagementClass mnClass = new ManagementClass(wmiPath, wmiClass, null);
 
                 if (mnClass != null && mnClass.ClassPath != null)
                     return true;

@@ -180,9 +180,9 @@ namespace VDAAssistant.Backend.CheckStep
                     {
                         if (serviceName == "CtxFlashSvc" && new Version(Variable.VDAVersion).Major >= 1912)
                         {
-                            // This returns true from the whole loop, so any services listed after
-                            // CtxFlashSvc are not checked.
-                            return true;
+                            // Only CtxFlashSvc is passed over; the services listed after it are
+                            // still checked.
+                            continue;
                         }
                     }
                     catch { }
@@ -216,13 +216,13 @@ namespace VDAAssistant.Backend.CheckStep
                 // The DMTF string carries the local UTC offset, so the WMI comparison is time-zone
                 // aware. Example: 10:05 local gives a lower bound of 10:00.
                 var query = ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddMinutes(-5));
-                var searcher = new ManagementObjectSearcher(string.Format(Wmieventquery + query + "'"));
-                // Each Get() call runs the WMI query again, so the count logged and the events
-                // enumerated can differ.
-                if (searcher.Get().Count > 0)
+                using var searcher = new ManagementObjectSearcher(string.Format(Wmieventquery + query + "'"));
+                // The query runs once, so the count logged and the events enumerated agree.
+                using var found = searcher.Get();
+                if (found.Count > 0)
                 {
-                    FileLog.Instance.InfoFormat("A number of importent errors/warning({0}) have been logged into the event log in the last {1} minutes, please check the logs for more details.", searcher.Get().Count, -5);
-                    foreach (ManagementObject m in searcher.Get())
+                    FileLog.Instance.InfoFormat("A number of importent errors/warning({0}) have been logged into the event log in the last {1} minutes, please check the logs for more details.", found.Count, -5);
+                    foreach (ManagementObject m in found)
                     {
                         // The Type is read from the MOF text of each event, so a change in that
                         // text format would let warnings through as errors.

@@ -134,7 +134,7 @@ namespace VDAAssistant.Backend.CheckStep
             DateTime lastUpdateDatetime;            
             var latestIndex = 0;
 
-            var regUserRoot = keyRoot.OpenSubKey(subPath);
+            using var regUserRoot = keyRoot.OpenSubKey(subPath);
             if (regUserRoot == null)
             {
                 return false;
@@ -152,7 +152,7 @@ namespace VDAAssistant.Backend.CheckStep
             for (var i = 0; i < userSubKeyNames.Length; i++)
             {
                 var subKeyName = userSubKeyNames[i];
-                var regUser = regUserRoot.OpenSubKey(subKeyName);
+                using var regUser = regUserRoot.OpenSubKey(subKeyName);
 
                 if (regUser == null)
                 {
@@ -161,7 +161,7 @@ namespace VDAAssistant.Backend.CheckStep
                 // Writes to the console, not to the log file.
                 Console.WriteLine(regUser.ToString());
 
-                var regUserEvent = regUser.OpenSubKey(VALUE_NAME_EVENTS);
+                using var regUserEvent = regUser.OpenSubKey(VALUE_NAME_EVENTS);
                 if (regUserEvent == null)
                 {
                     continue;

@@ -106,7 +106,7 @@ namespace VDAAssistant.Backend.CheckStep
                 // Any package name containing KB2870165 counts as installed. A missing key throws
                 // inside the try and reads as not installed.
                 const string _pathForHotfixInstalled = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\Packages";
-                var regVersion = Registry.LocalMachine.OpenSubKey(_pathForHotfixInstalled);
+                using var regVersion = Registry.LocalMachine.OpenSubKey(_pathForHotfixInstalled);
                 string[] subkeysname = regVersion.GetSubKeyNames();
                 foreach (var ks in subkeysname)
                 {

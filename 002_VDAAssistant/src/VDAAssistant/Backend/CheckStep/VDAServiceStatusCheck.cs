@@ -115,14 +115,14 @@ namespace VDAAssistant.Backend.CheckStep
                 // Covers a five-minute window, for example a run at 10:05 looks at entries from
                 // 10:00 on. The -5 in the log line below is this same window.
                 string strTimeStamp = ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddMinutes(-5));
-                ManagementObjectSearcher manobj = new ManagementObjectSearcher(string.Format(Wmieventquery + strTimeStamp + "'"));
+                using ManagementObjectSearcher manobj = new ManagementObjectSearcher(string.Format(Wmieventquery + strTimeStamp + "'"));
 
-                // Each Get() call runs the WMI query again, so the count logged and the entries
-                // walked can differ if new events arrive in between.
-                if (manobj.Get().Count > 0)
+                // The query runs once, so the count logged and the entries walked agree.
+                using ManagementObjectCollection events = manobj.Get();
+                if (events.Count > 0)
                 {
-                    LogFile.FileLog.Instance.InfoFormat("A number of importent errors/warning({0}) have been logged into the event log in the last {1} minutes, please check the logs for more details.", manobj.Get().Count, -5);
-                    foreach (ManagementObject obj in manobj.Get())
+                    LogFile.FileLog.Instance.InfoFormat("A number of importent errors/warning({0}) have been logged into the event log in the last {1} minutes, please check the logs for more details.", events.Count, -5);
+                    foreach (ManagementObject obj in events)
                     {
                         // Warnings are dropped by searching the MOF text, so only entries without
                         // Type = "Warning" are collected.

@@ -197,12 +197,18 @@ namespace VDAAssistant.Backend.CommandLine
                     return true;
                 }
                 // A non-empty result here means the name refers to this machine, so the run falls
-                // back to a local check and the remote preconditions are skipped.
+                // back to a local check: the local admin precheck runs and the remote
+                // preconditions are skipped.
                 if (NetworkHelper.CheckMachineName().Length != 0) //local
                 {
                     Variable.RemoteCheckEnabled = false;
                     Variable.LocalCheckEnabled = true;
-                    return false;
+                    if (SystemInfoHelper.LocalAdminPrecheck().Length > 0)
+                    {
+                        FileLog.Instance.Info("You must run this tool as an administrator.");
+                        DisplayFooter();
+                        return true;
+                    }
                 }
                 else //remote
                 {

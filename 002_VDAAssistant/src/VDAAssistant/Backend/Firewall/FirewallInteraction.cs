@@ -68,10 +68,9 @@ namespace VDAAssistant.Backend.Firewall
         //Create advance firewall instance, it wiill fail in if os version is less than Vista.
         private void CreateFwProfile2()
         {
-            // Unlike the guarded path in GetInstance, any activation failure here propagates out
-            // of the constructor. IsAdvFirewallSupported therefore reports false only if
-            // activation returned null.
-            _fwPolicy2 = (Interop.INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID(ProgidAdvFirewall));
+            // Goes through the guarded path in GetInstance, so an activation failure leaves it null
+            // and IsAdvFirewallSupported reports false.
+            _fwPolicy2 = (Interop.INetFwPolicy2)GetInstance(ProgidAdvFirewall);
         }
 
         //
@@ -608,10 +607,10 @@ namespace VDAAssistant.Backend.Firewall
                 // still possible when BlockPorts is appended to.
                 BlockPorts = string.Join(",", retPorts.Select(x => x.ToString()).ToArray()); ;
             }
-            else
+            else if (retPorts.Count > 0)
             {
-                // Appends to the caller's earlier result, so repeated calls accumulate ports
-                // separated by commas.
+                // Appends this call's ports to the caller's earlier result, so repeated calls
+                // accumulate ports separated by commas.
                 BlockPorts = BlockPorts + "," + string.Join(",", retPorts.Select(x => x.ToString()).ToArray());
             }
             return addressAny;
@@ -846,7 +845,7 @@ namespace VDAAssistant.Backend.Firewall
                     {
                         FileLog.Instance.Debug("Outbound rules do not allow port: " + rule.Value);
                         retPorts.Add(rule.Value);
-                        message = ResourceHelper.TranslateMessage("E_Fail_Windows_Firewall_Out", Variable.AnyPortNum);
+                        message = ResourceHelper.TranslateMessage("E_Fail_Windows_Firewall_Out", rule.Value);
                         result = false;
                     }
                 }

@@ -43,9 +43,10 @@ namespace VDAAssistant.Backend.RDS_CAL
             var serverName = System.Net.Dns.GetHostEntry("LocalHost").HostName;
             var namespacea = @"\\.\root\cimv2\TerminalServices:Win32_TerminalServiceSetting.ServerName=""" + serverName + @"""";
             wmiTSObject = new WmiObject(namespacea);
-            ManagementObjectSearcher moq = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+            using ManagementObjectSearcher moq = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+            using ManagementObjectCollection systems = moq.Get();
             // Single throws unless the query returns exactly one operating system object.
-            var win32OperatingSystem = moq.Get().OfType<ManagementObject>().Single();
+            using var win32OperatingSystem = systems.OfType<ManagementObject>().Single();
             // ProductType is cast without a range check, so a value outside 1 to 3 yields an
             // unnamed WindowsProductType.
             WindowsType = (WindowsProductType)int.Parse(win32OperatingSystem.GetPropertyValue("ProductType").ToString());
@@ -203,7 +204,8 @@ namespace VDAAssistant.Backend.RDS_CAL
             // is thrown to the caller of CheckRDSLicensingStatus.
             if (int.TryParse(returnValue, out retValue) && retValue == 0)
             {
-                return (string[])wmiOutParams.GetPropertyValue("SpecifiedLSList");
+                // WMI gives null rather than an empty list when no license server is configured.
+                return (string[])wmiOutParams.GetPropertyValue("SpecifiedLSList") ?? new string[0];
             }
 
             Log.InfoFormat("GetRDSLicenseGracePeriod: Getting GetSpecifiedLicenseServerList failed: returnValue is {0}", returnValue);

@@ -256,18 +256,17 @@ namespace VDAAssistant.Backend.Remote
                 pipeline.Commands.Add(myCommand);
                 pipeline.Invoke();
                 // Success depends only on whether the pipeline wrote any errors; the script's
-                // output is not checked.
-                if (pipeline.Error.Count > 0)
+                // output is not checked. The count is taken before the errors are read off.
+                bool succeeded = pipeline.Error.Count == 0;
+                if (!succeeded)
                 {
-                    // If Read() returns something other than a Collection<ErrorRecord>,
-                    // errorMessage is not set. The method still returns false below, which leaves
-                    // Run to show whatever errorMessage held before.
-                    var results = pipeline.Error.Read() as Collection<ErrorRecord>;
+                    // ReadToEnd takes every error the script wrote, each an error record.
+                    var results = pipeline.Error.ReadToEnd();
                     if (results != null)
                     {
                         foreach (var errorRecord in results)
                         {
-                            FileLog.Instance.Debug("Remote execution failure: " + errorRecord.Exception.Message);
+                            FileLog.Instance.Debug("Remote execution failure: " + errorRecord);
                         }
                         errorMessage = ResourceHelper.TranslateMessage("Remote_Error_Remote_Run");
                         FileLog.Instance.Info(errorMessage);
@@ -280,7 +279,7 @@ namespace VDAAssistant.Backend.Remote
                 executerunspace.Close();
                 // This is only reached if no exception was thrown. On an exception the runspace is
                 // not closed here.
-                return pipeline.Error.Count == 0;
+                return succeeded;
             }
             catch (Exception e)
             {
@@ -504,9 +503,9 @@ namespace VDAAssistant.Backend.Remote
                     sw.Close();
                     di.Delete();
                     // The log ended early. If no more than two results were parsed, the remaining
-                    // steps are marked Skipped. Otherwise they are left unfinished, and the
-                    // overall status comes from the failure count alone.
-                    handleSkippedSteps(ref i);
+                    // steps are marked Skipped. Otherwise they are left unfinished, and the run
+                    // fails.
+                    handleSkippedSteps(ref i, max);
                     postFailureResult(i, max);
                 }
             }
@@ -761,13 +760,14 @@ namespace VDAAssistant.Backend.Remote
 
         /// <summary>
         /// Steps that were never reported are marked Skipped only when the log stopped within the
-        /// first two results. The steps past that point are assumed not to have run.
+        /// first two results. The steps past that point are assumed not to have run. The live
+        /// session step, past max, is left to LaunchLiveSession.
         /// </summary>
-        private void handleSkippedSteps(ref int i)
+        private void handleSkippedSteps(ref int i, int max)
         {
             if (i <= 2)
             {
-                while (i < mrc.AllCheckSteps.Count)
+                while (i < max)
                 {
                     mrc.CurrentCheckStep = mrc.AllCheckSteps[i];
                     mrc.CurrentCheckStep.Result = CheckStatus.Skipped;
@@ -800,14 +800,15 @@ namespace VDAAssistant.Backend.Remote
         }
         private void postFailureResult(int i, int max)
         {
-            // This only changes anything when the log ended early. Unlike the other completion
-            // paths, it does not set Variable.ReturnCode.
+            // This only changes anything when the log ended early past the first two results: the
+            // steps after the last result never ran, which counts as one more failure.
             if (i < max)
             {
                 lock (mrc.PropertyLock)
                 {
                     mrc.IsFinished = true;
                     mrc.IsUPMFinished = true;
+                    mrc.FailureCheckStepsCount++;
                     if (mrc.FailureCheckStepsCount > 0)
                     {
                         mrc.Result = CheckStatus.Failed;
@@ -820,7 +821,7 @@ namespace VDAAssistant.Backend.Remote
                         mrc.Message = "Your VDA is able to register itself to Controller.";
                         FileLog.Instance.Info("All tests passed. The VDA can communicate and register with the Controller.");
                     }
-
+                    Variable.ReturnCode = (int)mrc.Result;
                 }
             }
         }

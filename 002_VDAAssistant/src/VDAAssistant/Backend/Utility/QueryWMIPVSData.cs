@@ -49,21 +49,26 @@ namespace VDAAssistant.Backend.Utility
             }
         }
 
-        public class WMIObjectCollection : IWMIObjectCollection
+        public class WMIObjectCollection : IWMIObjectCollection, IDisposable
         {
             private ManagementObjectCollection real;
             public WMIObjectCollection(string scopeString, string queryString)
             {
                 var ms = new ManagementScope(scopeString);
                 var fq = new ObjectQuery(queryString);
-                var search = new ManagementObjectSearcher(ms, fq);
+                using var search = new ManagementObjectSearcher(ms, fq);
                 real = search.Get();
             }
 
             public WMIObjectCollection(string queryString)
             {
-                var search = new ManagementObjectSearcher(queryString);
+                using var search = new ManagementObjectSearcher(queryString);
                 real = search.Get();
+            }
+
+            public void Dispose()
+            {
+                real.Dispose();
             }
 
             public int Count

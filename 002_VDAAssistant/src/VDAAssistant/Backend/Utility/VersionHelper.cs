@@ -23,7 +23,9 @@ namespace VDAAssistant.Backend.Utility
         {
             //get the latest version from remote server
             string versionStr = GetRemoteFile(Constant.VersionServerURL);
-            if (string.IsNullOrEmpty(versionStr))
+            // A response that is not a dotted version such as "2.1.0" (an error page, or one with
+            // a trailing newline) counts as no answer.
+            if (string.IsNullOrEmpty(versionStr) || !Version.TryParse(versionStr, out LatestBinaryVersion))
             {
                 Message = "Cannot get newest version number from remote server.";
                 Result = false;
@@ -31,10 +33,6 @@ namespace VDAAssistant.Backend.Utility
 
                 return;
             }
-            // Throws if the response is not a dotted version such as "2.1.0"; a trailing newline
-            // from the server would also make it fail.
-            LatestBinaryVersion = new Version(versionStr);
-
             // get currnet version
             GetCurrentVersion();
 
@@ -74,8 +72,8 @@ namespace VDAAssistant.Backend.Utility
                 //https://stackoverflow.com/questions/60859813/trust-failure-with-opc-net-library-on-net-framework-4-5-2-net-4-6/60964536#60964536
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(fileUrl);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream s = response.GetResponseStream();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using Stream s = response.GetResponseStream();
                 int count = 0;
                 StringBuilder sb = new StringBuilder();
                 byte[] buf = new byte[1024];

@@ -107,10 +107,11 @@ namespace VDAAssistant.Backend.WorkFlow
                     {
                         handleUpmConfigCheckStep();
                         // The UPM step waits until the whole UPM group is done and
-                        // FinishCheckStepsCount has been raised by 35, so jumping the index to
-                        // that count skips the other 34 UPM entries. This only lines up if the UPM
-                        // entries come last, as BuildCheckSteps adds them.
-                        i = FinishCheckStepsCount;
+                        // FinishCheckStepsCount has been raised by 35, so setting the index to one
+                        // less than that count skips the other 34 UPM entries and the loop goes on
+                        // with the step after them. This only lines up if the UPM entries come
+                        // after every other local step, as BuildCheckSteps adds them.
+                        i = FinishCheckStepsCount - 1;
                         IsUPMFinished = true;
                         continue;
                     }
