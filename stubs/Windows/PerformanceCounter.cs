@@ -8,7 +8,7 @@ using System.IO;
 
 namespace System.Diagnostics
 {
-    public sealed class PerformanceCounter
+    public sealed class PerformanceCounter : IDisposable
     {
         private readonly string categoryName;
         private readonly string counterName;
@@ -47,6 +47,11 @@ namespace System.Diagnostics
             string stat = File.ReadAllText("/proc/" + pid + "/stat");
             string[] fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
             return int.Parse(fields[1], CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Holds nothing to release here.</summary>
+        public void Dispose()
+        {
         }
     }
 }

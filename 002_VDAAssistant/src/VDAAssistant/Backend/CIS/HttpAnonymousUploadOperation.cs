@@ -76,6 +76,7 @@ namespace VDAAssistant.Backend.CIS
                     if (httpResponse != null)
                     {
                         FileLog.Instance.Error("HTTP Status Code: " + (int)httpResponse.StatusCode);
+                        httpResponse.Close();
                     }
                 }
             }
@@ -93,7 +94,7 @@ namespace VDAAssistant.Backend.CIS
 
             using (Stream stream = conn.GetRequestStream())
             {
-                using (FileStream file = System.IO.File.Open(filePath, FileMode.Open))
+                using (FileStream file = System.IO.File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     file.Position = offset;
                     CopyStream(file, stream, Convert.ToInt32(thisChunkSize));

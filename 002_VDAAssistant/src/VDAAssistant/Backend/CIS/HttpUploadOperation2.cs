@@ -42,7 +42,10 @@ namespace VDAAssistant.Backend.CIS
             }
             catch (Exception e)
             {
+                // No response is read for a request that was not sent.
                 Console.WriteLine(e.Message);
+                FileLog.Instance.Error(ResourceHelper.TranslateMessage("Hint_Exception", e.Message));
+                return new Dictionary<string, object>();
             }
 
             try
@@ -74,6 +77,7 @@ namespace VDAAssistant.Backend.CIS
                     if (httpResponse != null)
                     {
                         Console.WriteLine((int)httpResponse.StatusCode);
+                        httpResponse.Close();
                     }
                 }
 
@@ -109,7 +113,7 @@ namespace VDAAssistant.Backend.CIS
 
             using (Stream stream = conn.GetRequestStream())
             {
-                using (FileStream file = System.IO.File.Open(filePath, FileMode.Open))
+                using (FileStream file = System.IO.File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     file.Position = offset;
                     CopyStream(file, stream, Convert.ToInt32(thisChunkSize));

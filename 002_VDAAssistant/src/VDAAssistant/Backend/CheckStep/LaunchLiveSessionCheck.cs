@@ -31,6 +31,7 @@ namespace VDAAssistant.Backend.CheckStep
         {
             FileLog.Instance.InfoFormat(">>>>Step {0}: ({1})  Begin. <<<<", StepNumber, Name);
             string message = "";
+            mWaitEvent?.Dispose();
             mWaitEvent = new ManualResetEvent(false);
 
             if (CheckUserICASession(false))

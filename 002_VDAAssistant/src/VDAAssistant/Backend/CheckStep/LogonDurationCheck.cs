@@ -376,8 +376,9 @@ namespace VDAAssistant.Backend.CheckStep
 
                 return AppCheck & UserProfileCheck & GroupPolicyCheck;
             }
-            catch (Exception )
+            catch (Exception e)
             {
+                FileLog.Instance.ErrorFormat(">>>>Step {0}: ({1})  Exception Getting event log permissions {2} <<<<", StepNumber, Name, e.ToString());
                 return false;
             }
         }

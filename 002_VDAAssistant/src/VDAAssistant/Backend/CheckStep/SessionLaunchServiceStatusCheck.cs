@@ -121,6 +121,8 @@ namespace VDAAssistant.Backend.CheckStep
                     serviceName == "PorticaService" ||
                     serviceName == "cpsvc" )
                 {
+                    // A handle kept by an earlier scan is released before it is replaced.
+                    _slServices.GetValueOrDefault(serviceName)?.Dispose();
                     _slServices[serviceName] = service;
                 }
                 else if ((Variable.Os.Version.Major == 6 && serviceName == "MpsSvc")

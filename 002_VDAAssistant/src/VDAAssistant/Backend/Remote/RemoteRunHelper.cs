@@ -196,9 +196,9 @@ namespace VDAAssistant.Backend.Remote
                 // The scan script is written from an embedded resource to a local temp file.
                 // RemoveFiles deletes that file, and scriptpath is reused for it.
                 scriptpath = FileUtil.CreateTemporaryPowerShellScriptFile(Resource.RemoteScanScript);
-                var executerunspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
+                using var executerunspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
                 executerunspace.Open();
-                var scriptinvoker = PowerShell.Create(executerunspace);
+                using var scriptinvoker = PowerShell.Create(executerunspace);
                 var pipeline = executerunspace.CreatePipeline();
                 var myCommand = new Command(scriptpath);
                 var parameterCollection = new Collection<CommandParameter>();
@@ -278,7 +278,7 @@ namespace VDAAssistant.Backend.Remote
                 }
                 executerunspace.Close();
                 // This is only reached if no exception was thrown. On an exception the runspace is
-                // not closed here.
+                // closed when it is disposed.
                 return succeeded;
             }
             catch (Exception e)
@@ -414,6 +414,11 @@ namespace VDAAssistant.Backend.Remote
                     Thread.Sleep(waitTime);
                 }
             }
+            if (!File.Exists(remoteFile))
+            {
+                // Every try failed until the time limit; CopyTool reports the failure.
+                throw new IOException(string.Format("The file {0} could not be copied to the VDA.", remoteFileName));
+            }
             FileLog.Instance.DebugFormat("Copy file {0} successfully.", remoteFileName);
             mTmpFiles.Add(remoteFile);
         }
@@ -474,8 +479,8 @@ namespace VDAAssistant.Backend.Remote
                 if (currentDir != null)
                 {
                     FileInfo di = new FileInfo(tempFile);
-                    StreamReader sr = new StreamReader(tempFile);
-                    StreamWriter sw = File.AppendText(Path.Combine(VDTDir, "ObrotroHealthAssistant.log"));
+                    using StreamReader sr = new StreamReader(tempFile);
+                    using StreamWriter sw = File.AppendText(Path.Combine(VDTDir, "ObrotroHealthAssistant.log"));
                     int i = 0;
                     // When the live session check is enabled, the last entry in AllCheckSteps
                     // belongs to LaunchLiveSession and never appears in the remote log. So one
@@ -621,10 +626,9 @@ namespace VDAAssistant.Backend.Remote
                     // Message and RefLinkText are joined so the saved log reads as a single
                     // sentence with the article title at the end.
                     sw.WriteLine("{0}[UI Message] {1}", mc1[0].Groups["timestamp"].Value, mrc.CurrentCheckStep.Message + mrc.CurrentCheckStep.RefLinkText + ".");
-                    // ReadLine returns null at the end of the file, and Regex.Matches on null
-                    // throws. That exception is caught by ParseLog, which then fails.
+                    // ReadLine returns null at the end of the file, which matches nothing here.
                     line = sr.ReadLine();
-                    MatchCollection mc2 = Regex.Matches(line, s2, RegexOptions.Singleline);
+                    MatchCollection mc2 = Regex.Matches(line ?? "", s2, RegexOptions.Singleline);
                     if (mc2.Count > 0)
                     {
                         sw.WriteLine("{0}End. Test {1}. >>>>", mc2[0].Groups["timestamp"].Value, mrc.CurrentCheckStep.Result);
@@ -637,12 +641,14 @@ namespace VDAAssistant.Backend.Remote
                 {
                     sw.WriteLine(line);
                     mrc.CurrentCheckStep.Message = mc1[0].Groups["message"].Value;
+                    // A log that ends here gives null, which matches nothing, so the step is left
+                    // for ParseLog to handle with the other unreported steps.
                     line = sr.ReadLine();
                     sw.WriteLine(line);
-                    MatchCollection mc2 = Regex.Matches(line, s2, RegexOptions.Singleline);
+                    MatchCollection mc2 = Regex.Matches(line ?? "", s2, RegexOptions.Singleline);
                     // s3 is tested on the End Test line itself. It only matches when that line
                     // also carries the "Step N: name" prefix.
-                    mr = Regex.Matches(line, s3, RegexOptions.Singleline);
+                    mr = Regex.Matches(line ?? "", s3, RegexOptions.Singleline);
                     if (mc2.Count > 0)
                     {
                         parseResult(mc2, mr);

@@ -18,7 +18,7 @@ namespace VDAAssistant.Backend.Utility
             {
                 // Instance 0 has no suffix, so the third "svchost" is "svchost#2".
                 processIndexdName = index == 0 ? processName : processName + "#" + index;
-                var processId = new PerformanceCounter("Process", "ID Process", processIndexdName);
+                using var processId = new PerformanceCounter("Process", "ID Process", processIndexdName);
                 if ((int)processId.NextValue() == pid)
                 {
                     return processIndexdName;
@@ -34,7 +34,7 @@ namespace VDAAssistant.Backend.Utility
         {
             // "Creating Process ID" gives the pid that started this instance. That process may
             // have exited, and then GetProcessById throws.
-            var parentId = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName);
+            using var parentId = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName);
             return Process.GetProcessById((int)parentId.NextValue());
         }
 
