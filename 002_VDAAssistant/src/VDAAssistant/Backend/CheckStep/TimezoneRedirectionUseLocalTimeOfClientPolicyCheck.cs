@@ -229,6 +229,9 @@ namespace VDAAssistant.Backend.CheckStep
             isNoICASessionLogin = true;
             for (var i = 0; i < subkeyNames.Length; i++)
             {
+                // The keys opened before are released before these are opened again.
+                evidenceSubkey?.Dispose();
+                regSessionKey?.Dispose();
                 if ((regSessionKey = aimdir.OpenSubKey(subkeyNames[i])) != null)
                 {
                     if ((evidenceSubkey = regSessionKey.OpenSubKey(VALUE_NAME_EVIDENCE)) != null && evidenceSubkey.GetValue(VALUE_NAME_BROKERINGUSERSID) != null)
@@ -238,6 +241,8 @@ namespace VDAAssistant.Backend.CheckStep
                     }
                 }
             }
+            evidenceSubkey?.Dispose();
+            regSessionKey?.Dispose();
 
             return false;
         }
