@@ -261,20 +261,12 @@ namespace VDAAssistant.Backend.Remote
                 if (!succeeded)
                 {
                     // ReadToEnd takes every error the script wrote, each an error record.
-                    var results = pipeline.Error.ReadToEnd();
-                    if (results != null)
+                    foreach (var errorRecord in pipeline.Error.ReadToEnd())
                     {
-                        foreach (var errorRecord in results)
-                        {
-                            FileLog.Instance.Debug("Remote execution failure: " + errorRecord);
-                        }
-                        errorMessage = ResourceHelper.TranslateMessage("Remote_Error_Remote_Run");
-                        FileLog.Instance.Info(errorMessage);
+                        FileLog.Instance.Debug("Remote execution failure: " + errorRecord);
                     }
-                    else
-                    {
-                        FileLog.Instance.Info("Remote execution success.");
-                    }
+                    errorMessage = ResourceHelper.TranslateMessage("Remote_Error_Remote_Run");
+                    FileLog.Instance.Info(errorMessage);
                 }
                 executerunspace.Close();
                 // This is only reached if no exception was thrown. On an exception the runspace is
