@@ -57,7 +57,7 @@ namespace VDAAssistant.PS
                 result.Result = VDAAssistantCommandProxy.ConvertCheckStatusToString(step.Result);
                 // The comparison ignores case, and errors are attached only for non-passing steps
                 // that have a message.
-                if (string.Compare(result.Result, "Passed", true) != 0 &&
+                if (string.Compare(result.Result, VDAAssistantCommandProxy.CHECK_RESULT_PASSED, true) != 0 &&
                         !string.IsNullOrEmpty(step.Message))
                 {
                     result.Errors = new List<string> { step.Message };

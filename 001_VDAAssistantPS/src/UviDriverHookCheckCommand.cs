@@ -80,7 +80,7 @@ namespace VDAAssistant.PS
                     warningResult.Result = VDAAssistantCommandProxy.CHECK_RESULT_PASSED;
 
                     errorResult.Result = VDAAssistantCommandProxy.ConvertCheckStatusToString(step.Result);
-                    if (string.Compare(errorResult.Result, "Passed", true) != 0 &&
+                    if (string.Compare(errorResult.Result, VDAAssistantCommandProxy.CHECK_RESULT_PASSED, true) != 0 &&
                         !string.IsNullOrEmpty(step.Message))
                     {
                         errorResult.Errors = new List<string> { step.Message };

@@ -26,7 +26,7 @@ namespace VDAAssistant.PS
         /// frees it, so calls must not overlap.
         /// </summary>
         private static GCHandle gcHandle;
-        private static Dictionary<string, Type> CHAStepnameCmdletCheckDict;
+        private static Dictionary<string, Type> stepNameCmdletTypes;
         public static readonly string LOCAL_HOST_NAME = "localhost";
 
         public static readonly string CHECK_RESULT_PASSED = "Passed";
@@ -65,7 +65,7 @@ namespace VDAAssistant.PS
 
             bool isLocal = string.Compare(parameters.VDAMachineName, LOCAL_HOST_NAME, true) == 0;
 
-            // Bin the vda machine name
+            // Bind the vda machine name
             Variable.LocalCheckEnabled = isLocal;
             Variable.RemoteCheckEnabled = !Variable.LocalCheckEnabled;
             Variable.RemoteVDAName = parameters.VDAMachineName;
@@ -75,14 +75,14 @@ namespace VDAAssistant.PS
             Variable.RemoteUserName = parameters.VDAUsername;
 
             // Binding flags
-            Variable.UploadCISEnabled = (parameters.EnableCISUpload == true);
+            Variable.UploadCISEnabled = parameters.EnableCISUpload;
 
-            // SwitchParameter converts explicitly to bool, giving its IsPresent value.
-            Variable.UPMCheckEnabled = (bool)parameters.EnableUPMCheck;
+            // SwitchParameter converts to bool, giving its IsPresent value.
+            Variable.UPMCheckEnabled = parameters.EnableUPMCheck;
 
-            Variable.EnableAutoFix = (bool)parameters.EnableAutoFix;
+            Variable.EnableAutoFix = parameters.EnableAutoFix;
 
-            Variable.SkipAdminCheck = (bool)parameters.SkipAdminCheck;
+            Variable.SkipAdminCheck = parameters.SkipAdminCheck;
 
             // Credentials are only read and validated for a remote target; a local run ignores any
             // username or password given.
@@ -210,20 +210,20 @@ namespace VDAAssistant.PS
 
 
         /// <summary>
-        /// Returns a ICheckCommand interface from the given Check name
+        /// Returns an IVDACheckCommand interface from the given Check name
         /// </summary>
         /// <param name="name">Check name</param>
-        /// <returns>Instance of ICheckCommand</returns>
+        /// <returns>Instance of IVDACheckCommand</returns>
         public static IVDACheckCommand GetCheckCommand(string name)
         {
             // Returns null for an unknown step title, so callers must test the result.
             IVDACheckCommand c = null;
 
             // Simply calling the one of the hash maps if available
-            if (CHAStepnameCmdletCheckDict.ContainsKey(name))
+            if (stepNameCmdletTypes.ContainsKey(name))
             {
                 // Reflection solution which might be easier to develop with, while harder to manage
-                Type t = CHAStepnameCmdletCheckDict[name];
+                Type t = stepNameCmdletTypes[name];
                 // Requires a public parameterless constructor; a registered type without one makes
                 // GetConstructor return null and Invoke throw.
                 c = t.GetConstructor(new Type[] { }).Invoke(null) as IVDACheckCommand;
@@ -244,8 +244,8 @@ namespace VDAAssistant.PS
             }
             else
             {
-                string machineNameVC = NetworkHelper.CheckMachineFormat();
-                if (machineNameVC.Length > 0)
+                string machineFormatResult = NetworkHelper.CheckMachineFormat();
+                if (machineFormatResult.Length > 0)
                 {
                     // Not able to validate the Given VDA Machine name. Logged in CheckMachineFormat function.
                     return false;
@@ -313,8 +313,8 @@ namespace VDAAssistant.PS
                 throw new ArgumentException("You must run this tool as an administrator of the specified VDA.");
             }
 
-            string rnetResult = NetworkHelper.CheckRemoteNetFramework();
-            if (rnetResult.Length > 0)
+            string netFrameworkResult = NetworkHelper.CheckRemoteNetFramework();
+            if (netFrameworkResult.Length > 0)
             {
                 FileLog.Instance.Info("Install .NET Framework 4.5.2 or later on the specified VDA.");
                 throw new ArgumentException("Install .NET Framework 4.5.2 or later on the specified VDA.");
@@ -329,36 +329,36 @@ namespace VDAAssistant.PS
         {
             // Several titles may point at one type, and a later assignment overwrites an earlier
             // key without error.
-            CHAStepnameCmdletCheckDict = new Dictionary<string, Type>();
-            CHAStepnameCmdletCheckDict["VDA Software Installation"] = typeof( VDAInstallationCheckCommand );
-            CHAStepnameCmdletCheckDict["VDA Services Status"] = typeof( VDASeviceStatusCheckCommand );
-            CHAStepnameCmdletCheckDict["VDA Communication Port Availability"] = typeof( VDAPortCheckCommand );
-            CHAStepnameCmdletCheckDict["Windows Firewall Configuration"] = typeof( VDAWindowsFirewallCheckCommand );
-            CHAStepnameCmdletCheckDict["Communication with Controller"] = typeof( VDADDCConnectionCheckCommand );
-            CHAStepnameCmdletCheckDict["Time Sync with Controller"] = typeof( VDADDCTimeSyncCheckCommand );
-            CHAStepnameCmdletCheckDict["VDA Registration Status"] = typeof( VDARegistrationStatusCheckCommand );
-            CHAStepnameCmdletCheckDict["Session Launch Communication Port Availability"] = typeof( VDASessionLaunchOccupyPortCheckCommand );
-            CHAStepnameCmdletCheckDict["Session Launch Services Status"] = typeof( VDASessionLaunchServiceStatusCheckCommand );
-            CHAStepnameCmdletCheckDict["Session Launch Black Screen Registry Settings"] = typeof( VDASessionLaunchBlackScreenRegistryCheckCommand );
-            CHAStepnameCmdletCheckDict["Session Launch Application Launch Registry Settings"] = typeof( VDASessionLaunchApplicationLaunchRegistryCheckCommand );
-            CHAStepnameCmdletCheckDict["Session Launch Windows Firewall Configuration"] = typeof( VDASessionLaunchWindowsFirewallCheckCommand );
-            CHAStepnameCmdletCheckDict["VDA Machine Domain Membership"] = typeof( VDADomainMembershipCheckCommand );
-            CHAStepnameCmdletCheckDict["VDA Remote Desktop Services Client Access Licenses"] = typeof( VDARemoteDesktopServicesClientAccessLicensesCheckCommand );
-            CHAStepnameCmdletCheckDict["VDA Application Launch Path"] = typeof( VDAApplicationLaunchPathCheckCommand );
+            stepNameCmdletTypes = new Dictionary<string, Type>();
+            stepNameCmdletTypes["VDA Software Installation"] = typeof( VDAInstallationCheckCommand );
+            stepNameCmdletTypes["VDA Services Status"] = typeof( VDAServiceStatusCheckCommand );
+            stepNameCmdletTypes["VDA Communication Port Availability"] = typeof( VDAPortCheckCommand );
+            stepNameCmdletTypes["Windows Firewall Configuration"] = typeof( VDAWindowsFirewallCheckCommand );
+            stepNameCmdletTypes["Communication with Controller"] = typeof( VDADDCConnectionCheckCommand );
+            stepNameCmdletTypes["Time Sync with Controller"] = typeof( VDADDCTimeSyncCheckCommand );
+            stepNameCmdletTypes["VDA Registration Status"] = typeof( VDARegistrationStatusCheckCommand );
+            stepNameCmdletTypes["Session Launch Communication Port Availability"] = typeof( VDASessionLaunchOccupyPortCheckCommand );
+            stepNameCmdletTypes["Session Launch Services Status"] = typeof( VDASessionLaunchServiceStatusCheckCommand );
+            stepNameCmdletTypes["Session Launch Black Screen Registry Settings"] = typeof( VDASessionLaunchBlackScreenRegistryCheckCommand );
+            stepNameCmdletTypes["Session Launch Application Launch Registry Settings"] = typeof( VDASessionLaunchApplicationLaunchRegistryCheckCommand );
+            stepNameCmdletTypes["Session Launch Windows Firewall Configuration"] = typeof( VDASessionLaunchWindowsFirewallCheckCommand );
+            stepNameCmdletTypes["VDA Machine Domain Membership"] = typeof( VDADomainMembershipCheckCommand );
+            stepNameCmdletTypes["VDA Remote Desktop Services Client Access Licenses"] = typeof( VDARemoteDesktopServicesClientAccessLicensesCheckCommand );
+            stepNameCmdletTypes["VDA Application Launch Path"] = typeof( VDAApplicationLaunchPathCheckCommand );
             // The timezone-related step titles map to timezone redirection commands even though
             // the titles don't mention timezone.
-            CHAStepnameCmdletCheckDict["Windows Hotfix Installation"] = typeof( TimezoneRedirectionWindowsHotfixCheckCommand );
-            CHAStepnameCmdletCheckDict["Microsoft Group Policy Settings"] = typeof( TimezoneRedirectionAllowTimezoneRedirectionPolicyCheckCommand );
-            CHAStepnameCmdletCheckDict["Obrotro Group Policy Settings"] = typeof( TimezoneRedirectionUseLocalTimeOfClientPolicyCheckCommand );
-            CHAStepnameCmdletCheckDict["Obrotro Provisioning Licensing Status"] = typeof( PVSLicenseStatusCheckCommand );
-            CHAStepnameCmdletCheckDict["Obrotro Uvi Driver Hook Status"] = typeof( UviDriverHookCheckCommand );
-            CHAStepnameCmdletCheckDict["Logon Duration"] = typeof( LogonDurationCheckCommand );
+            stepNameCmdletTypes["Windows Hotfix Installation"] = typeof( TimezoneRedirectionWindowsHotfixCheckCommand );
+            stepNameCmdletTypes["Microsoft Group Policy Settings"] = typeof( TimezoneRedirectionAllowTimezoneRedirectionPolicyCheckCommand );
+            stepNameCmdletTypes["Obrotro Group Policy Settings"] = typeof( TimezoneRedirectionUseLocalTimeOfClientPolicyCheckCommand );
+            stepNameCmdletTypes["Obrotro Provisioning Licensing Status"] = typeof( PVSLicenseStatusCheckCommand );
+            stepNameCmdletTypes["Obrotro Uvi Driver Hook Status"] = typeof( UviDriverHookCheckCommand );
+            stepNameCmdletTypes["Logon Duration"] = typeof( LogonDurationCheckCommand );
 
             // Every UPM step title runs the same command type, so those titles can't be told apart
             // by the type they return.
             foreach (string str in Constant.UPMCheckStepTitles)
             {
-                CHAStepnameCmdletCheckDict[str] = typeof(UpmConfigStatusCheckCommand);
+                stepNameCmdletTypes[str] = typeof(UpmConfigStatusCheckCommand);
             }
         }
     }

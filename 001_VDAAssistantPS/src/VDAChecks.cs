@@ -188,8 +188,6 @@ namespace VDAAssistant.PS
         }
     }
 
-    // Check 1
-
     [Cmdlet(VerbsLifecycle.Invoke, VDAInstallationCheckCommand.CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
     public class VDAInstallationCheckCommand : VDACheckCommandTemplate<VDAAssistant.Backend.CheckStep.VDAInstallationCheck>
@@ -209,10 +207,9 @@ namespace VDAAssistant.PS
         }
     }
 
-    // Check 2
-    [Cmdlet(VerbsLifecycle.Invoke, VDASeviceStatusCheckCommand.CHECK_PUBLIC_NAME)]
+    [Cmdlet(VerbsLifecycle.Invoke, VDAServiceStatusCheckCommand.CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
-    public class VDASeviceStatusCheckCommand : VDACheckCommandTemplate<VDAAssistant.Backend.CheckStep.VDAServiceStatusCheck>
+    public class VDAServiceStatusCheckCommand : VDACheckCommandTemplate<VDAAssistant.Backend.CheckStep.VDAServiceStatusCheck>
     {
         internal const string CHECK_PUBLIC_NAME = "VDAServiceStatusCheck";
         internal static readonly Guid CHECK_UUID = new Guid("{7eabeb1f-5bdf-4021-8a63-e1913fdc4a54}");
@@ -222,7 +219,6 @@ namespace VDAAssistant.PS
 
     }
 
-    // Check 3
     [Cmdlet(VerbsLifecycle.Invoke, VDAPortCheckCommand.CHECK_PUBLIC_NAME)]
     [OutputType(typeof(CheckStatus))]
     public class VDAPortCheckCommand : VDACheckCommandTemplate<VDAAssistant.Backend.CheckStep.VDAOccupyPortCheck>

@@ -37,7 +37,7 @@ namespace VDAAssistant.PS
         /// Static, so the flag outlives one invocation within the same process; each run resets it
         /// before writing its steps.
         /// </summary>
-        private static bool errorFoundInRegristrationSteps = false;
+        private static bool errorFoundInRegistrationSteps = false;
 
         public VDAHealthCheckCommand()
         {
@@ -54,11 +54,10 @@ namespace VDAAssistant.PS
                 VDAAssistantCommandProxy.Bind(context);
 
                 //Get all checksteps then output, so that powershell can call this command once and get output table completely.
-                CheckType checkType = CheckType.Complete;
                 // The complete run has the PVS step only when PVS checking is on; -Type PVSLicenseStatus asks for it.
                 Variable.PVSCheckEnabled = string.Compare(type, "PVSLicenseStatus", true) == 0;
 
-                RegistrationCheckProcess process = new RegistrationCheckProcess(checkType);
+                RegistrationCheckProcess process = new RegistrationCheckProcess(CheckType.Complete);
                 // Start check by PowerShell command
                 process.StartCheckByCommand();
                 // A remote failure is turned into an exception, which the general catch reports as
@@ -84,7 +83,7 @@ namespace VDAAssistant.PS
                     checkSteps = process.UpmConfigCheckSteps;
                 else
                     checkSteps = process.FinishedCheckSteps;
-                errorFoundInRegristrationSteps = false;
+                errorFoundInRegistrationSteps = false;
                 writeStatus(checkSteps);
             }
             catch (NotSupportedException ex)
@@ -225,7 +224,7 @@ namespace VDAAssistant.PS
                 {
                     Name = "User Profile Management Config Check Status",
                     FormatVersion = new Version(1, 0),
-                    FormatId = new Guid("148aabe7-ded5-4cee-8f8b-40609c507abd"),
+                    FormatId = UpmConfigStatusCheckCommand.CHECK_UUID,
                     Result = VDAAssistantCommandProxy.ConvertCheckStatusToString(Variable.UPMFinalResult),
                     Errors = null,
                     ExecutedSteps = steps,
@@ -260,15 +259,15 @@ namespace VDAAssistant.PS
                             xmldoc.Load(Variable.UPMConfigCheckXmlPath);
                             // The same two items excluded from the aggregate are stripped from the
                             // output XML.
-                            var childner = xmldoc.SelectSingleNode("/Result/CheckItems/CheckItem[Title='User Store Path']") as XmlElement;
-                            if (childner != null)
+                            var checkItem = xmldoc.SelectSingleNode("/Result/CheckItems/CheckItem[Title='User Store Path']") as XmlElement;
+                            if (checkItem != null)
                             {
-                                childner.ParentNode.RemoveChild(childner);
+                                checkItem.ParentNode.RemoveChild(checkItem);
                             }
-                            childner = xmldoc.SelectSingleNode("/Result/CheckItems/CheckItem[Title='PathToLogFile']") as XmlElement;
-                            if (childner != null)
+                            checkItem = xmldoc.SelectSingleNode("/Result/CheckItems/CheckItem[Title='PathToLogFile']") as XmlElement;
+                            if (checkItem != null)
                             {
-                                childner.ParentNode.RemoveChild(childner);
+                                checkItem.ParentNode.RemoveChild(checkItem);
                             }
                             xmldoc.WriteTo(xmltw);
                             xmlContent = wr.ToString();
@@ -347,7 +346,7 @@ namespace VDAAssistant.PS
                     // Skipped, so this depends on step order.
                     if (step.Name.Equals("VDA Registration Status"))
                     {
-                        if (errorFoundInRegristrationSteps)
+                        if (errorFoundInRegistrationSteps)
                         {
                             status.Result = VDAAssistantCommandProxy.CHECK_RESULT_SKIPPED;
                             status.Errors = new List<string>();
@@ -356,7 +355,7 @@ namespace VDAAssistant.PS
                     }
                     else
                     {
-                        errorFoundInRegristrationSteps = true;
+                        errorFoundInRegistrationSteps = true;
                     }
                 }
             }

@@ -81,7 +81,7 @@ namespace VDAAssistant.PS
                     // Any status other than Warning lands on the error record, and its message is
                     // attached only when the status is not Passed and the message is not empty.
                     errorResult.Result = VDAAssistantCommandProxy.ConvertCheckStatusToString(step.Result);
-                    if (string.Compare(errorResult.Result, "Passed", true) != 0 &&
+                    if (string.Compare(errorResult.Result, VDAAssistantCommandProxy.CHECK_RESULT_PASSED, true) != 0 &&
                         !string.IsNullOrEmpty(step.Message))
                     {
                         errorResult.Errors = new List<string> { step.Message };

@@ -13,8 +13,8 @@ namespace VDAAssistant.PS.Crypto
         /// </summary>
         public static void Unpack(this SecureString secureString, out string output)
         {
-            IntPtr pLaunchID = Marshal.SecureStringToCoTaskMemUnicode(secureString);
-            if (pLaunchID == IntPtr.Zero)
+            IntPtr pSecret = Marshal.SecureStringToCoTaskMemUnicode(secureString);
+            if (pSecret == IntPtr.Zero)
             {
                 // This might be a critical error, fail fast & don't Zero-out the memory
                 throw new ArgumentNullException("Unable to allocate internal buffers");
@@ -22,12 +22,12 @@ namespace VDAAssistant.PS.Crypto
 
             try
             {
-                output = Marshal.PtrToStringUni(pLaunchID);
+                output = Marshal.PtrToStringUni(pSecret);
             }
             finally
             {
-                Marshal.ZeroFreeCoTaskMemUnicode(pLaunchID);
-                pLaunchID = IntPtr.Zero;
+                Marshal.ZeroFreeCoTaskMemUnicode(pSecret);
+                pSecret = IntPtr.Zero;
             }
         }
 
@@ -37,8 +37,8 @@ namespace VDAAssistant.PS.Crypto
         /// </summary>
         public static void Unpack(this SecureString secureString, out char[] output, int length)
         {
-            IntPtr pLaunchID = Marshal.SecureStringToCoTaskMemUnicode(secureString);
-            if (pLaunchID == IntPtr.Zero)
+            IntPtr pSecret = Marshal.SecureStringToCoTaskMemUnicode(secureString);
+            if (pSecret == IntPtr.Zero)
             {
                 // This might be a critical error, fail fast & don't Zero-out the memory
                 throw new ArgumentNullException("Unable to allocate internal buffers");
@@ -48,12 +48,12 @@ namespace VDAAssistant.PS.Crypto
             {
                 // The caller owns the returned array and should clear it after use.
                 output = new char[length];
-                Marshal.Copy(pLaunchID, output, 0, length);
+                Marshal.Copy(pSecret, output, 0, length);
             }
             finally
             {
-                Marshal.ZeroFreeCoTaskMemUnicode(pLaunchID);
-                pLaunchID = IntPtr.Zero;
+                Marshal.ZeroFreeCoTaskMemUnicode(pSecret);
+                pSecret = IntPtr.Zero;
             }
         }
     }
