@@ -50,10 +50,10 @@ namespace VDAAssistant.Backend.CheckStep
         public static AutoFixResult OutputPortOccupationDetail()
         {
             AutoFixResult autoFixResult = new AutoFixResult();
-            string output = "  get-nettcpconnection -LocalPort 80,443,1494,2598,8008,16500,16501,16502,16503,16504,16505,16506,16507,16508,16509 -ErrorAction SilentlyContinue | select LocalPort,State,@{Name='Process';Expression={(Get-Process -Id $_.OwningProcess).ProcessName}} |sort LocalPort | Out-String ";
+            string command = "  get-nettcpconnection -LocalPort 80,443,1494,2598,8008,16500,16501,16502,16503,16504,16505,16506,16507,16508,16509 -ErrorAction SilentlyContinue | select LocalPort,State,@{Name='Process';Expression={(Get-Process -Id $_.OwningProcess).ProcessName}} |sort LocalPort | Out-String ";
             FileLog.Instance.InfoFormat("Ports are used by following processes: ");            
                       
-            autoFixResult.CommandForOutput = output;
+            autoFixResult.CommandForOutput = command;
             
             FileLog.Instance.Info(
                 autoFixResult.CommandForOutput
@@ -62,7 +62,7 @@ namespace VDAAssistant.Backend.CheckStep
 
             try
             {
-                res = SystemInfoHelper.InvokeRemotePowerShell("localhost", output);
+                res = SystemInfoHelper.InvokeRemotePowerShell("localhost", command);
                 autoFixResult.Status = FixStatus.Success;
                 autoFixResult.ResultMessage = res;
             }

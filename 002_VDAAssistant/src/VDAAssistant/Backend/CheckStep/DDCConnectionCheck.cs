@@ -121,7 +121,7 @@ namespace VDAAssistant.Backend.CheckStep
                 if (list.Length > 0)
                 {
                     int i = 0;
-                    string[] ipIndexPort = new string[list.Length];
+                    string[] ipAndPorts = new string[list.Length];
 
                     foreach (var ip in list)
                     {
@@ -129,11 +129,10 @@ namespace VDAAssistant.Backend.CheckStep
                         // the list has entries or this throws.
                         Global.Variable.DDCAddresses[i] = ip;
                         i++;
-                        string endPoint = ":" + Global.Variable.WCFPort;
-                        ipIndexPort[i - 1] = ip + endPoint;
+                        ipAndPorts[i - 1] = ip + ":" + Global.Variable.WCFPort;
                     }
 
-                    if (Utility.NetworkHelper.QuerySpecifiedHosts(ipIndexPort, ref error))
+                    if (Utility.NetworkHelper.QuerySpecifiedHosts(ipAndPorts, ref error))
                     {
                         LogFile.FileLog.Instance.Info(Utility.ResourceHelper.TranslateMessage("Correct_DDC_Connection_4"));
                         _checkflag = _checkflag + 1;

@@ -29,7 +29,7 @@ namespace VDAAssistant.Backend.CheckStep
                 }
                 else
                 {
-                    message = ResourceHelper.TranslateMessage("Hint_DotNetFramework_Installation", @"HKLM\Software\Microsoft\NET Framework Setup\NDP");
+                    message = ResourceHelper.TranslateMessage("Hint_DotNetFramework_Installation", Global.Constant.DotNetInstallPath);
                     return false;
                 }
             }
@@ -57,7 +57,7 @@ namespace VDAAssistant.Backend.CheckStep
             string[] subKeyNames = ndpKey.GetSubKeyNames();
             if (subKeyNames.Length == 0)
             {
-                message = ResourceHelper.TranslateMessage("Hint_DotNetFramework_Installation", @"HKLM\Software\Microsoft\NET Framework Setup\NDP");
+                message = ResourceHelper.TranslateMessage("Hint_DotNetFramework_Installation", Global.Constant.DotNetInstallPath);
                 return false;
             }
 
@@ -74,10 +74,10 @@ namespace VDAAssistant.Backend.CheckStep
         private RegistryKey getNdpKey()
         {
             //HKEY_LOCAL_MACHINE\Software\Microsoft\NET Framework Setup\NDP
-            using RegistryKey ncKey = Registry.LocalMachine.OpenSubKey("Software");
-            if (ncKey != null)
+            using RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey("Software");
+            if (softwareKey != null)
             {
-                using RegistryKey microsoftKey = ncKey.OpenSubKey("Microsoft");
+                using RegistryKey microsoftKey = softwareKey.OpenSubKey("Microsoft");
                 if (microsoftKey != null)
                 {
                     using RegistryKey ndpKeyTop = microsoftKey.OpenSubKey("NET Framework Setup");

@@ -86,7 +86,7 @@ namespace VDAAssistant.Backend.CheckStep
         /// </summary>
         public virtual bool WaitForCheckSessionStatus()
         {
-            return !(mWaitEvent.WaitOne(45000));
+            return !(mWaitEvent.WaitOne(Constant.TimeForICASessionCheck));
         }
 
         private static bool checkUserICASession(bool isLogOffSession)

@@ -75,7 +75,7 @@ namespace VDAAssistant.Backend.CheckStep
                 AddCheckStepResultPassed(CHECK_STEP_LOGON_DURATION_WMI_PLUGIN_INSTALLED);
             }
 
-            if (IsLegacyRunPolictSet())
+            if (IsLegacyRunPolicySet())
             {
                 Message = ResourceHelper.TranslateMessage("LogonDuration_LegacyRunList_Warning");
                 AddCheckStepResultFailed(CHECK_STEP_LOGON_DURATION_LEGACY_RUN_POLICY, Message);
@@ -198,13 +198,13 @@ namespace VDAAssistant.Backend.CheckStep
         /// Reads the current user's policy hive, so the answer depends on the account running the
         /// tool.
         /// </summary>
-        public virtual bool IsLegacyRunPolictSet()
+        public virtual bool IsLegacyRunPolicySet()
         {
-            const string ServicesRegKeyName = "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer";
+            const string ExplorerPoliciesRegKeyName = "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer";
             const string ValueName = "DisableCurrentUserRun";
 
             string value = null;
-            if (RegistryAccessHelper.GetRegistryValue(Registry.CurrentUser, ServicesRegKeyName, ValueName, ref value))
+            if (RegistryAccessHelper.GetRegistryValue(Registry.CurrentUser, ExplorerPoliciesRegKeyName, ValueName, ref value))
             {
                 // int.Parse throws on a non-numeric value and nothing here catches it, so the
                 // exception reaches StartStep's caller.

@@ -180,7 +180,7 @@ namespace VDAAssistant.Backend.CheckStep
                     // service is reported as not found.
                     try
                     {
-                        if (serviceName == "CtxFlashSvc" && new Version(Variable.VDAVersion).Major >= 1912)
+                        if (serviceName == "CtxFlashSvc" && new Version(Variable.VDAVersion).Major >= Constant.CVAD_VDA_REMOVE_CTXFLASHSVC_START_VERSION)
                         {
                             // Only CtxFlashSvc is passed over; the services listed after it are
                             // still checked.
@@ -217,13 +217,13 @@ namespace VDAAssistant.Backend.CheckStep
                 FileLog.Instance.Info("VDA machine region time is " + DateTime.Now);
                 // The DMTF string carries the local UTC offset, so the WMI comparison is time-zone
                 // aware. Example: 10:05 local gives a lower bound of 10:00.
-                var query = ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddMinutes(-5));
-                using var searcher = new ManagementObjectSearcher(string.Format(Wmieventquery + query + "'"));
+                var since = ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddMinutes(Constant.EventLogCheckMinutes));
+                using var searcher = new ManagementObjectSearcher(string.Format(Wmieventquery + since + "'"));
                 // The query runs once, so the count logged and the events enumerated agree.
                 using var found = searcher.Get();
                 if (found.Count > 0)
                 {
-                    FileLog.Instance.InfoFormat("A number of importent errors/warning({0}) have been logged into the event log in the last {1} minutes, please check the logs for more details.", found.Count, -5);
+                    FileLog.Instance.InfoFormat("A number of importent errors/warning({0}) have been logged into the event log in the last {1} minutes, please check the logs for more details.", found.Count, Constant.EventLogCheckMinutes);
                     foreach (ManagementObject m in found)
                     {
                         // The Type is read from the MOF text of each event, so a change in that

@@ -41,7 +41,7 @@ namespace VDAAssistant.Backend.CheckStep
             RefLink = ResourceHelper.TranslateMessage("RefLink_CTX126099");
             RefLinkText = ResourceHelper.TranslateMessage("RefLinkText_CTX126099");
 
-            if (IsUseLocalTimeOfClientPolicyEanbled(ref str_message)) 
+            if (IsUseLocalTimeOfClientPolicyEnabled(ref str_message)) 
             {
                 Result = CheckStatus.Passed;
                 RefLink = "";
@@ -61,18 +61,18 @@ namespace VDAAssistant.Backend.CheckStep
         /// Desktop OS passes unless the value is explicitly "0"; server OS needs the value to be
         /// exactly "1".
         /// </summary>
-        private bool IsUseLocalTimeOfClientPolicyEanbled(ref string message)
+        private bool IsUseLocalTimeOfClientPolicyEnabled(ref string message)
         {
             string resultCheckValue = null;
             string sessionKey = null;
             string checkValue = null;
-            bool mark = true;
-            bool isTryingToGetUseClientTimeRegisteryValueCorrectly = false;
+            bool isNoICASessionLogin = true;
+            bool isUseClientTimeRegistryValueFound = false;
 
-            IsICASessionLastLogin(Registry.LocalMachine, REGISTRY_KEY_PATH_OBROTRO_POLICY, VALUE_NAME_LASTUPDATE, ref resultCheckValue, ref sessionKey, ref mark);
+            IsICASessionLastLogin(Registry.LocalMachine, REGISTRY_KEY_PATH_OBROTRO_POLICY, VALUE_NAME_LASTUPDATE, ref resultCheckValue, ref sessionKey, ref isNoICASessionLogin);
             // The flag starts true and is cleared only when a BrokeringUserSid is found, so any
             // early exit counts as "no ICA session".
-            if (mark)
+            if (isNoICASessionLogin)
             {
                 message = ResourceHelper.TranslateMessage("Failure_No_ICA_Session_Login");
                 RefLink = "";
@@ -82,12 +82,12 @@ namespace VDAAssistant.Backend.CheckStep
 
             // sessionKey is the subkey with the latest LastUpdate, even when the BrokeringUserSid
             // was found under a different subkey.
-            isTryingToGetUseClientTimeRegisteryValueCorrectly = TryToGetUseClientTimeRegistryValue(sessionKey, ref checkValue);
+            isUseClientTimeRegistryValueFound = TryToGetUseClientTimeRegistryValue(sessionKey, ref checkValue);
 
             //Desktop
             if (!Variable.BIsServerOs)
             {
-                if (isTryingToGetUseClientTimeRegisteryValueCorrectly && checkValue == "0")
+                if (isUseClientTimeRegistryValueFound && checkValue == "0")
                 {
                     message = ResourceHelper.TranslateMessage("Failure_Use_Server_Timezone_Is_Selected");
                     RefLink = ResourceHelper.TranslateMessage("RefLink_CTX126099");
@@ -100,7 +100,7 @@ namespace VDAAssistant.Backend.CheckStep
                 return true;
             }
 
-            if (!isTryingToGetUseClientTimeRegisteryValueCorrectly)
+            if (!isUseClientTimeRegistryValueFound)
             {
                 message = ResourceHelper.TranslateMessage("Failure_No_Use_Local_Time_Of_Client_Policy");
                 RefLink = ResourceHelper.TranslateMessage("RefLink_CTX126099");
@@ -148,7 +148,7 @@ namespace VDAAssistant.Backend.CheckStep
 
             // Entries that are skipped or do not parse stay at 0, and strict ">" keeps the first
             // subkey on ties.
-            var idleTimes = new long[userSubKeyNames.Length];
+            var lastUpdateTimes = new long[userSubKeyNames.Length];
             for (var i = 0; i < userSubKeyNames.Length; i++)
             {
                 var subKeyName = userSubKeyNames[i];
@@ -177,10 +177,10 @@ namespace VDAAssistant.Backend.CheckStep
                 if (DateTime.TryParseExact(lastUpdate.ToString(), LASTUPDATE_DATETIME_FORMAT, null,
                     DateTimeStyles.None, out lastUpdateDatetime))
                 {
-                    idleTimes[i] = lastUpdateDatetime.ToFileTime();
-                    if (idleTimes[i] > lastUpdateTime)
+                    lastUpdateTimes[i] = lastUpdateDatetime.ToFileTime();
+                    if (lastUpdateTimes[i] > lastUpdateTime)
                     {
-                        lastUpdateTime = idleTimes[i];
+                        lastUpdateTime = lastUpdateTimes[i];
                         latestIndex = i;
                     }
                 }				
@@ -193,7 +193,7 @@ namespace VDAAssistant.Backend.CheckStep
         /// Returns true only if the newest subkey itself has an Evidence\BrokeringUserSid.
         /// Otherwise it scans every subkey just to set the flag, and still returns false.
         /// </summary>
-        private bool verifyIsNoICASessionLogin(long latestUpdateTime, int latestIndex, RegistryKey aimdir, string[] subkeyNames, ref string loginSessionKey, ref bool isNoICASessionLogin)
+        private bool verifyIsNoICASessionLogin(long latestUpdateTime, int latestIndex, RegistryKey regUserRoot, string[] subkeyNames, ref string loginSessionKey, ref bool isNoICASessionLogin)
         {
             // 0 means no LastUpdate parsed, so there is no session to inspect.
             if (latestUpdateTime == 0)
@@ -202,7 +202,7 @@ namespace VDAAssistant.Backend.CheckStep
                 return false;
             }
 
-            RegistryKey regSessionKey = aimdir.OpenSubKey(subkeyNames[latestIndex]);
+            RegistryKey regSessionKey = regUserRoot.OpenSubKey(subkeyNames[latestIndex]);
             // Set before the open attempt, so callers get the name even if the key cannot be
             // opened.
             loginSessionKey = subkeyNames[latestIndex];
@@ -232,7 +232,7 @@ namespace VDAAssistant.Backend.CheckStep
                 // The keys opened before are released before these are opened again.
                 evidenceSubkey?.Dispose();
                 regSessionKey?.Dispose();
-                if ((regSessionKey = aimdir.OpenSubKey(subkeyNames[i])) != null)
+                if ((regSessionKey = regUserRoot.OpenSubKey(subkeyNames[i])) != null)
                 {
                     if ((evidenceSubkey = regSessionKey.OpenSubKey(VALUE_NAME_EVIDENCE)) != null && evidenceSubkey.GetValue(VALUE_NAME_BROKERINGUSERSID) != null)
                     {

@@ -65,20 +65,20 @@ namespace VDAAssistant.Backend.CheckStep
             bool bIsServerOS = Global.Variable.BIsServerOs;
             int[] vdaVersion = VDAVersionHelper.GetVDAVersionRegistry();
 
-            bool Tag = false;
+            bool passed = false;
             if (vdaVersion[0] < 7 || (vdaVersion[0] == 7 && vdaVersion[1] < 6))
             {
                 message = ResourceHelper.TranslateMessage("Failure_Does_Not_Support_Before76");
                 RefLink = "";
                 RefLinkText = "";
-                return Tag;
+                return passed;
             }
             else if ((vdaVersion[0] == 7 && vdaVersion[1] == 6) && (-1 < vdaVersion[2]  && vdaVersion[2] < 300))
             {
                 if (bIsServerOS)
                 {
-                    Tag = VDAAssistant.Backend.Utility.VDAVersionHelper.HaveHotfixes(SERVER_HOTFIX);
-                    if (!Tag)
+                    passed = VDAAssistant.Backend.Utility.VDAVersionHelper.HaveHotfixes(SERVER_HOTFIX);
+                    if (!passed)
                     {
                         message = ResourceHelper.TranslateMessage("Failure_Could_Not_Find_ICATS760WX64054");
                         RefLink = ResourceHelper.TranslateMessage("RefLink_CTX214888");
@@ -89,8 +89,8 @@ namespace VDAAssistant.Backend.CheckStep
                 {
                     if (platformNum == 64)
                     {
-                        Tag = VDAAssistant.Backend.Utility.VDAVersionHelper.HaveHotfixes(WORKSTATION_X64_HOTFIX);
-                        if (!Tag)
+                        passed = VDAAssistant.Backend.Utility.VDAVersionHelper.HaveHotfixes(WORKSTATION_X64_HOTFIX);
+                        if (!passed)
                         {
                             message = ResourceHelper.TranslateMessage("Failure_Could_Not_Find_ICAWS760WX64043");
                             RefLink = ResourceHelper.TranslateMessage("RefLink_CTX202354");
@@ -99,8 +99,8 @@ namespace VDAAssistant.Backend.CheckStep
                     }
                     else if (platformNum == 86)
                     {
-                        Tag = VDAAssistant.Backend.Utility.VDAVersionHelper.HaveHotfixes(WORKSTATION_X86_HOTFIX);
-                        if (!Tag)
+                        passed = VDAAssistant.Backend.Utility.VDAVersionHelper.HaveHotfixes(WORKSTATION_X86_HOTFIX);
+                        if (!passed)
                         {
                             message = ResourceHelper.TranslateMessage("Failure_Could_Not_Find_ICAWS760WX86043");
                             RefLink = ResourceHelper.TranslateMessage("RefLink_CTX202353");
@@ -111,17 +111,17 @@ namespace VDAAssistant.Backend.CheckStep
 
                 if (string.IsNullOrEmpty(message))
                 {
-                    Tag = true;
+                    passed = true;
                     message = ResourceHelper.TranslateMessage("Success_Obrotro_Hotfixes_Are_Installed");
                 }
             }
             else
             {
-                Tag = true;
+                passed = true;
                 message = ResourceHelper.TranslateMessage("Success_No_Need_Install_Obrotro_Hotfixes");
             }
             
-            return Tag;
+            return passed;
         }
     }
 }

@@ -106,11 +106,10 @@ namespace VDAAssistant.Backend.CheckStep
                 // Any package name containing KB2870165 counts as installed. A missing key throws
                 // inside the try and reads as not installed.
                 const string _pathForHotfixInstalled = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\Packages";
-                using var regVersion = Registry.LocalMachine.OpenSubKey(_pathForHotfixInstalled);
-                string[] subkeysname = regVersion.GetSubKeyNames();
-                foreach (var ks in subkeysname)
+                using var packagesKey = Registry.LocalMachine.OpenSubKey(_pathForHotfixInstalled);
+                foreach (var packageName in packagesKey.GetSubKeyNames())
                 {
-                    if (Regex.IsMatch(ks, ".*KB2870165.*"))
+                    if (Regex.IsMatch(packageName, ".*KB2870165.*"))
                     {
                         backResult = true;
                         break;
@@ -160,8 +159,7 @@ namespace VDAAssistant.Backend.CheckStep
                 TimeZoneInfo tzi = TimeZoneInfo.FindSystemTimeZoneById("Russia Time Zone 3");
                 if (tzi != null)
                 {
-                    TimeSpan currentTimeZone = tzi.BaseUtcOffset;
-                    if (currentTimeZone.Hours == 4)
+                    if (tzi.BaseUtcOffset.Hours == 4)
                     {
                         return true;
                     }

@@ -18,9 +18,8 @@ namespace VDAAssistant.Backend.CheckStep
         {
             FileLog.Instance.InfoFormat(">>>>Step {0}: ({1})  Begin. <<<<", StepNumber, Name);
 
-            // checkHaveFailure is true while no failure has been seen, despite its name; it ends
-            // true only when DNS is correct.
-            bool checkHaveFailure = true;
+            // noFailure is true while no failure has been seen; it ends true only when DNS is correct.
+            bool noFailure = true;
             string SuccessfulMessage = "";
             string failedMessage = "Reason: ";
             string currentCheckMessage = null;
@@ -32,20 +31,20 @@ namespace VDAAssistant.Backend.CheckStep
                       + currentCheckMessage;
             if (bIsDnsCorrect == false)
             {
-                if (checkHaveFailure)
+                if (noFailure)
                 {
                     failedMessage += ResourceHelper.TranslateMessage("Failure_VDA_DNS_Config");
                 }
 
                 failedMessage += Message;
-                checkHaveFailure = false;
+                noFailure = false;
             }
             else
             {
                 SuccessfulMessage += Message;
             }
 
-            if (checkHaveFailure)
+            if (noFailure)
             {
                 Result = CheckStatus.Passed;
                 Message = SuccessfulMessage.Substring(1);

@@ -40,12 +40,12 @@ namespace VDAAssistant.Backend.CheckStep
                 Message += " For more information, see ";
                 Data = new Dictionary<string, object>();
                 string ports = string.Join(",", occupiedPortsDictionary.Keys.Select(x => x.ToString()).ToArray());
-                string prcesses = string.Join(",", occupiedPortsDictionary.Values.Select(x => x.ToString()).ToArray());
+                string processes = string.Join(",", occupiedPortsDictionary.Values.Select(x => x.ToString()).ToArray());
                 Data.Add("OccupyPorts", ports);
-                Data.Add("OccupyProcesses", prcesses);
+                Data.Add("OccupyProcesses", processes);
                 RefLink = ResourceHelper.TranslateMessage("RefLink_CTX227521");       
                 RefLinkText = ResourceHelper.TranslateMessage("RefLinkText_CTX227521");
-                FileLog.Instance.InfoFormat("Port {0} Occupied by Process {1}", ports, prcesses);
+                FileLog.Instance.InfoFormat("Port {0} Occupied by Process {1}", ports, processes);
             }
 
             // RefLinkText is empty on the pass path, so only the message and a period are logged.

@@ -14,7 +14,7 @@ namespace VDAAssistant.Backend.CheckStep
         /// Translated once when the type is first used and then reused as the result key for every
         /// run.
         /// </summary>
-        private static readonly string CHECK_STEP_REG_REGSITRY = ResourceHelper.TranslateMessage("CHECK_STEP_REG_REGSITRY");
+        private static readonly string CHECK_STEP_REG_REGISTRY = ResourceHelper.TranslateMessage("CHECK_STEP_REG_REGSITRY");
         private static readonly string CHECK_STEP_REG_FUNCTIONLEVEL =
             ResourceHelper.TranslateMessage("CHECK_STEP_REG_FUNCTIONLEVEL");
 
@@ -47,7 +47,7 @@ namespace VDAAssistant.Backend.CheckStep
             string CurrentMessage = "";
             if (CheckVdaRegistrationStatus(ref CurrentMessage))
             { 
-                AddCheckStepResultPassed(CHECK_STEP_REG_REGSITRY);
+                AddCheckStepResultPassed(CHECK_STEP_REG_REGISTRY);
                 Result = CheckStatus.Passed;
                 Message = ResourceHelper.TranslateMessage("H_Success_Registered");
             }

@@ -30,11 +30,11 @@ namespace VDAAssistant.Backend.CheckStep
         {
             FileLog.Instance.InfoFormat(">>>>Step {0}: ({1})  Begin. <<<<", StepNumber, Name);
 
-            using (var qd = CreateQueryWMILicenseData())
+            using (var licenseData = CreateQueryWMILicenseData())
             {
                 try
                 {
-                    var licensingStatus = qd.CheckRDSLicensingStatus();
+                    var licensingStatus = licenseData.CheckRDSLicensingStatus();
                     FileLog.Instance.DebugFormat("CheckRDSLicensingStatus returned {0}", licensingStatus);
                     switch (licensingStatus)
                     {
@@ -49,8 +49,8 @@ namespace VDAAssistant.Backend.CheckStep
                         // product type.
                         case RDSLicenseStatus.WarningRemoteDesktopForAdministration:
                         case RDSLicenseStatus.WarningPersonalTerminalServer:
-                            FileLog.Instance.DebugFormat("WindowsType: {0}", qd.WindowsType);
-                            if (qd.WindowsType == WindowsProductType.Workstation)
+                            FileLog.Instance.DebugFormat("WindowsType: {0}", licenseData.WindowsType);
+                            if (licenseData.WindowsType == WindowsProductType.Workstation)
                             {
                                 Result = CheckStatus.Passed;
                                 Message = ResourceHelper.TranslateMessage("TS_License_Success");
@@ -86,9 +86,9 @@ namespace VDAAssistant.Backend.CheckStep
                             break;
                     }
                 }
-                catch (System.Exception REx)
+                catch (System.Exception ex)
                 {
-                    FileLog.Instance.ErrorFormat("Check failed: Exception: {0}", REx);
+                    FileLog.Instance.ErrorFormat("Check failed: Exception: {0}", ex);
                     Result = CheckStatus.Failed;
                     Message = ResourceHelper.TranslateMessage("TS_License_Error");
                     RefLink = ResourceHelper.TranslateMessage("RefLink_RDS_MicroSoft_Link");

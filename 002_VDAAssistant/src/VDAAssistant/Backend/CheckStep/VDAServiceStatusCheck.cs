@@ -30,28 +30,27 @@ namespace VDAAssistant.Backend.CheckStep
         /// </summary>
         private bool CheckServicesStatus(ref string message)
         {
-            var ser = ServiceController.GetServices();
-            foreach (var sv in ser)
+            foreach (var service in ServiceController.GetServices())
             {
-                var s = sv.ServiceName;
-                if (s == "BrokerAgent")
+                var serviceName = service.ServiceName;
+                if (serviceName == "BrokerAgent")
                 {
                     // Kept undisposed because CheckVdaService reads its status through
                     // _xdServices.
-                    _xdServices[s] = sv;
+                    _xdServices[serviceName] = service;
                     continue;
                 }
                 // On major version 6 the firewall service is MpsSvc, and on major version 5 it is
                 // SharedAccess.
-                if ((Global.Variable.Os.Version.Major == 6 && s == "MpsSvc") || (Global.Variable.Os.Version.Major == 5 && s == "SharedAccess"))
+                if ((Global.Variable.Os.Version.Major == 6 && serviceName == "MpsSvc") || (Global.Variable.Os.Version.Major == 5 && serviceName == "SharedAccess"))
                 {
-                    if (sv.Status != ServiceControllerStatus.Running)
+                    if (service.Status != ServiceControllerStatus.Running)
                     {
-                        Global.Variable.SFirewallServicename = sv.DisplayName;
+                        Global.Variable.SFirewallServicename = service.DisplayName;
                         Global.Variable.BIsFirewallDisabled = true;
                     }
                 }
-                sv.Dispose();
+                service.Dispose();
             }
             return CheckVdaService(ref message);
         }
@@ -113,15 +112,15 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 LogFile.FileLog.Instance.Debug("VDA machine region time is " + DateTime.Now);
                 // Covers a five-minute window, for example a run at 10:05 looks at entries from
-                // 10:00 on. The -5 in the log line below is this same window.
-                string strTimeStamp = ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddMinutes(-5));
-                using ManagementObjectSearcher manobj = new ManagementObjectSearcher(string.Format(Wmieventquery + strTimeStamp + "'"));
+                // 10:00 on. The EventLogCheckMinutes in the log line below is this same window.
+                string strTimeStamp = ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddMinutes(Global.Constant.EventLogCheckMinutes));
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(string.Format(Wmieventquery + strTimeStamp + "'"));
 
                 // The query runs once, so the count logged and the entries walked agree.
-                using ManagementObjectCollection events = manobj.Get();
+                using ManagementObjectCollection events = searcher.Get();
                 if (events.Count > 0)
                 {
-                    LogFile.FileLog.Instance.InfoFormat("A number of importent errors/warning({0}) have been logged into the event log in the last {1} minutes, please check the logs for more details.", events.Count, -5);
+                    LogFile.FileLog.Instance.InfoFormat("A number of importent errors/warning({0}) have been logged into the event log in the last {1} minutes, please check the logs for more details.", events.Count, Global.Constant.EventLogCheckMinutes);
                     foreach (ManagementObject obj in events)
                     {
                         // Warnings are dropped by searching the MOF text, so only entries without
@@ -240,13 +239,13 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 // && short-circuits, so the second runtime is not checked once the first is
                 // missing.
-                return CheckVcRuntimeInstalled("{20400CF0-DE7C-327E-9AE4-F0F38D9085F8}", "{3868550C-1532-316A-9EFF-8509A6E92F79}", "2013 (64-bit)")
-                       && CheckVcMinimumRuntimeInstalled("{36F68A90-239C-34DF-B58C-64B30153CE35}", "2015 (64-bit)");
+                return CheckVcRuntimeInstalled(Global.Constant.Vc2013MinimumRuntimeX64UpgradeCode, Global.Constant.Vc2013AdditionalRuntimeX64UpgradeCode, "2013 (64-bit)")
+                       && CheckVcMinimumRuntimeInstalled(Global.Constant.Vc2015MinimumRuntimeX64UpgradeCode, "2015 (64-bit)");
             }
             else
             {
-                return CheckVcRuntimeInstalled("{B59F5BF1-67C8-3802-8E59-2CE551A39FC5}", "{936E696B-0C8D-3A48-98DF-344FEA4E1139}", "2013 (32-bit)")
-                       && CheckVcMinimumRuntimeInstalled("{65E5BD06-6392-3027-8C26-853107D3CF1A}", "2015 (32-bit)");
+                return CheckVcRuntimeInstalled(Global.Constant.Vc2013MinimumRuntimeX86UpgradeCode, Global.Constant.Vc2013AdditionalRuntimeX86UpgradeCode, "2013 (32-bit)")
+                       && CheckVcMinimumRuntimeInstalled(Global.Constant.Vc2015MinimumRuntimeX86UpgradeCode, "2015 (32-bit)");
             }
         }
 
@@ -254,13 +253,13 @@ namespace VDAAssistant.Backend.CheckStep
         {
             if (Environment.Is64BitProcess)
             {
-                return CheckVcRuntimeInstalled("{20400CF0-DE7C-327E-9AE4-F0F38D9085F8}", "{3868550C-1532-316A-9EFF-8509A6E92F79}", "2013 (64-bit)")
-                       && CheckVcRuntimeInstalled("{36F68A90-239C-34DF-B58C-64B30153CE35}", "{9B0BAA88-E15F-3A1F-ACC0-B206E9DDF71C}", "2017 (64-bit)");
+                return CheckVcRuntimeInstalled(Global.Constant.Vc2013MinimumRuntimeX64UpgradeCode, Global.Constant.Vc2013AdditionalRuntimeX64UpgradeCode, "2013 (64-bit)")
+                       && CheckVcRuntimeInstalled(Global.Constant.Vc2017MinimumRuntimeX64UpgradeCode, Global.Constant.Vc2017AdditionalRuntimeX64UpgradeCode, "2017 (64-bit)");
             }
             else
             {
-                return CheckVcRuntimeInstalled("{B59F5BF1-67C8-3802-8E59-2CE551A39FC5}", "{936E696B-0C8D-3A48-98DF-344FEA4E1139}", "2013 (32-bit)")
-                       && CheckVcRuntimeInstalled("{65E5BD06-6392-3027-8C26-853107D3CF1A}", "{C78B8E51-0C65-377E-85D1-282F689FE505}", "2017 (32-bit)");
+                return CheckVcRuntimeInstalled(Global.Constant.Vc2013MinimumRuntimeX86UpgradeCode, Global.Constant.Vc2013AdditionalRuntimeX86UpgradeCode, "2013 (32-bit)")
+                       && CheckVcRuntimeInstalled(Global.Constant.Vc2017MinimumRuntimeX86UpgradeCode, Global.Constant.Vc2017AdditionalRuntimeX86UpgradeCode, "2017 (32-bit)");
             }
         }
 
@@ -268,11 +267,11 @@ namespace VDAAssistant.Backend.CheckStep
         {
             if (Environment.Is64BitProcess)
             {
-                return CheckVcRuntimeInstalled("{36F68A90-239C-34DF-B58C-64B30153CE35}", "{9B0BAA88-E15F-3A1F-ACC0-B206E9DDF71C}", "2017 (64-bit)");
+                return CheckVcRuntimeInstalled(Global.Constant.Vc2017MinimumRuntimeX64UpgradeCode, Global.Constant.Vc2017AdditionalRuntimeX64UpgradeCode, "2017 (64-bit)");
             }
             else
             {
-                return CheckVcRuntimeInstalled("{65E5BD06-6392-3027-8C26-853107D3CF1A}", "{C78B8E51-0C65-377E-85D1-282F689FE505}", "2017 (32-bit)");
+                return CheckVcRuntimeInstalled(Global.Constant.Vc2017MinimumRuntimeX86UpgradeCode, Global.Constant.Vc2017AdditionalRuntimeX86UpgradeCode, "2017 (32-bit)");
             }
         }
         public override void StartStep()
