@@ -12,22 +12,22 @@ namespace VDAAssistant.Backend.Utility
         {
             var processName = Process.GetProcessById(pid).ProcessName;
             var processesByName = Process.GetProcessesByName(processName);
-            string processIndexdName = null;
+            string processIndexedName = null;
 
             for (var index = 0; index < processesByName.Length; index++)
             {
                 // Instance 0 has no suffix, so the third "svchost" is "svchost#2".
-                processIndexdName = index == 0 ? processName : processName + "#" + index;
-                using var processId = new PerformanceCounter("Process", "ID Process", processIndexdName);
+                processIndexedName = index == 0 ? processName : processName + "#" + index;
+                using var processId = new PerformanceCounter("Process", "ID Process", processIndexedName);
                 if ((int)processId.NextValue() == pid)
                 {
-                    return processIndexdName;
+                    return processIndexedName;
                 }
             }
 
             // When no instance has the pid, the last name tried is returned rather than failing.
             // It is null when no process of that name exists.
-            return processIndexdName;
+            return processIndexedName;
         }
 
         private static Process FindPidFromIndexedProcessName(string indexedProcessName)

@@ -54,9 +54,9 @@ namespace VDAAssistant.Backend.Utility
             private ManagementObjectCollection real;
             public WMIObjectCollection(string scopeString, string queryString)
             {
-                var ms = new ManagementScope(scopeString);
-                var fq = new ObjectQuery(queryString);
-                using var search = new ManagementObjectSearcher(ms, fq);
+                var scope = new ManagementScope(scopeString);
+                var query = new ObjectQuery(queryString);
+                using var search = new ManagementObjectSearcher(scope, query);
                 real = search.Get();
             }
 
@@ -98,16 +98,15 @@ namespace VDAAssistant.Backend.Utility
         internal static Delegate_CheckIsPVSType CheckIsPVSType = checkIsPVSType;
         IWMIObjectCollection EventLogCollection;
 
-        public QueryWMIPVSData(IWMIObjectCollection collection1)
+        public QueryWMIPVSData(IWMIObjectCollection collection)
         {
-            EventLogCollection = collection1;
+            EventLogCollection = collection;
         }
 
         public QueryWMIPVSData()
         {
-            // The -8 makes the scan look back over the last eight hours.
-            string QueryString = generateEventLogWmiQueryString(Constant.PVSLicenseErrorId, -8);
-            EventLogCollection = new WMIObjectCollection(QueryString);
+            // PVSEventLogCheckHours (-8) makes the scan look back over the last eight hours.
+            EventLogCollection = new WMIObjectCollection(generateEventLogWmiQueryString(Constant.PVSLicenseErrorId, Constant.PVSEventLogCheckHours));
         }
 
         public static bool checkIsPVSType()

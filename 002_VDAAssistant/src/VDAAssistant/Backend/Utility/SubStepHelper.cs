@@ -10,12 +10,12 @@ namespace VDAAssistant.Backend.Utility
     public class SubStepHelper
     {
         /// <summary>
-        /// tempFlag true means the step passed, so only detailMessage grows. On failure stepResult
+        /// passed true means the step passed, so only detailMessage grows. On failure stepResult
         /// always ends false; failureReason must not be null on that path.
         /// </summary>
-        public static void ParseResult(bool tempFlag, string failureReason, string Message, ref string checkMessage, ref string detailMessage, ref string reasonMessage, ref bool stepResult)
+        public static void ParseResult(bool passed, string failureReason, string Message, ref string checkMessage, ref string detailMessage, ref string reasonMessage, ref bool stepResult)
         {
-            if (tempFlag)
+            if (passed)
             {
                 detailMessage += Message;
                 FileLog.Instance.Info(Message);

@@ -116,19 +116,19 @@ namespace VDAAssistant.Backend.Utility
         }
 
         /// <summary>
-        /// Logs a time difference in minutes (the parameter's name notwithstanding) and rates it: 0
+        /// Logs a time difference in minutes and rates it: 0
         /// none, 1 within the allowed difference, 2 beyond it.
         /// </summary>
-        public static int DisplayDifferenceOutput(int seconds)
+        public static int DisplayDifferenceOutput(int minutes)
         {
-            FileLog.Instance.Info(ResourceHelper.TranslateMessage("Hint_Time_Sync_Details", seconds));
-            if (seconds > AllowedTimeDifferenceMinutes)
+            FileLog.Instance.Info(ResourceHelper.TranslateMessage("Hint_Time_Sync_Details", minutes));
+            if (minutes > AllowedTimeDifferenceMinutes)
             {
                 FileLog.Instance.Info(ResourceHelper.TranslateMessage("Fail_Time_Sync_With_DDC_2"));
                 return 2;
             }
             FileLog.Instance.Info(ResourceHelper.TranslateMessage("Correct_DDC_Time_Sync"));
-            return seconds == 0 ? 0 : 1;
+            return minutes == 0 ? 0 : 1;
         }
     }
 }

@@ -92,8 +92,7 @@ namespace VDAAssistant.Backend.Utility
             }
             catch (Exception ex)
             {
-                string errorMsg = ResourceHelper.TranslateMessage("Hint_Exception", ex.Message);
-                FileLog.Instance.Error(errorMsg);
+                FileLog.Instance.Error(ResourceHelper.TranslateMessage("Hint_Exception", ex.Message));
                 return null;
             }
 
