@@ -3,7 +3,7 @@
 // started on. "xmlService": {"applications": [{"name": "...", "friendlyName": "...", "desktop": true,
 // "machine": "vda02.corp.example"}]} is what the Controller publishes and on which VDA (its address
 // as the name resolves, port 1494); "logons" ({"DOMAIN\\user": {"password": "..."}}) are the accounts
-// it accepts, their passwords sent encoded as MainClass.Process encodes them. Each ticket it issues is
+// it accepts, their passwords sent encoded as PasswordEncoder.Encode encodes them. Each ticket it issues is
 // recorded in tickets.json of that folder ({"<ticket>": {"domain", "user", "machine", "address"}}),
 // where the session client stand-in (commands/ObrotroIca.exe) finds it.
 // XmlService.Start(port) serves in this process (port 0: a free one) until disposed; Run(port) serves
@@ -118,7 +118,7 @@ namespace ControllerStandIn
             XmlElement credentials = ask["Credentials"];
             string user = credentials["Domain"].InnerText + "\\" + credentials["UserName"].InnerText;
             JsonNode account = (machine["logons"] as JsonObject ?? new JsonObject()).FirstOrDefault(a => string.Equals(a.Key, user, StringComparison.OrdinalIgnoreCase)).Value;
-            if (account == null || MainClass.Process(account["password"]?.ToString()) != credentials["Password"].InnerText)
+            if (account == null || PasswordEncoder.Encode(account["password"]?.ToString()) != credentials["Password"].InnerText)
             {
                 return Element(response, "<ErrorId>bad-credentials</ErrorId>");
             }

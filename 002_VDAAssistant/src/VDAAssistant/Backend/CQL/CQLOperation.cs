@@ -72,7 +72,7 @@ namespace VDAAssistant.Backend.CQL
             xmlwriter.WriteElementString("UserName", Username.Substring(Username.IndexOf("\\") + 1));
             xmlwriter.WriteStartElement("Password");
             xmlwriter.WriteAttributeString("encoding", "ctx1");
-            xmlwriter.WriteString(MainClass.Process(Password));
+            xmlwriter.WriteString(PasswordEncoder.Encode(Password));
             xmlwriter.WriteEndElement();
             xmlwriter.WriteStartElement("Domain");
             xmlwriter.WriteAttributeString("type", "NT");
@@ -92,20 +92,20 @@ namespace VDAAssistant.Backend.CQL
 
             string url = "http://" + DDCAddress + ":" + Variable.LiveSessionCheckParameters.DDCXmlPort + "/scripts/wpnbr.dll";
 
-            string strEnCodeData = "";
+            string requestXml = "";
             XmlDocument doc = new XmlDocument();
             doc.Load(requestFilePath);
-            strEnCodeData = doc.OuterXml;
-            byte[] sendData = Encoding.UTF8.GetBytes(strEnCodeData);
+            requestXml = doc.OuterXml;
+            byte[] sendData = Encoding.UTF8.GetBytes(requestXml);
             WebRequest request = WebRequest.Create(url);
             try
             {
                 request.ContentType = "text/xml";
                 request.ContentLength = sendData.Length;
                 request.Method = "POST";
-                Stream getStream = request.GetRequestStream();
-                getStream.Write(sendData, 0, sendData.Length);
-                getStream.Close();
+                Stream requestStream = request.GetRequestStream();
+                requestStream.Write(sendData, 0, sendData.Length);
+                requestStream.Close();
             }
             catch (Exception e)
             {
@@ -197,33 +197,33 @@ namespace VDAAssistant.Backend.CQL
             bool result = true;
             try
             {
-                bool flag = false;
+                bool launched = false;
                 //Firstly, try to find desktop type published resources
                 foreach (AppDataInfo info in appList)
                 {
                     if (info.IsDesktop && GetXAInfo(info.InName) && ServerAddress.Substring(0, ServerAddress.IndexOf(':')).Equals(VDAAddress))
                     {
-                        flag = true;
+                        launched = true;
                         SaveICAFile(info, false);
                         System.Diagnostics.Process.Start(Variable.LiveSessionCheckParameters.ICAClientPath, new[] { ICAFileLocation });
                         break;
                     }
                 }
                 //If there is no desktop-type resource, find published app
-                if (!flag)
+                if (!launched)
                 {
                     foreach (AppDataInfo info in appList)
                     {
                         if (!info.IsDesktop && GetXAInfo(info.InName) && ServerAddress.Substring(0, ServerAddress.IndexOf(':')).Equals(VDAAddress))
                         {
-                            flag = true;
+                            launched = true;
                             SaveICAFile(info, true);
                             System.Diagnostics.Process.Start(Variable.LiveSessionCheckParameters.ICAClientPath, new[] { ICAFileLocation });
                             break;
                         }
                     }
                 }
-                if (!flag)
+                if (!launched)
                 {
                     message = ResourceHelper.TranslateMessage("CQL_No_Resource");
                     result = false;
@@ -291,7 +291,7 @@ namespace VDAAssistant.Backend.CQL
             xmlwriter.WriteElementString("UserName", Username.Substring(Username.IndexOf("\\") + 1));
             xmlwriter.WriteStartElement("Password");
             xmlwriter.WriteAttributeString("encoding", "ctx1");
-            xmlwriter.WriteString(MainClass.Process(Password));
+            xmlwriter.WriteString(PasswordEncoder.Encode(Password));
             xmlwriter.WriteEndElement();
             xmlwriter.WriteStartElement("Domain");
             xmlwriter.WriteAttributeString("type", "NT");
@@ -321,20 +321,20 @@ namespace VDAAssistant.Backend.CQL
 
             string url = "http://" + DDCAddress + ":" + Variable.LiveSessionCheckParameters.DDCXmlPort + "/scripts/wpnbr.dll";
 
-            string strEnCodeData = "";
+            string requestXml = "";
             XmlDocument doc = new XmlDocument();
             doc.Load(System.IO.Path.GetTempPath() + "\\test.xml");
-            strEnCodeData = doc.OuterXml;
-            byte[] sendData = Encoding.UTF8.GetBytes(strEnCodeData);
+            requestXml = doc.OuterXml;
+            byte[] sendData = Encoding.UTF8.GetBytes(requestXml);
             WebRequest request = WebRequest.Create(url);
             try
             {
                 request.ContentType = "text/xml";
                 request.ContentLength = sendData.Length;
                 request.Method = "POST";
-                Stream getStream = request.GetRequestStream();
-                getStream.Write(sendData, 0, sendData.Length);
-                getStream.Close();
+                Stream requestStream = request.GetRequestStream();
+                requestStream.Write(sendData, 0, sendData.Length);
+                requestStream.Close();
             }
             catch (Exception)
             {
@@ -356,14 +356,14 @@ namespace VDAAssistant.Backend.CQL
                 ClearTempFile();
                 return false;
             }
-            bool flag = _readXAInfoResponse();
+            bool succeeded = _readXAInfoResponse();
             ClearTempFile();
-            return flag;
+            return succeeded;
         }
 
         private static Boolean _readXAInfoResponse()
         {
-            bool flag = true;
+            bool succeeded = true;
             //the response and request files are generated under windows\temp 
             if (File.Exists(System.IO.Path.GetTempPath() + "\\response.xml"))
             {
@@ -371,29 +371,29 @@ namespace VDAAssistant.Backend.CQL
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.Load(System.IO.Path.GetTempPath() + "\\response.xml");
-                    foreach (XmlNode appData in doc.GetElementsByTagName("ResponseAddress"))
+                    foreach (XmlNode responseAddress in doc.GetElementsByTagName("ResponseAddress"))
                     {
-                        if (appData.ChildNodes.Item(0).Name.Contains("ErrorId"))
+                        if (responseAddress.ChildNodes.Item(0).Name.Contains("ErrorId"))
                         {
                             ClearTempFile();
-                            flag = false;
+                            succeeded = false;
                             break;
                         }
-                        _iterateDocNodes(appData);
+                        _iterateDocNodes(responseAddress);
                     }
                 }
                 catch (Exception)
                 {
                     ClearTempFile();
-                    flag = false;
+                    succeeded = false;
                 }
             }
-            return flag;
+            return succeeded;
         }
 
-        private static void _iterateDocNodes(XmlNode appData)
+        private static void _iterateDocNodes(XmlNode responseAddress)
         {
-            foreach (XmlNode node in appData.ChildNodes)
+            foreach (XmlNode node in responseAddress.ChildNodes)
             {
                 //some item do not has inner text, so we had better judge its type
                 if (node.Name.Contains("ServerAddress"))
@@ -438,7 +438,7 @@ namespace VDAAssistant.Backend.CQL
                 sw.WriteLine("Address=" + ServerAddress);
                 sw.WriteLine("InitialProgram=#" + app.InName);
                 sw.WriteLine("TRWD=0");
-                sw.WriteLine("ClearPassword=" + MainClass.Process(Password));
+                sw.WriteLine("ClearPassword=" + PasswordEncoder.Encode(Password));
                 sw.WriteLine("LogonTicketType=CTXS1");
                 sw.WriteLine("LogonTicket=" + Ticket);
                 sw.WriteLine("CGPAddress=*2598");

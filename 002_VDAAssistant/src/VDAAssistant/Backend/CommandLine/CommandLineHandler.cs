@@ -55,7 +55,7 @@ namespace VDAAssistant.Backend.CommandLine
         public void Process(String[] args)
         {
             // Starts as failure (1). Only the help branch sets 0, and Ctrl+C sets 2.
-            Variable.ReturnCode = 1;
+            Variable.ReturnCode = (int)CheckStatus.Failed;
             //Attaches a console to this GUI application.
             InitConsole();
 
@@ -122,7 +122,7 @@ namespace VDAAssistant.Backend.CommandLine
             if (HelpCheck)
             {
                 DisplayHelp();
-                Variable.ReturnCode = 0;
+                Variable.ReturnCode = (int)CheckStatus.Passed;
             }
 
             DisplayFooter();
@@ -500,7 +500,7 @@ namespace VDAAssistant.Backend.CommandLine
         protected static void Console_CancelKeyPress(object sender, ConsoleCancelEventArgs args)
         {
             args.Cancel = true;               
-            Variable.ReturnCode = 2;
+            Variable.ReturnCode = (int)CheckStatus.Cancelled;
 
             Environment.Exit(Variable.ReturnCode);
             System.Diagnostics.Process.GetCurrentProcess().Kill();

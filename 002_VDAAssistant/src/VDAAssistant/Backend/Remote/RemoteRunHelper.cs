@@ -40,9 +40,9 @@ namespace VDAAssistant.Backend.Remote
             get { return Variable.LiveSessionCheckParameters.CQLCheckEnabled ? fixedStepCount + 1 : fixedStepCount; }
         }
 
-        public RemoteRunHelper(ICheckProcess param)
+        public RemoteRunHelper(ICheckProcess checkProcess)
         {
-            mrc = param;
+            mrc = checkProcess;
             tempFile = null;
             mTmpFiles = new List<string>();
             // The order here is the run order and must match mStepRollBackList index for index,
@@ -80,7 +80,7 @@ namespace VDAAssistant.Backend.Remote
                 int i = 0;
 				FileLog.Instance.Info("");
                 FileLog.Instance.Info("Start VDA health remote check...");
-                foreach (KeyValuePair<StepFunction, string> mStep in mStepList)
+                foreach (KeyValuePair<StepFunction, string> step in mStepList)
                 {
                     // Cancellation is only polled between steps, so a step that is already running
                     // finishes before the cancel takes effect.
@@ -105,10 +105,10 @@ namespace VDAAssistant.Backend.Remote
                         Variable.ReturnCode = (int)mrc.Result;
                         break;
                     }
-                    mrc.CurrentProgressBarMessage = mStep.Value;
+                    mrc.CurrentProgressBarMessage = step.Value;
                     // A step reports failure by returning false and is expected to have set
                     // errorMessage first. That text becomes the user-facing message here.
-                    if (!mStep.Key())
+                    if (!step.Key())
                     {
                         FileLog.Instance.InfoFormat("VDA health remote check was failed at {0}", mStepRollBackList[i].Value);
                         mrc.CurrentProgressBarMessage = mStepRollBackList[i].Value;
@@ -150,12 +150,11 @@ namespace VDAAssistant.Backend.Remote
         {
             try
             {
-                var activeWindow = IntPtr.Zero;
                 // All later remote paths (the log folder and temp files) are built from this share
                 // path, so the share must be connected before anything else touches the remote
                 // machine.
                 Variable.adminShare = @"\\" + Variable.RemoteVDAName + @"\Admin$\Temp";
-                NetworkNativeMethods.ConnectTarget(Variable.adminShare, Variable.RemoteVDAName, Variable.RemoteUserName, Variable.RemotePassword, activeWindow);
+                NetworkNativeMethods.ConnectTarget(Variable.adminShare, Variable.RemoteVDAName, Variable.RemoteUserName, Variable.RemotePassword, IntPtr.Zero);
                 foreach (string file in Variable.fileList)
                 {
                     // Each tool is copied from the local log folder under the same name. CopyFiles
@@ -204,10 +203,10 @@ namespace VDAAssistant.Backend.Remote
                 var parameterCollection = new Collection<CommandParameter>();
                 // The arguments are read as name/value pairs, so this array must keep an even
                 // length.
-                var splits = new[] { "-ComputerName", Variable.RemoteVDAName, "-UserName", Variable.RemoteUserName, "-Password", Variable.RemotePassword };
-                for (int i = 0; i < splits.Length; i += 2)
+                var arguments = new[] { "-ComputerName", Variable.RemoteVDAName, "-UserName", Variable.RemoteUserName, "-Password", Variable.RemotePassword };
+                for (int i = 0; i < arguments.Length; i += 2)
                 {
-                    var cmdpara = new CommandParameter(splits[i], splits[i + 1]);
+                    var cmdpara = new CommandParameter(arguments[i], arguments[i + 1]);
                     parameterCollection.Add(cmdpara);
                     myCommand.Parameters.Add(cmdpara);
                 }
@@ -334,10 +333,10 @@ namespace VDAAssistant.Backend.Remote
                 // The log is pulled into a fresh local temp file and removed from the remote
                 // machine in the same step, so the remote log folder does not outlive the run.
                 tempFile = Path.GetTempFileName();
-                FileInfo lsrc = new FileInfo(Path.Combine(Variable.adminShare, Variable.logFolderName, "ObrotroHealthAssistant.log"));
-                lsrc.CopyTo(tempFile, true);
-                lsrc.Delete();
-                FileLog.Instance.DebugFormat("Remove file {0} successfully.", lsrc.Name);
+                FileInfo remoteLog = new FileInfo(Path.Combine(Variable.adminShare, Variable.logFolderName, "ObrotroHealthAssistant.log"));
+                remoteLog.CopyTo(tempFile, true);
+                remoteLog.Delete();
+                FileLog.Instance.DebugFormat("Remove file {0} successfully.", remoteLog.Name);
                 Directory.Delete(Path.Combine(Variable.adminShare, Variable.logFolderName));
             }
             catch (Exception e)
@@ -357,8 +356,7 @@ namespace VDAAssistant.Backend.Remote
         {
             try
             {
-                FileInfo lf = new FileInfo(tempFile);
-                lf.Delete();
+                new FileInfo(tempFile).Delete();
                 return true;
             }
             catch (Exception e)
@@ -470,7 +468,7 @@ namespace VDAAssistant.Backend.Remote
                 }
                 if (currentDir != null)
                 {
-                    FileInfo di = new FileInfo(tempFile);
+                    FileInfo tempLogFile = new FileInfo(tempFile);
                     using StreamReader sr = new StreamReader(tempFile);
                     using StreamWriter sw = File.AppendText(Path.Combine(VDTDir, "ObrotroHealthAssistant.log"));
                     int i = 0;
@@ -492,13 +490,13 @@ namespace VDAAssistant.Backend.Remote
                             }
                             sr.Close();
                             sw.Close();
-                            di.Delete();
+                            tempLogFile.Delete();
                             return true;
                         }
                     }
                     sr.Close();
                     sw.Close();
-                    di.Delete();
+                    tempLogFile.Delete();
                     // The log ended early. If no more than two results were parsed, the remaining
                     // steps are marked Skipped. Otherwise they are left unfinished, and the run
                     // fails.
@@ -585,21 +583,21 @@ namespace VDAAssistant.Backend.Remote
         /// <summary>
         /// The caller's i is the index of the next step in AllCheckSteps. It only advances when a
         /// UI Message line is followed by an End Test line, and both lines are consumed together.
-        /// s4 lines supply the controller name used for the time sync recheck.
+        /// controllerPattern lines supply the controller name used for the time sync recheck.
         /// </summary>
         private void parseLine(string line, StreamReader sr, StreamWriter sw, ref int i)
         {
-            string s1 = "^(?<timestamp>.+)\\[UI Message\\]+(?<message>.+)$";
-            string s2 = "^(?<timestamp>.+)End. Test +(?<message>.+). >>>>$";
-            string s3 = "^(?<timestamp>.+)Step \\d+: +(?<message>.+) End. Test [A-Za-z]+. >>>>$";
-            string s4 = "^.*Controller:+(?<message>.+)$";
+            string uiMessagePattern = "^(?<timestamp>.+)\\[UI Message\\]+(?<message>.+)$";
+            string endTestPattern = "^(?<timestamp>.+)End. Test +(?<message>.+). >>>>$";
+            string stepEndTestPattern = "^(?<timestamp>.+)Step \\d+: +(?<message>.+) End. Test [A-Za-z]+. >>>>$";
+            string controllerPattern = "^.*Controller:+(?<message>.+)$";
             MatchCollection mr = null;
             // This list is rebuilt for every line, and the controller pattern is tested on the
             // same line as the UI Message. So the recheck only sees a controller when both appear
             // on one line; otherwise it runs with an empty list.
             List<string> TimeSyncDDCList = new List<string>();
-            MatchCollection mc1 = Regex.Matches(line, s1, RegexOptions.Singleline);
-            MatchCollection mcController = Regex.Matches(line, s4, RegexOptions.Singleline);
+            MatchCollection mc1 = Regex.Matches(line, uiMessagePattern, RegexOptions.Singleline);
+            MatchCollection mcController = Regex.Matches(line, controllerPattern, RegexOptions.Singleline);
             if (mcController.Count > 0)
                 TimeSyncDDCList.Add(mcController[0].Groups["message"].Value);
 
@@ -620,7 +618,7 @@ namespace VDAAssistant.Backend.Remote
                     sw.WriteLine("{0}[UI Message] {1}", mc1[0].Groups["timestamp"].Value, mrc.CurrentCheckStep.Message + mrc.CurrentCheckStep.RefLinkText + ".");
                     // ReadLine returns null at the end of the file, which matches nothing here.
                     line = sr.ReadLine();
-                    MatchCollection mc2 = Regex.Matches(line ?? "", s2, RegexOptions.Singleline);
+                    MatchCollection mc2 = Regex.Matches(line ?? "", endTestPattern, RegexOptions.Singleline);
                     if (mc2.Count > 0)
                     {
                         sw.WriteLine("{0}End. Test {1}. >>>>", mc2[0].Groups["timestamp"].Value, mrc.CurrentCheckStep.Result);
@@ -637,10 +635,10 @@ namespace VDAAssistant.Backend.Remote
                     // for ParseLog to handle with the other unreported steps.
                     line = sr.ReadLine();
                     sw.WriteLine(line);
-                    MatchCollection mc2 = Regex.Matches(line ?? "", s2, RegexOptions.Singleline);
-                    // s3 is tested on the End Test line itself. It only matches when that line
+                    MatchCollection mc2 = Regex.Matches(line ?? "", endTestPattern, RegexOptions.Singleline);
+                    // stepEndTestPattern is tested on the End Test line itself. It only matches when that line
                     // also carries the "Step N: name" prefix.
-                    mr = Regex.Matches(line ?? "", s3, RegexOptions.Singleline);
+                    mr = Regex.Matches(line ?? "", stepEndTestPattern, RegexOptions.Singleline);
                     if (mc2.Count > 0)
                     {
                         parseResult(mc2, mr);
@@ -882,14 +880,14 @@ namespace VDAAssistant.Backend.Remote
 
         /// <summary>
         /// Compares this machine's reading of the VDA clock with each controller's clock. The
-        /// difference is computed in whole minutes despite the variable name. For example, 1 day
+        /// difference is computed in whole minutes. For example, 1 day
         /// and 3 minutes gives 1443. It returns true if any controller is within tolerance. message
         /// is overwritten by each failure, so it holds the last one. An empty list returns false
         /// with an empty message.
         /// </summary>
         private bool ReCheckForTimeSync(List<string> listOfDDC, ref string message)
         {
-            int i = 0;
+            int inSync = 0;
             foreach (string ddc in listOfDDC)
             {
                 try
@@ -904,18 +902,17 @@ namespace VDAAssistant.Backend.Remote
                             message = ResourceHelper.TranslateMessage("G_Fail_Obtain_DDC_Time");
                             continue;
                         }
-                        DateTime ddcTimeToUniversalTime = ddcTime.ToUniversalTime();
-                        TimeSpan timeDifference = VDATime.Subtract(ddcTimeToUniversalTime);
-                        int seconds = Math.Abs(timeDifference.Days * 24 * 60 + timeDifference.Hours * 60 + timeDifference.Minutes);
+                        TimeSpan timeDifference = VDATime.Subtract(ddcTime.ToUniversalTime());
+                        int minutes = Math.Abs(timeDifference.Days * 24 * 60 + timeDifference.Hours * 60 + timeDifference.Minutes);
                         // Only a verdict of 2 from DisplayDifferenceOutput counts as out of sync.
                         // Every other value counts as in sync.
-                        if (SystemInfoHelper.DisplayDifferenceOutput(seconds) == 2)
+                        if (SystemInfoHelper.DisplayDifferenceOutput(minutes) == 2)
                         {
-                            message = ResourceHelper.TranslateMessage("G_Fail_Time_Sync_With_DDC", seconds.ToString());
+                            message = ResourceHelper.TranslateMessage("G_Fail_Time_Sync_With_DDC", minutes.ToString());
                         }
                         else
                         {
-                            i++;
+                            inSync++;
                         }
                     }
                     else
@@ -929,7 +926,7 @@ namespace VDAAssistant.Backend.Remote
                     message = ResourceHelper.TranslateMessage("G_Fail_Obtain_DDC_Time");
                 }
             }
-            if (i > 0)
+            if (inSync > 0)
                 return true;
             else
             {
@@ -1020,12 +1017,12 @@ namespace VDAAssistant.Backend.Remote
         /// </summary>
         public void fillStepLink(List<KeyValuePair<bool,string>> list, ICheckStep checkStep)
         {
-            foreach (KeyValuePair<bool, string> sr in list)
+            foreach (KeyValuePair<bool, string> rule in list)
             {
-                if (sr.Key)
+                if (rule.Key)
                 {
-                    checkStep.RefLinkText = ResourceHelper.TranslateMessage(sr.Value.Replace("RefLink", "RefLinkText"));
-                    checkStep.RefLink = ResourceHelper.TranslateMessage(sr.Value);
+                    checkStep.RefLinkText = ResourceHelper.TranslateMessage(rule.Value.Replace("RefLink", "RefLinkText"));
+                    checkStep.RefLink = ResourceHelper.TranslateMessage(rule.Value);
                     return;
                 }
             }

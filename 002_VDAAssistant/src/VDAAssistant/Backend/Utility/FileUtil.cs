@@ -94,13 +94,13 @@ namespace VDAAssistant.Backend.Utility
     /// The password encoding of the Controller's XML protocol ("ctx1" in its requests) and of the
     /// launch file's ClearPassword.
     /// </summary>
-    public static class MainClass
+    public static class PasswordEncoder
     {
         /// <summary>
         /// Each UTF-8 byte of the text, offset by 0x3D plus seven times its position (modulo 256), as
         /// two upper-case hex digits.
         /// </summary>
-        public static string Process(string text)
+        public static string Encode(string text)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text ?? string.Empty);
             StringBuilder encoded = new StringBuilder(bytes.Length * 2);
