@@ -36,7 +36,7 @@ namespace VDAAssistant.Backend.Firewall
         internal FirewallInteraction(int os)
         {
             CreateFwInstance(os);
-            CreateFwProfile2();
+            CreateFwPolicy2();
         }
 
         #region property
@@ -66,7 +66,7 @@ namespace VDAAssistant.Backend.Firewall
         }
 
         //Create advance firewall instance, it wiill fail in if os version is less than Vista.
-        private void CreateFwProfile2()
+        private void CreateFwPolicy2()
         {
             // Goes through the guarded path in GetInstance, so an activation failure leaves it null
             // and IsAdvFirewallSupported reports false.
@@ -270,7 +270,7 @@ namespace VDAAssistant.Backend.Firewall
         {
             // -1 means "not set or unreadable". Callers cannot tell a missing value from an access
             // or I/O error, because both are only logged.
-            int value = -1;
+            int value = (int)RegFirewallStatus.NotDefined;
             try
             {
                 object o = Registry.GetValue(sKey, sValue, null);
@@ -304,7 +304,7 @@ namespace VDAAssistant.Backend.Firewall
             // Returns the group-policy EnableFirewall value for the domain or standard profile, or
             // -1 when the profile is neither or the value is absent. A value of 0 means policy is
             // present and set to 0, which is distinct from -1.
-            int value = -1;
+            int value = (int)RegFirewallStatus.NotDefined;
 
             if (_manager.CurrentProfileType == Interop.NET_FW_PROFILE_TYPE_.NET_FW_PROFILE_DOMAIN)
             {
@@ -365,7 +365,7 @@ namespace VDAAssistant.Backend.Firewall
             return scope;
         }
 
-        public bool IsPortConfiguredCorrectly(int iPort, int iProtocal, string sName)
+        public bool IsPortConfiguredCorrectly(int iPort, int iProtocol, string sName)
         {
             return false;
         }
@@ -417,10 +417,10 @@ namespace VDAAssistant.Backend.Firewall
             // profile alone (1) count. Rules scoped to private or public, or to mixed profile
             // masks, are ignored. Protocol 256 is NET_FW_IP_PROTOCOL_ANY, so an any-protocol rule
             // feeds both the TCP and UDP lists.
-            if ((fr.Profiles == int.MaxValue || fr.Profiles == 1) &&
+            if ((fr.Profiles == (int)FirewallProfiles.All || fr.Profiles == (int)FirewallProfiles.Domain) &&
                 (fr.LocalAddresses == Variable.AnyPortNum && fr.RemoteAddresses == Variable.AnyPortNum) &&
                 (fr.RemotePorts == Variable.AnyPortNum) &&
-                (fr.Protocol == (int)type || fr.Protocol == 256))
+                (fr.Protocol == (int)type || fr.Protocol == (int)Interop.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_ANY))
             {
                 // Rules tied to a specific program are skipped unless the program path mentions
                 // SYSTEM (case-insensitive). A rule with no program applies to all traffic and is
@@ -439,9 +439,9 @@ namespace VDAAssistant.Backend.Firewall
         {
             // Same profile, address and protocol filter as the inbound case, minus the RemotePorts
             // test, because for outbound rules the remote port is the one checked.
-            if ((fr.Profiles == int.MaxValue || fr.Profiles == 1) &&
+            if ((fr.Profiles == (int)FirewallProfiles.All || fr.Profiles == (int)FirewallProfiles.Domain) &&
                 (fr.LocalAddresses == Variable.AnyPortNum && fr.RemoteAddresses == Variable.AnyPortNum) &&
-                (fr.Protocol == (int)type || fr.Protocol == 256)
+                (fr.Protocol == (int)type || fr.Protocol == (int)Interop.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_ANY)
                 )
             {
                 FileLog.Instance.DebugFormat("Windows firewall rule named {0}-{1}-{2}-{3} communication between VDA and DDC!\n",
@@ -513,7 +513,7 @@ namespace VDAAssistant.Backend.Firewall
                     udpOutboundAllowPorts,udpOutboundAllowPortsRange
                 };
 
-            bool addressAny = false;
+            bool allChecksPassed = false;
 
             //check inbound and outbound firewall setting
             foreach (Interop.INetFwRule fr in _fwPolicy2.Rules)
@@ -535,7 +535,7 @@ namespace VDAAssistant.Backend.Firewall
             }
             // Set from the disabled-rule pass only. Each check below can lower it to false, but
             // nothing raises it back.
-            addressAny = retPorts.Count == 0;
+            allChecksPassed = retPorts.Count == 0;
 
             FileLog.Instance.DebugFormat("Firewall TCP rules check ...");
             foreach (KeyValuePair<Global.Constant.PortDirection, string> rule in TCPcheckPortRules)
@@ -547,25 +547,25 @@ namespace VDAAssistant.Backend.Firewall
             //tcpInboudBlock
             if (!GenerateFirewallRulesAndCheck(FirewallCheckRuleType.InboundBlock, ref tcpInboundBlockPorts, ref tcpInboundBlockPortsRange, ref TCPcheckPortRules, ref retPorts, ref message))
             {
-                addressAny = false;
+                allChecksPassed = false;
             }
 
             //tcpInboudAllow
             if (!GenerateFirewallRulesAndCheck(FirewallCheckRuleType.InboundAllow, ref tcpInboundAllowPorts, ref tcpInboundAllowPortsRange, ref TCPcheckPortRules, ref retPorts, ref message))
             {
-                addressAny = false;
+                allChecksPassed = false;
             }
 
             //tcpOutboundBlock
             if (!GenerateFirewallRulesAndCheck(FirewallCheckRuleType.OutboundBlock, ref tcpOutboundBlockPorts, ref tcpOutboundBlockPortsRange, ref TCPcheckPortRules, ref retPorts, ref message))
             {
-                addressAny = false;
+                allChecksPassed = false;
             }
 
             //tcpOutboundAllow
             if (!GenerateFirewallRulesAndCheck(FirewallCheckRuleType.OutboundAllow, ref tcpOutboundAllowPorts, ref tcpOutboundAllowPortsRange, ref TCPcheckPortRules, ref retPorts, ref message))
             {
-                addressAny = false;
+                allChecksPassed = false;
             }
 
             FileLog.Instance.DebugFormat("Firewall UDP rules check ...");
@@ -578,25 +578,25 @@ namespace VDAAssistant.Backend.Firewall
             //udpInboundBlock
             if (!GenerateFirewallRulesAndCheck(FirewallCheckRuleType.InboundBlock, ref udpInboundBlockPorts, ref udpInboundBlockPortsRange, ref UDPcheckPortRules, ref retPorts, ref message))
             {
-                addressAny = false;
+                allChecksPassed = false;
             }
 
             //udpInboundAllow
             if (!GenerateFirewallRulesAndCheck(FirewallCheckRuleType.InboundAllow, ref udpInboundAllowPorts, ref udpInboundAllowPortsRange, ref UDPcheckPortRules, ref retPorts, ref message))
             {
-                addressAny = false;
+                allChecksPassed = false;
             }
 
             //udpOutboundBlock
             if (!GenerateFirewallRulesAndCheck(FirewallCheckRuleType.OutboundBlock, ref udpOutboundBlockPorts, ref udpOutboundBlockPortsRange, ref UDPcheckPortRules, ref retPorts, ref message))
             {
-                addressAny = false;
+                allChecksPassed = false;
             }
 
             //udpOutboundAllow
             if (!GenerateFirewallRulesAndCheck(FirewallCheckRuleType.OutboundAllow, ref udpOutboundAllowPorts, ref udpOutboundAllowPortsRange, ref UDPcheckPortRules, ref retPorts, ref message))
             {
-                addressAny = false;
+                allChecksPassed = false;
             }
 
             //update return blocked port list
@@ -613,7 +613,7 @@ namespace VDAAssistant.Backend.Firewall
                 // accumulate ports separated by commas.
                 BlockPorts = BlockPorts + "," + string.Join(",", retPorts.Select(x => x.ToString()).ToArray());
             }
-            return addressAny;
+            return allChecksPassed;
         }
 
         /// <summary>
@@ -748,18 +748,18 @@ namespace VDAAssistant.Backend.Firewall
 
             if (checkPortList != null)
             {
-                foreach (var temp in checkPortList)
+                foreach (var port in checkPortList)
                 {
                     // Any entry containing '-' is stored as a range. Keyword entries without '-'
                     // go to the single-port list unchanged and only match a required value by
                     // exact string.
-                    if (temp.Contains("-"))
+                    if (port.Contains("-"))
                     {
-                        portRangeList.Add(new KeyValuePair<Global.Constant.PortDirection, string>(bound, temp));
+                        portRangeList.Add(new KeyValuePair<Global.Constant.PortDirection, string>(bound, port));
                     }
                     else
                     {
-                        portList.Add(new KeyValuePair<Global.Constant.PortDirection, string>(bound, temp));
+                        portList.Add(new KeyValuePair<Global.Constant.PortDirection, string>(bound, port));
                     }
                 }
             }

@@ -41,10 +41,10 @@ namespace VDAAssistant.Backend.RDS_CAL
             // The setting object is keyed by the host name DNS resolves for "LocalHost", so the
             // WMI path names this machine.
             var serverName = System.Net.Dns.GetHostEntry("LocalHost").HostName;
-            var namespacea = @"\\.\root\cimv2\TerminalServices:Win32_TerminalServiceSetting.ServerName=""" + serverName + @"""";
-            wmiTSObject = new WmiObject(namespacea);
-            using ManagementObjectSearcher moq = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-            using ManagementObjectCollection systems = moq.Get();
+            var wmiPath = @"\\.\root\cimv2\TerminalServices:Win32_TerminalServiceSetting.ServerName=""" + serverName + @"""";
+            wmiTSObject = new WmiObject(wmiPath);
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+            using ManagementObjectCollection systems = searcher.Get();
             // Single throws unless the query returns exactly one operating system object.
             using var win32OperatingSystem = systems.OfType<ManagementObject>().Single();
             // ProductType is cast without a range check, so a value outside 1 to 3 yields an

@@ -252,15 +252,15 @@ namespace VDAAssistant.Backend.WorkFlow
             
             for (int i = 0; i < upmStep.ResultList.Count; i++)
             {
-                FinishedCheckSteps.Add((UpmConfigCheck)upmStep.ResultList[i]);
-                UpmConfigCheckSteps.Add((UpmConfigCheck)upmStep.ResultList[i]);
+                FinishedCheckSteps.Add(upmStep.ResultList[i]);
+                UpmConfigCheckSteps.Add(upmStep.ResultList[i]);
             }
 
             FailureCheckStepsCount += upmStep.FailureCheckStepsCount;
             SuccessCheckStepsCount += upmStep.SuccessCheckStepsCount;
             // Adds the part of the fixed 35 UPM entries not yet counted, so the finished count
             // always grows by exactly 35. For example, with before = 14, 21 more are added.
-            FinishCheckStepsCount += 35 - before;
+            FinishCheckStepsCount += Constant.TotalUpmConfigChecks - before;
         }
 
 
@@ -389,8 +389,7 @@ namespace VDAAssistant.Backend.WorkFlow
             {
                 // The UPM check is added as 35 entries so it fills 35 progress slots;
                 // handleUpmConfigCheckStep uses the same 35.
-                int UPMcounts = 35;
-                for (int i = 0; i < UPMcounts; i++)
+                for (int i = 0; i < Constant.TotalUpmConfigChecks; i++)
                 {
                     AllCheckSteps.Add(new UpmConfigCheck() { StepNumber = ++stepnumber });
                 }
@@ -417,8 +416,7 @@ namespace VDAAssistant.Backend.WorkFlow
 
             if (Variable.UPMCheckEnabled)
             {
-                int UPMcounts = 35;
-                for (int i = 0; i < UPMcounts; i++)
+                for (int i = 0; i < Constant.TotalUpmConfigChecks; i++)
                 {
                     AllCheckSteps.Add(new UpmConfigCheck() { StepNumber = ++n });
                 }
