@@ -14,7 +14,7 @@ namespace Obrotro.Cds.ADSupport
         /// Gives an empty name and DNS name, a null DN and no endpoints.
         /// </summary>
         public AdControllerInfo()
-            : this("", "", (IList<RegistrarEndpointInfo>)null)
+            : this("", "", null)
         {
         }
 

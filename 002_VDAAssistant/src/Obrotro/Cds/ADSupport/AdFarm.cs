@@ -45,7 +45,7 @@ namespace Obrotro.Cds.ADSupport
                 string keyword = AdSupportConstants.FarmKeywordPrefix + _mFarmFriendlyName;
                 searcher.Filter = string.Concat(new[]
                 {
-                    "(&(objectCategory=", "serviceConnectionPoint",
+                    "(&(objectCategory=", AdSupportConstants.ScpSchemaClassName,
                     ")(", "keywords",
                     "=", AdSupportConstants.ObrotroVendorGuidKeyword,
                     ")(", "keywords",
@@ -77,12 +77,12 @@ namespace Obrotro.Cds.ADSupport
                         // The SCP's "name" value is used as the GUID of the controller's computer
                         // object. That object is bound by GUID to read its name, DN and DNS host
                         // name.
-                        using DirectoryEntry e0 = new DirectoryEntry(string.Format(CultureInfo.InvariantCulture, AdSupportConstants.LdapPrefix + "<GUID={0}>", r.Properties["name"][0]));
-                        e0.RefreshCache();
+                        using DirectoryEntry computerEntry = new DirectoryEntry(string.Format(CultureInfo.InvariantCulture, AdSupportConstants.LdapPrefix + "<GUID={0}>", r.Properties["name"][0]));
+                        computerEntry.RefreshCache();
                         // Example: "CN=DDC01" becomes "DDC01".
-                        controllerInfo.ControllerName = e0.Name.Substring(3); // chop off "CN="
-                        controllerInfo.ControllerDn = e0.Properties["distinguishedName"].Value.ToString();
-                        controllerInfo.ControllerDns = e0.Properties["dNSHostName"].Value.ToString();
+                        controllerInfo.ControllerName = computerEntry.Name.Substring(3); // chop off "CN="
+                        controllerInfo.ControllerDn = computerEntry.Properties[AdSupportConstants.DnProperty].Value.ToString();
+                        controllerInfo.ControllerDns = computerEntry.Properties[AdSupportConstants.DnsHostName].Value.ToString();
 
                         list.Add(controllerInfo);
                     }
@@ -165,7 +165,7 @@ namespace Obrotro.Cds.ADSupport
         {
             using (DirectoryEntry e = new DirectoryEntry(bindingPath))
             {
-                string dn = e.Properties["distinguishedName"].Value.ToString().ToLowerInvariant();
+                string dn = e.Properties[AdSupportConstants.DnProperty].Value.ToString().ToLowerInvariant();
                 string[] dcs = dn.Split(new string[] {"dc="}, StringSplitOptions.None);
                 StringBuilder domainFqdn = new StringBuilder();
                 // Index 0 is the text before the first "dc=" and is skipped. A DN with no dc= part
@@ -264,7 +264,7 @@ namespace Obrotro.Cds.ADSupport
                 // Get the container holding the Servers group.
                 if (null == _mServersContainer)
                 {
-                    objectDn = "CN=RegistrationServices";
+                    objectDn = AdSupportConstants.RegistrationServicesCommonName;
                     _mServersContainer = _mBaseOu.Children.Find(objectDn);
                     _mServersContainer.RefreshCache();
                 }
@@ -275,7 +275,7 @@ namespace Obrotro.Cds.ADSupport
                     // "CN=Controllers" child.
                     if (serversGroupGuid == null)
                     {
-                        objectDn = "CN=Controllers";
+                        objectDn = AdSupportConstants.ServersGroupCommonName;
                         _mServersGroup = _mBaseOu.Children.Find(objectDn);
                     }
                     else
@@ -287,7 +287,7 @@ namespace Obrotro.Cds.ADSupport
                 }
 
                 // Verify the Keywords of the Farm SCP.
-                using DirectoryEntry farmScp = _mBaseOu.Children.Find("CN=Farm SCP");
+                using DirectoryEntry farmScp = _mBaseOu.Children.Find(AdSupportConstants.FarmScpCommonName);
                 PropertyValueCollection keywords = farmScp.Properties["keywords"];
                 // A missing Farm SCP child makes Find throw DirectoryServicesCOMException, which
                 // is reported as InvalidBaseOuStructure.

@@ -213,11 +213,11 @@ namespace VDAAssistant.Backend.CEIP
             // the framework does not specify.
             foreach (KeyValuePair<string, string> cg in checkGroupResult)
             {
-                IDictionary<string, string> iDic = ga.GetEventDictionary("CHA", "RunCheck");
-                iDic.Add(Dim_Name_CheckGroupName, cg.Key);
-                iDic.Add(Dim_Name_CheckGroupResult, cg.Value);
-                iDic.Add(Dim_Name_CheckGroupCount, "1");
-                resultList.Add(iDic);
+                IDictionary<string, string> groupDic = ga.GetEventDictionary("CHA", "RunCheck");
+                groupDic.Add(Dim_Name_CheckGroupName, cg.Key);
+                groupDic.Add(Dim_Name_CheckGroupResult, cg.Value);
+                groupDic.Add(Dim_Name_CheckGroupCount, "1");
+                resultList.Add(groupDic);
             }
 
             return resultList;
@@ -277,8 +277,7 @@ namespace VDAAssistant.Backend.CEIP
         private void CollectCEIPData()
         {
             // The name returned for "LocalHost" is hashed, so the raw host name is never uploaded.
-            string hostName = Dns.GetHostEntry("LocalHost").HostName;
-            VDAIdentity = sha256_hash(hostName);
+            VDAIdentity = sha256_hash(Dns.GetHostEntry("LocalHost").HostName);
             VDAVersion = Variable.VDAVersion;
             VDAOSVersion = Variable.Os.VersionString;
             // Example: a PlatformNum of 64 gives "X64".
@@ -306,8 +305,7 @@ namespace VDAAssistant.Backend.CEIP
             using (SHA256 hash = SHA256Managed.Create())
             {
                 StringBuilder sb = new StringBuilder();
-                byte[] bytes = Encoding.UTF8.GetBytes(value);
-                foreach (Byte b in hash.ComputeHash(bytes))
+                foreach (Byte b in hash.ComputeHash(Encoding.UTF8.GetBytes(value)))
                     sb.Append(b.ToString("x2"));
 
                 return sb.ToString();

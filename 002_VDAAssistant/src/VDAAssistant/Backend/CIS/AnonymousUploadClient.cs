@@ -104,7 +104,7 @@ namespace VDAAssistant.Backend.CIS
         /// <summary>
         /// The byte size which has been uploaded.
         /// </summary>
-        public long FinshedBytes
+        public long FinishedBytes
         {
             get;
             set;
@@ -130,13 +130,13 @@ namespace VDAAssistant.Backend.CIS
             FinishedFlag = 0;
             if (UploadPackage(this.LogPath) == 0)
             {
-                Message = string.Format("Upload log success!Totally send ({0}/{1}).", FinshedBytes, TotalBytes);
+                Message = string.Format("Upload log success!Totally send ({0}/{1}).", FinishedBytes, TotalBytes);
                 FinishedFlag = 1;
                 return true;
             }
             else
             {
-                Message = string.Format("Upload log failure!Totally send ({0}/{1}).", FinshedBytes, TotalBytes);
+                Message = string.Format("Upload log failure!Totally send ({0}/{1}).", FinishedBytes, TotalBytes);
                 FinishedFlag = -1;
                 return false;
             }
@@ -152,14 +152,13 @@ namespace VDAAssistant.Backend.CIS
             // The upload task parameters that need to be transferred.
             Dictionary<string, object> para = new Dictionary<string, object>();
 
-            Dictionary<string, object> resut = new Dictionary<string, object>();
-            FileInfo fi = new FileInfo(filePath);
-            long fileSize = fi.Length;
-            resut = uploadOperation.SendAndReceive(siteBaseUrl + "/bundle/?size=" + fileSize, para, GetProductKey());
+            Dictionary<string, object> result = new Dictionary<string, object>();
+            long fileSize = new FileInfo(filePath).Length;
+            result = uploadOperation.SendAndReceive(siteBaseUrl + "/bundle/?size=" + fileSize, para, GetProductKey());
 
-            if (resut.ContainsKey("id"))
+            if (result.ContainsKey("id"))
             {
-                return (string)resut["id"];
+                return (string)result["id"];
             }
             else
             {
@@ -170,15 +169,14 @@ namespace VDAAssistant.Backend.CIS
 
         public int DoUpload(string filePath, string uploadId)
         {
-            FileInfo fi = new FileInfo(filePath);
-            long fileSize = fi.Length;
+            long fileSize = new FileInfo(filePath).Length;
             TotalBytes = fileSize;
             FileLog.Instance.Info("backend update TotalBytes:" + TotalBytes);
             long bytesSent = 0;
             while (bytesSent < fileSize)
             {
-                FinshedBytes = bytesSent;
-                FileLog.Instance.Info("backend update FinishedBytes:" + FinshedBytes);
+                FinishedBytes = bytesSent;
+                FileLog.Instance.Info("backend update FinishedBytes:" + FinishedBytes);
 
                 long thisChunkSize = Math.Min(CHUNKSIZE, (fileSize - bytesSent));
                 if (this.UploadOneChunk(filePath, uploadId, bytesSent, thisChunkSize) == 0)
@@ -192,14 +190,13 @@ namespace VDAAssistant.Backend.CIS
                 }
             }
 
-            FinshedBytes = TotalBytes;
+            FinishedBytes = TotalBytes;
             return 0;
         }
 
         private int UploadOneChunk(string filePath, string uploadId, long offset, long thisChunkSize)
         {
-            FileInfo fi = new FileInfo(filePath);
-            long fileSize = fi.Length;
+            long fileSize = new FileInfo(filePath).Length;
 
             StringBuilder address = new StringBuilder(this.siteBaseUrl);
 

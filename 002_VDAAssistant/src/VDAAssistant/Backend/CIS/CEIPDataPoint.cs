@@ -23,8 +23,7 @@ namespace VDAAssistant.Backend.CIS
         public void AddCheckStep(string step_uuid, string message_uuid, string step_result)
         {
             //parameter validation is omitted.
-            CheckStepRecord record = new CheckStepRecord(step_uuid, message_uuid, step_result);
-            CheckList.Add(record);
+            CheckList.Add(new CheckStepRecord(step_uuid, message_uuid, step_result));
         }
     }
 

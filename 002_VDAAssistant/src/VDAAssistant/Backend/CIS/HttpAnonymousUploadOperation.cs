@@ -31,8 +31,7 @@ namespace VDAAssistant.Backend.CIS
                 conn.Method = "POST";
                 conn.ContentType = "application/json";
                 conn.ServicePoint.Expect100Continue = false;
-                string postData = serializer.Serialize(parameters);
-                byte[] data = Encoding.UTF8.GetBytes(postData);
+                byte[] data = Encoding.UTF8.GetBytes(serializer.Serialize(parameters));
 
                 using (Stream stream = conn.GetRequestStream())
                 {
@@ -41,8 +40,7 @@ namespace VDAAssistant.Backend.CIS
             }
             catch (Exception e)
             {
-                string ResInfo = ResourceHelper.TranslateMessage("Hint_Exception", e.Message);
-                FileLog.Instance.Error(ResInfo);
+                FileLog.Instance.Error(ResourceHelper.TranslateMessage("Hint_Exception", e.Message));
             }
 
             try
@@ -102,7 +100,7 @@ namespace VDAAssistant.Backend.CIS
 
                 HttpWebResponse response = conn.GetResponse() as HttpWebResponse;
 
-                HttpStatusCode status = (HttpStatusCode)(response.StatusCode);
+                HttpStatusCode status = response.StatusCode;
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                 {
                     String resultJson = reader.ReadToEnd();

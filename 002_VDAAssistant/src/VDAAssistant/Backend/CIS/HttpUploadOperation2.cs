@@ -32,8 +32,7 @@ namespace VDAAssistant.Backend.CIS
                 conn.Method = "POST";
                 conn.ContentType = "application/json";
                 conn.ServicePoint.Expect100Continue = false;
-                string postData = this.serializer.Serialize(parameters);
-                byte[] data = Encoding.UTF8.GetBytes(postData);
+                byte[] data = Encoding.UTF8.GetBytes(this.serializer.Serialize(parameters));
                 conn.ContentLength = data.Length;
                 using (Stream stream = conn.GetRequestStream())
                 {
@@ -121,7 +120,7 @@ namespace VDAAssistant.Backend.CIS
 
                 HttpWebResponse response = conn.GetResponse() as HttpWebResponse;
 
-                HttpStatusCode status = (HttpStatusCode)(response.StatusCode);
+                HttpStatusCode status = response.StatusCode;
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                 {
                     string resultJson = reader.ReadToEnd();

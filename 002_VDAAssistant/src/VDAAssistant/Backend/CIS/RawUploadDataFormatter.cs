@@ -79,12 +79,10 @@ namespace VDAAssistant.Backend.CIS
             {
                 // The SHA-256 digest covers the raw chunk bytes before Base64 encoding. It is
                 // written as 64 lower-case hex characters.
-                byte[] hash = sha256.ComputeHash(chunkData);
-                verificationNode.InnerText = ConvertBytesToHex(hash);
+                verificationNode.InnerText = ConvertBytesToHex(sha256.ComputeHash(chunkData));
             }
 
-            string xmlData = xmlReq.OuterXml;
-            return Encoding.UTF8.GetBytes(xmlData);
+            return Encoding.UTF8.GetBytes(xmlReq.OuterXml);
         }
 
         private const string XmlReqTemplate = "<?xml version='1.0' encoding='utf8'?><UploadRequest><UploadChunk index='0'><ChunkSize></ChunkSize><data encoding='base64'></data><verification type='sha256'></verification></UploadChunk></UploadRequest>";

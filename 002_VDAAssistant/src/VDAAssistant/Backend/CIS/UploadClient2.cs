@@ -105,14 +105,14 @@ namespace VDAAssistant.Backend.CIS
             this.FinishedFlag = 0;
             if (this.UploadPackage(this.LogPath) == 0)
             {
-                Message = string.Format("Log data ({0} of {1} bytes) successfully uploaded.", FinshedBytes, TotalBytes);
+                Message = string.Format("Log data ({0} of {1} bytes) successfully uploaded.", FinishedBytes, TotalBytes);
                 this.FinishedFlag = 1;
                 FileLog.Instance.Debug(Message);
                 return true;
             }
             else
             {
-                Message = string.Format("Log data ({0} of {1}) bytes unsuccessfully uploaded.", FinshedBytes, TotalBytes);
+                Message = string.Format("Log data ({0} of {1}) bytes unsuccessfully uploaded.", FinishedBytes, TotalBytes);
                 this.FinishedFlag = -1;
                 FileLog.Instance.Debug(Message);
                 return false;
@@ -131,7 +131,7 @@ namespace VDAAssistant.Backend.CIS
         /// <summary>
         /// The byte size which has been uploaded.
         /// </summary>
-        public long FinshedBytes
+        public long FinishedBytes
         {
             get; 
             set;
@@ -156,14 +156,13 @@ namespace VDAAssistant.Backend.CIS
             // The upload task parameters that need to be transferred.
             Dictionary<string, object> para = new Dictionary<string, object>();
 
-            Dictionary<string, object> resut = new Dictionary<string, object>();
-            FileInfo fi = new FileInfo(filePath);
-            long fileSize = fi.Length;
-            resut = this.uploadOperation2.SendAndReceive(siteBaseUrl + "/bundle/?size=" + fileSize, GetProductKey(), para);
+            Dictionary<string, object> result = new Dictionary<string, object>();
+            long fileSize = new FileInfo(filePath).Length;
+            result = this.uploadOperation2.SendAndReceive(siteBaseUrl + "/bundle/?size=" + fileSize, GetProductKey(), para);
 
-            if (resut.ContainsKey("id"))
+            if (result.ContainsKey("id"))
             {
-                return (string)resut["id"];
+                return (string)result["id"];
             }
             else
             {
@@ -174,13 +173,12 @@ namespace VDAAssistant.Backend.CIS
 
         public int DoUpload(string filePath, string uploadId)
         {
-            FileInfo fi = new FileInfo(filePath);
-            long fileSize = fi.Length;
+            long fileSize = new FileInfo(filePath).Length;
             TotalBytes = fileSize;
             long bytesSent = 0;
             while (bytesSent < fileSize)
             {
-                FinshedBytes = bytesSent;
+                FinishedBytes = bytesSent;
                 long thisChunkSize = Math.Min(this.CHUNKSIZE, (fileSize - bytesSent));
                 if (this.UploadOneChunk(filePath, uploadId, bytesSent, thisChunkSize) == 0)
                 {
@@ -193,14 +191,13 @@ namespace VDAAssistant.Backend.CIS
                 }
             }
 
-            FinshedBytes = TotalBytes;
+            FinishedBytes = TotalBytes;
             return 0;
         }
 
         private int UploadOneChunk(string filePath, string uploadId, long offset, long thisChunkSize)
         {
-            FileInfo fi = new FileInfo(filePath);
-            long fileSize = fi.Length;
+            long fileSize = new FileInfo(filePath).Length;
 
             StringBuilder address = new StringBuilder(this.siteBaseUrl);
 
@@ -278,14 +275,14 @@ namespace VDAAssistant.Backend.CIS
         {
             try
             {
-                // The upload task parameters that need to be transferred.
-                Dictionary<string, object> para = new Dictionary<string, object>();
+                // The answer of the upload service.
+                Dictionary<string, object> response = new Dictionary<string, object>();
 
-                para = this.uploadOperation2.SendAndReceive(siteBaseUrl + "/tuple/", GetProductKey(), this.GetUploadObject(checkStepList));
+                response = this.uploadOperation2.SendAndReceive(siteBaseUrl + "/tuple/", GetProductKey(), this.GetUploadObject(checkStepList));
 
-                if (para.ContainsKey("id"))
+                if (response.ContainsKey("id"))
                 {
-                    Global.Variable.CISDataPointUploadID = (string)para["id"];
+                    Global.Variable.CISDataPointUploadID = (string)response["id"];
                     return true;
                 }
             }
