@@ -15,12 +15,12 @@ namespace VDAAssistant.Backend.CheckStep
         /// Count of sub-checks that succeeded; each successful check adds one, so any value above
         /// zero makes the step pass.
         /// </summary>
-        private int _checkflag;
+        private int _passedCheckCount;
         /// <summary>
         /// Count of successful sub-checks that still returned a message; any value above zero turns
         /// a pass into a warning.
         /// </summary>
-        private int _warningflag = 0;
+        private int _warningCount = 0;
         public DDCConnectionCheck()
         {
             Name = "Communication with Controller";
@@ -50,9 +50,9 @@ namespace VDAAssistant.Backend.CheckStep
                 {
                     if (message.Length > 0)
                     {
-                        _warningflag = _warningflag + 1;
+                        _warningCount = _warningCount + 1;
                     }
-                    _checkflag = _checkflag + 1;
+                    _passedCheckCount = _passedCheckCount + 1;
                     return true;
                 }
                 return false;
@@ -78,9 +78,9 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 if (message.Length > 0)
                 {
-                    _warningflag = _warningflag + 1;
+                    _warningCount = _warningCount + 1;
                 }
-                _checkflag = _checkflag + 1;
+                _passedCheckCount = _passedCheckCount + 1;
             }
             return isSucceed;
 
@@ -99,9 +99,9 @@ namespace VDAAssistant.Backend.CheckStep
             {
                 if (message.Length > 0)
                 {
-                    _warningflag = _warningflag + 1;
+                    _warningCount = _warningCount + 1;
                 }
-                _checkflag = _checkflag + 1;
+                _passedCheckCount = _passedCheckCount + 1;
             }
             return isSucceed;
 
@@ -135,7 +135,7 @@ namespace VDAAssistant.Backend.CheckStep
                     if (Utility.NetworkHelper.QuerySpecifiedHosts(ipAndPorts, ref error))
                     {
                         LogFile.FileLog.Instance.Info(Utility.ResourceHelper.TranslateMessage("Correct_DDC_Connection_4"));
-                        _checkflag = _checkflag + 1;
+                        _passedCheckCount = _passedCheckCount + 1;
                         return true;
                     }
                     message = Utility.ResourceHelper.TranslateMessage("Hint_DDC_Connection_AutoUpdate", error);
@@ -183,9 +183,9 @@ namespace VDAAssistant.Backend.CheckStep
 
             // One passing source is enough; failures of the other sources are not recorded as
             // failed rows in that case.
-            if (_checkflag > 0)
+            if (_passedCheckCount > 0)
             {
-                if (_warningflag > 0)
+                if (_warningCount > 0)
                 {
                     this.Result = CommonInterface.CheckStatus.Warning;
                     this.Message = Utility.ResourceHelper.TranslateMessage("F_Warning_Communicate_With_DDC");

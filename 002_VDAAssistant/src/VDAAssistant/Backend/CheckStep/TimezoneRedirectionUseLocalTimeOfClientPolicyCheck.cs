@@ -116,7 +116,7 @@ namespace VDAAssistant.Backend.CheckStep
                 return true;
             }
 
-            message = ResourceHelper.TranslateMessage("Failure_Use_Server_Timezone_Is_Selected"); ;
+            message = ResourceHelper.TranslateMessage("Failure_Use_Server_Timezone_Is_Selected");
             RefLink = ResourceHelper.TranslateMessage("RefLink_CTX126099");
             RefLinkText = ResourceHelper.TranslateMessage("RefLinkText_CTX126099"); 
             return false;

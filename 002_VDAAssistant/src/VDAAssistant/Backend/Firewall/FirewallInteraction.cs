@@ -605,7 +605,7 @@ namespace VDAAssistant.Backend.Firewall
                 // retPorts is a set, so a port that fails several checks (for example inbound
                 // block and inbound allow) is listed once per call. Duplicates across calls are
                 // still possible when BlockPorts is appended to.
-                BlockPorts = string.Join(",", retPorts.Select(x => x.ToString()).ToArray()); ;
+                BlockPorts = string.Join(",", retPorts.Select(x => x.ToString()).ToArray());
             }
             else if (retPorts.Count > 0)
             {
